@@ -1,0 +1,35 @@
+using System.Linq;
+using MiveNix.Core.Model;
+
+namespace MiveNix.Core.Diagnostics;
+
+/// <summary>
+/// Человеческое описание входа: протокол, транспорт и слой шифрования, по которому он идёт.
+/// </summary>
+public static class EntryText
+{
+	public static string Describe(Entry e)
+	{
+		string text = e.Protocol.ToString().ToUpperInvariant();
+		string[] array = new string[2]
+		{
+			(((e as Entry.Vless)?.Transport ?? (e as Entry.Trojan)?.Transport) switch
+			{
+				Model.Transport.WebSocket => "WS", 
+				Model.Transport.Grpc => "gRPC", 
+				Model.Transport.HttpUpgrade => "HTTPUpgrade", 
+				Model.Transport.XHttp => "XHTTP", 
+				_ => "", 
+			}),
+			((e.Tls?.Reality != null) ? "Reality" : ((e.Tls != null) ? (e.Tls.Alpn.Contains("h3") ? "QUIC" : "TLS") : ""))
+		};
+		// Empty parts are dropped, so an entry with no transport and no TLS shows the protocol
+		// alone.
+		string text2 = string.Join("+", array.Where((string a) => a.Length > 0));
+		if (text2.Length <= 0)
+		{
+			return text;
+		}
+		return text + " · " + text2;
+	}
+}
