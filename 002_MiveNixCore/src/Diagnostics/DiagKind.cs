@@ -10,6 +10,8 @@ public enum DiagKind
     Probe,
     User,
     Net,
+    Broken,
+    Diagnosis,
 }
 
 /// <summary>Текстовый маркер вида записи в её заголовке и его разбор.</summary>
@@ -24,6 +26,8 @@ public static class DiagKinds
         DiagKind.Probe => "probe",
         DiagKind.User => "user",
         DiagKind.Net => "net",
+        DiagKind.Broken => "broken",
+        DiagKind.Diagnosis => "diagnosis",
         _ => "log",
     };
 
@@ -37,6 +41,8 @@ public static class DiagKinds
         "probe" => DiagKind.Probe,
         "user" => DiagKind.User,
         "net" => DiagKind.Net,
+        "broken" => DiagKind.Broken,
+        "diagnosis" => DiagKind.Diagnosis,
         _ => null,
     };
 }

@@ -38,12 +38,12 @@ public static class DiagnosisRules
             {
                 todo.Add(new("Выключить мешающие программы.", DiagnosisAction.DisableForeign));
                 todo.Add(new DiagnosisTodo("Включите VPN и проверьте ещё раз.", DiagnosisAction.Reconnect));
-                return (DiagnosisSeverity.Warn, "VPN выключен, и работает другой VPN", foreign +
+                return (DiagnosisSeverity.Warning, "VPN выключен, и работает другой VPN", foreign +
                     "Вместе с MiveNix они дерутся за маршруты и DNS — выключите их перед подключением.",
                     done, todo);
             }
             todo.Add(new DiagnosisTodo("Включите VPN и проверьте ещё раз.", DiagnosisAction.Reconnect));
-            return (DiagnosisSeverity.Warn, "VPN выключен", "Проверять туннель не на чем: VPN сейчас не работает.", done, todo);
+            return (DiagnosisSeverity.Warning, "VPN выключен", "Проверять туннель не на чем: VPN сейчас не работает.", done, todo);
         }
 
         // DirectMs of 0 means no network at all, so this comes before any judgment about entries.
@@ -106,7 +106,7 @@ public static class DiagnosisRules
         if (f.Foreign.Count > 0)
         {
             todo.Add(new("Выключить мешающие программы.", DiagnosisAction.DisableForeign));
-            return (DiagnosisSeverity.Warn, "Мешает другой VPN или обходчик блокировок",
+            return (DiagnosisSeverity.Warning, "Мешает другой VPN или обходчик блокировок",
                 foreign + "Вместе с MiveNix они дерутся за маршруты и DNS.", done, todo);
         }
 
@@ -116,7 +116,7 @@ public static class DiagnosisRules
         {
             todo.Add(new("Включите «Работу с чувствительными нейросетями»: вход перестанет меняться и будет самый устойчивый.", DiagnosisAction.EnableSensitiveAi));
             var where = f.AiBreakEntry.Length > 0 ? " на входе «" + f.AiBreakEntry + "»" : "";
-            return (DiagnosisSeverity.Warn, "Нейросети обрываются",
+            return (DiagnosisSeverity.Warning, "Нейросети обрываются",
                 $"За 10 минут соединения к нейросетям оборвались {f.AiBreaks} раз{where}. Длинные ответы рвутся на XHTTP-входах.",
                 done, todo);
         }
@@ -128,7 +128,7 @@ public static class DiagnosisRules
         // The summary is shared, but a switch demotes the result from Ok to Warn and adds no
         // advice.
         if (f.SwitchedTo.Length > 0)
-            return (DiagnosisSeverity.Warn, "Вход не работал — перевёл на другой", summary, done, todo);
+            return (DiagnosisSeverity.Warning, "Вход не работал — перевёл на другой", summary, done, todo);
         todo.Add(new("Если конкретный сайт всё равно не открывается — отправьте отчёт, указав какой.", DiagnosisAction.SendReport));
         return (DiagnosisSeverity.Ok, "Всё работает", summary, done, todo);
     }

@@ -460,7 +460,7 @@ public sealed class DpiBypass
             // tunnel.
             if (!serviceVerdict.Direct) continue;
             // Any explicit user choice, direct or VPN, takes the service out of bypass routing.
-            if (ServiceCatalog.Chosen(serviceVerdict.Id, settings.ServiceChoices) != ServiceRoute.Auto) continue;
+            if (ServiceCatalog.Chosen(serviceVerdict.Id, settings.ServiceChoices) != ServiceRoute.FollowGame) continue;
             var service = module.Service(serviceVerdict.Id);
             // A service or strategy missing from the current module is skipped rather than routed
             // with stale data.
@@ -500,7 +500,7 @@ public sealed class DpiBypass
         if (!settings.DpiDirect) return new DpiServiceStatus(DpiPhase.Off, "выключено — через VPN");
         if (settings.RoutingMode == RoutingMode.TunnelAll) return new DpiServiceStatus(DpiPhase.TunnelAll, "включено «Всё через VPN» — обход не действует");
         var chosen = ServiceCatalog.Chosen(serviceId, settings.ServiceChoices);
-        if (chosen != ServiceRoute.Auto) return new DpiServiceStatus(DpiPhase.UserChoice, $"в списке ниже выбрано «{(chosen == ServiceRoute.Direct ? "напрямую" : "через VPN")}» — этот выбор сильнее");
+        if (chosen != ServiceRoute.FollowGame) return new DpiServiceStatus(DpiPhase.UserChoice, $"в списке ниже выбрано «{(chosen == ServiceRoute.Direct ? "напрямую" : "через VPN")}» — этот выбор сильнее");
         if (Checking) return new DpiServiceStatus(DpiPhase.Checking, "проверяю…");
         // Status reads the validated verdict, so an expired verdict shows as unchecked.
         var verdict = Verdict(network, kind, module)?.Services.FirstOrDefault(c => c.Id == serviceId);

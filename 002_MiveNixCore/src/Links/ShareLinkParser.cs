@@ -220,11 +220,11 @@ public static class ShareLinkParser
         // Hysteria2 always gets TLS settings; the security parameter is not read for this scheme.
         var tls = new TlsSettings(
 
-            Sni: u.Param("sni", "peer") ?? "",
+            ServerName: u.Param("sni", "peer") ?? "",
 
-            AllowInsecure: u.Bool("insecure", "allowInsecure"),
+            Insecure: u.Bool("insecure", "allowInsecure"),
 
-            Alpns: Alpns(u));
+            Alpn: Alpns(u));
 
 
 
@@ -288,11 +288,11 @@ public static class ShareLinkParser
 
             new TlsSettings(
 
-                Sni: u.Param("sni") ?? "",
+                ServerName: u.Param("sni") ?? "",
 
-                AllowInsecure: u.Bool("allow_insecure", "insecure"),
+                Insecure: u.Bool("allow_insecure", "insecure"),
 
-                Alpns: alpns.Count != 0 ? alpns : new[] { "h3" }));
+                Alpn: alpns.Count != 0 ? alpns : new[] { "h3" }));
 
     }
 
@@ -523,11 +523,11 @@ public static class ShareLinkParser
 
                 tls = new TlsSettings(
 
-                    Sni: sni ?? endpointHost,
+                    ServerName: sni ?? endpointHost,
 
-                    AllowInsecure: u.Bool("allowInsecure", "insecure"),
+                    Insecure: u.Bool("allowInsecure", "insecure"),
 
-                    Alpns: Alpns(u),
+                    Alpn: Alpns(u),
 
                     Fingerprint: u.Param("fp") ?? "");
 
@@ -545,9 +545,9 @@ public static class ShareLinkParser
                 // Reality never allows insecure and uses "chrome" as the default fingerprint.
                 tls = new TlsSettings(
 
-                    Sni: sni ?? "",
+                    ServerName: sni ?? "",
 
-                    AllowInsecure: false,
+                    Insecure: false,
 
                     Fingerprint: u.Param("fp") ?? "chrome",
 
