@@ -202,11 +202,11 @@ public static class ReconPlan
         // Bare TCP connects, one per port in OurPorts, all to ourHost.
         foreach (var port in OurPorts) targets.Add(new ReconTarget(ReconGroup.Ports, $"порт {port}", ourHost, port, null, ProbeKind.Tcp, "/", DownloadBytes));
 
-        // RequireIpv6 is set only on this group's four targets.
-        targets.Add(new ReconTarget(ReconGroup.Ipv6, "Google по IPv6", "www.google.com", 443, null, ProbeKind.Tls, "/", DownloadBytes, RequireIpv6: true));
-        targets.Add(new ReconTarget(ReconGroup.Ipv6, "Яндекс по IPv6", "ya.ru", 443, null, ProbeKind.Tls, "/", DownloadBytes, RequireIpv6: true));
-        targets.Add(new ReconTarget(ReconGroup.Ipv6, "YouTube по IPv6", "www.youtube.com", 443, null, ProbeKind.Tls, "/", DownloadBytes, RequireIpv6: true));
-        targets.Add(new ReconTarget(ReconGroup.Ipv6, "Cloudflare по IPv6", "speed.cloudflare.com", 443, null, ProbeKind.Tls, "/", DownloadBytes, RequireIpv6: true));
+        // Ipv6 is set only on this group's four targets.
+        targets.Add(new ReconTarget(ReconGroup.Ipv6, "Google по IPv6", "www.google.com", 443, null, ProbeKind.Tls, "/", DownloadBytes, Ipv6: true));
+        targets.Add(new ReconTarget(ReconGroup.Ipv6, "Яндекс по IPv6", "ya.ru", 443, null, ProbeKind.Tls, "/", DownloadBytes, Ipv6: true));
+        targets.Add(new ReconTarget(ReconGroup.Ipv6, "YouTube по IPv6", "www.youtube.com", 443, null, ProbeKind.Tls, "/", DownloadBytes, Ipv6: true));
+        targets.Add(new ReconTarget(ReconGroup.Ipv6, "Cloudflare по IPv6", "speed.cloudflare.com", 443, null, ProbeKind.Tls, "/", DownloadBytes, Ipv6: true));
 
         // An empty providerDns skips the provider probe. The public resolvers below are always
         // added.
