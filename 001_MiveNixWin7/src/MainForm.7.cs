@@ -232,8 +232,8 @@ namespace MiveNix.Win7
                 bool sent = _diag.Enabled && _diag.Report(DiagKind.Diagnosis, outcome.Report, true);
                 ReconRunner.Remember(Program.DataDir, outcome);
 
-                // Blocked maps to Bad and Normal maps to Ok. Every other mode shows as Warn.
-                var tier = outcome.Verdict.Mode == NetMode.Blocked ? DiagnosisSeverity.Bad
+                // NoNet maps to Bad and Normal maps to Ok. Every other mode shows as Warn.
+                var tier = outcome.Verdict.Mode == NetMode.NoNet ? DiagnosisSeverity.Bad
                     : outcome.Verdict.Mode == NetMode.Normal ? DiagnosisSeverity.Ok : DiagnosisSeverity.Warn;
                 var tail = sent ? "Отчёт отправлен разработчику. Спасибо!"
                                 : "Отчёт не отправлен: в этой сборке нет отправки. Нажмите «Собрать диагностику» в настройках.";
