@@ -116,7 +116,12 @@ internal static class SingBoxConfig
         }
         route["rules"] = rules;
         route["final"] = GroupTag;
-        if (s.TunMode) route["auto_detect_interface"] = true;
+        if (s.TunMode)
+        {
+            route["auto_detect_interface"] = true;
+            // Имена серверов входов — системным DNS: DNS за туннелем сам идёт через вход.
+            route["default_domain_resolver"] = "local";
+        }
 
         var config = new JsonObject
         {
