@@ -15,94 +15,11 @@ namespace MiveNix.Win7
     /// </summary>
     public sealed partial class MainForm : Form, IMessageFilter
     {
-        private readonly SettingsStore _store;
-        private readonly Supervisor _supervisor;
         /// <summary>
         /// True while the settings are being filled from the store. Change handlers return early
         /// until it is cleared.
         /// </summary>
         private bool _loading = true;
-
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern System.IntPtr WindowFromPoint(System.Drawing.Point point);
-
-        // ----- страницы
-
-        private Box _setupPage, _homePage, _serversPage, _subsPage, _settingsPage, _diagPage, _servicesPage, _guidePage, _reconPage;
-
-        // ----- каркас -----
-        private string _page = "setup";
-        /// <summary>
-        /// A toast held back until the window is visible. An empty string means none is pending.
-        /// </summary>
-        private string _pendingToast = "";
-
-        private readonly HeaderBar _header;
-        private readonly BrandHeader _brand;
-        private readonly NavPanel _nav;
-        private readonly NavItem _navHome, _navServers, _navSubs, _navSettings;
-        private readonly ScrollHost _host;
-        private readonly Toast _toast;
-
-        // ----- первый запуск -----
-
-        private readonly ShieldView _setupShield;
-        private readonly Field _url;
-
-        // ----- главная -----
-
-        private readonly Box _homeGrid;
-        private readonly PowerButton _big;
-        private readonly TextLine _status, _statusHint, _error;
-        private readonly Box _deadCard;
-        private readonly TextLine _deadText;
-        private readonly PillButton _deadSwitch, _deadRefresh;
-        private readonly Box _updateCard;
-        private readonly TextLine _updateText;
-        private readonly PillButton _updateButton;
-        private readonly Box _traffic;
-        private readonly TrafficTile _down, _up;
-        private readonly InfoRow _serverRow;
-        private readonly Segmented _route;
-        private readonly TextLine _routeHint;
-        private readonly PillButton _check;
-        private readonly TextLine _checkResult;
-
-        // ----- серверы -----
-
-        private readonly TextLine _serversSubtitle;
-        private readonly PillButton _measure;
-        private readonly Box _entriesCard;
-        private readonly List<ChoiceRow> _entryRows = new List<ChoiceRow>();
-        private readonly TextLine _entriesHint;
-
-        // ----- подписки -----
-
-        private readonly TextLine _subsSubtitle;
-        private readonly Box _profiles;
-        private readonly TextLine _removeHint;
-        private readonly Box _addSection;
-        private readonly Field _addUrl;
-
-        // ----- настройки -----
-
-        private readonly Segmented _theme;
-        private readonly ToggleRow _tun, _guard, _guardLan, _autoStart, _notify, _tester, _autoUpdate;
-        private readonly TextLine _updateStatus;
-        private readonly PillButton _checkUpdate;
-
-        // ----- диагностика и разведка -----
-        // Открываются из разных мест, поэтому помнят, откуда их позвали.
-
-        private readonly Dictionary<string, CheckRow> _checkRows = new Dictionary<string, CheckRow>();
-        /// <summary>
-        /// Return targets default to home for diagnostics and to settings for the guide and recon.
-        /// </summary>
-        private string _diagReturn = "home";
-        private string _guideReturn = "settings";
-        private readonly Dictionary<string, CheckRow> _reconRows = new Dictionary<string, CheckRow>();
-        private string _reconReturn = "settings";
-        private readonly InfoRow _servicesRow;
 
         // ================= страницы
 

@@ -26,7 +26,6 @@ namespace MiveNix.Win7 {
         private readonly DiagCenter _diag;
         private readonly UpdateService _updates;
         private readonly SubscriptionAutoRefresh _autoRefresh;
-        private bool _loading;
         private bool _busy;
         private bool _exiting;
         private double _sessionDown;
