@@ -136,7 +136,7 @@ namespace MiveNix.Win7
             info.Controls.Add(routeCard);
 
             var checkCard = Box.Card(Fill.Surface, Edge.Border);
-            checkCard.Controls.Add(new InfoRow(Glyph.Bolt)
+            checkCard.Controls.Add(new InfoRow(Glyph.Bolt, false)
             {
                 Title = "Проверка соединения",
                 Subtitle = "Внешний адрес и доступ к российским сайтам",

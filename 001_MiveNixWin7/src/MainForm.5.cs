@@ -195,8 +195,8 @@ public sealed partial class MainForm : Form, IMessageFilter
                 quota ? used : -1,
                 selected,
                 s.IsDead(r) ? "Не отвечает: " + (health.LastError.Length > 0 ? health.LastError : "ни один вход не ответил") : "",
-                enabled: !(selected && isOn),
-                busy: _refreshing.Contains(r.Id));
+                !(selected && isOn),
+                _refreshing.Contains(r.Id));
         }
 
         // At most three subscriptions are kept; the add section is hidden once three are saved.

@@ -1,4 +1,4 @@
-using System;
+using System; using CheckState = MiveNix.Core.Diagnostics.CheckState;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -480,7 +480,7 @@ namespace MiveNix.Win7
                 {
                     row.Set(check.State, check.Detail);
                 }
-                if (check.State != CheckState.Pending && check.State != CheckState.Running)
+                if (check.State != CheckState.Waiting && check.State != CheckState.Running)
                 {
                     finished.Add(check.Id);
                 }
@@ -522,7 +522,7 @@ namespace MiveNix.Win7
                     return;
                 }
                 AppLog.W("ui", "проверка «что сломалось»: " + error.Message);
-                _verdict.Result(DiagnosisSeverity.Breaks, "Проверка не удалась", error.Message);
+                _verdict.Result(DiagnosisSeverity.Fail, "Проверка не удалась", error.Message);
                 Ui.SetShown(_diagButtons, true);
             }
             finally
@@ -580,7 +580,7 @@ namespace MiveNix.Win7
                 _todoCard.Controls.Add(action == null ? (Control)note : Row(note, action));
             }
             Ui.SetShown(_todoSection, d.Todo.Count > 0);
-            _diagSend.Kind = d.Severity == DiagnosisSeverity.AllGood ? ButtonKind.Default : ButtonKind.Accent;
+            _diagSend.Kind = d.Severity == DiagnosisSeverity.Ok ? ButtonKind.Default : ButtonKind.Accent;
             _diagSend.Text = "Отправить разработчику";
             _diagSend.Glyph = Glyph.Send;
             _diagSend.Enabled = true;
@@ -610,14 +610,14 @@ namespace MiveNix.Win7
             string text;
             switch (action)
             {
-                case DiagnosisAction.Connect: text = off ? "Подключить" : "Переподключить"; break;
-                case DiagnosisAction.EnableSensitive: text = "Включить"; break;
-                case DiagnosisAction.Refresh: text = "Обновить"; break;
-                case DiagnosisAction.OpenSubs: text = "К подпискам"; break;
+                case DiagnosisAction.Reconnect: text = off ? "Подключить" : "Переподключить"; break;
+                case DiagnosisAction.EnableSensitiveAi: text = "Включить"; break;
+                case DiagnosisAction.RefreshSubscription: text = "Обновить"; break;
+                case DiagnosisAction.SwitchProfile: text = "К подпискам"; break;
                 case DiagnosisAction.OpenServers: text = "К серверам"; break;
                 case DiagnosisAction.FallBack: text = "Всё через VPN"; break;
-                case DiagnosisAction.FixOther: text = "Выключить"; break;
-                case DiagnosisAction.Send: text = "Отправить"; break;
+                case DiagnosisAction.DisableForeign: text = "Выключить"; break;
+                case DiagnosisAction.SendReport: text = "Отправить"; break;
                 default: return null;
             }
             PillButton button = new PillButton(text, Glyph.None, ButtonKind.Default);
@@ -646,7 +646,7 @@ namespace MiveNix.Win7
             {
                 switch (action)
                 {
-                    case DiagnosisAction.Connect:
+                    case DiagnosisAction.Reconnect:
                         if (_supervisor.Status is ServiceStatus.Off)
                         {
                             Toggle();
@@ -657,18 +657,18 @@ namespace MiveNix.Win7
                             _supervisor.Start();
                         }
                         return true;
-                    case DiagnosisAction.EnableSensitive:
+                    case DiagnosisAction.EnableSensitiveAi:
                         _store.Update(s => s.SensitiveAi = true);
                         ShowToast("Включена работа с чувствительными нейросетями");
                         return true;
-                    case DiagnosisAction.Refresh:
+                    case DiagnosisAction.RefreshSubscription:
                         SubscriptionProfileRecord active = SubscriptionProfiles.Active(_store.Current);
                         if (active != null)
                         {
                             await RefreshProfileAsync(active.Id);
                         }
                         return true;
-                    case DiagnosisAction.OpenSubs:
+                    case DiagnosisAction.SwitchProfile:
                         ShowPage("subs");
                         // Navigation counts as not done, so the button stays usable.
                         return false;
@@ -683,11 +683,11 @@ namespace MiveNix.Win7
                             _supervisor.Start();
                         }
                         return true;
-                    case DiagnosisAction.FixOther:
+                    case DiagnosisAction.DisableForeign:
                         await _supervisor.DisableForeignAsync();
                         ShowToast("Мешающие программы выключены");
                         return true;
-                    case DiagnosisAction.Send:
+                    case DiagnosisAction.SendReport:
                         return SendDiagReport();
                 }
             }

@@ -233,8 +233,8 @@ namespace MiveNix.Win7
                 ReconRunner.Remember(Program.DataDir, outcome);
 
                 // NoNet maps to Bad and Normal maps to Ok. Every other mode shows as Warn.
-                var tier = outcome.Verdict.Mode == NetMode.NoNet ? DiagnosisSeverity.Bad
-                    : outcome.Verdict.Mode == NetMode.Normal ? DiagnosisSeverity.Ok : DiagnosisSeverity.Warn;
+                var tier = outcome.Verdict.Mode == NetMode.NoNet ? DiagnosisSeverity.Fail
+                    : outcome.Verdict.Mode == NetMode.Normal ? DiagnosisSeverity.Ok : DiagnosisSeverity.Warning;
                 var tail = sent ? "Отчёт отправлен разработчику. Спасибо!"
                                 : "Отчёт не отправлен: в этой сборке нет отправки. Нажмите «Собрать диагностику» в настройках.";
                 _reconVerdict.Result(tier, outcome.Verdict.Headline, tail);
@@ -252,7 +252,7 @@ namespace MiveNix.Win7
                 // On failure the rows keep whatever state they last received. The verdict then
                 // shows the exception message.
                 AppLog.W("ui", "разведка: " + ex.Message);
-                _reconVerdict.Result(DiagnosisSeverity.Bad, "Разведка не удалась", ex.Message);
+                _reconVerdict.Result(DiagnosisSeverity.Fail, "Разведка не удалась", ex.Message);
             }
             finally
             {
