@@ -274,12 +274,11 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     public async Task SetServiceChoiceAsync(string id, ServiceRoute route)
     {
+        // Default и FollowGame снимают выбор: ключа нет — сервис идёт как по умолчанию.
         _store.Update(m =>
         {
-            var list = m.Services.ToList();
-            list.RemoveAll(s => string.Equals(s.Id, id, StringComparison.Ordinal));
-            list.Add(new ServiceChoice(id, route));
-            m.Services = list;
+            if (route is ServiceRoute.Vpn or ServiceRoute.Direct) m.ServiceChoices[id] = route.ToString();
+            else m.ServiceChoices.Remove(id);
         });
         if (IsRunning) await ReloadAsync().ConfigureAwait(false);
     }
