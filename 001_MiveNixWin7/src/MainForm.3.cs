@@ -425,7 +425,7 @@ namespace MiveNix.Win7
                 Subtitle = "Покажет, что изменено, и вернёт выбранное. Подписки не трогаются",
                 Chevron = true, AccessibleName = "Вернуть как по умолчанию",
             };
-            resetButton.Click += delegate { ResetDefaultsAsync(DefaultsReset.Scope.Settings); };
+            resetButton.Click += delegate { ResetDefaultsAsync(DefaultsReset.Scope.All); };
             reset.Controls.Add(resetButton);
             page.Controls.Add(reset);
 

@@ -12,6 +12,7 @@ using MiveNix.Core;
 using MiveNix.Core.Diagnostics;
 using MiveNix.Core.Model;
 using MiveNix.Core.Platform;
+using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
 using MiveNix.Core.Subscription;
 using MiveNix.Core.Update;
@@ -149,7 +150,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         RenderEntries();
         RenderServerCard();
 
-        _route.Selected = settings.RoutingMode == RoutingMode.FullTunnel ? 1 : 0;
+        _route.Selected = settings.RoutingMode == RoutingMode.TunnelAll ? 1 : 0;
         _routeHint.Text = settings.RoutingMode == RoutingMode.RuDirectRest
             ? "Госуслуги, банки и российские сайты работают напрямую, остальное идёт через туннель."
             : "Весь трафик идёт через туннель, включая российские сайты.";

@@ -14,6 +14,7 @@ using System.Windows.Forms;
 using MiveNix.Core;
 using MiveNix.Core.Diagnostics;
 using MiveNix.Core.Platform;
+using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
 using MiveNix.Core.Subscription;
 using MiveNix.Core.Update;
@@ -289,8 +290,8 @@ public sealed partial class MainForm : Form, IMessageFilter
         // count as a user change.
         if (_loading) return;
 
-        RoutingMode mode = _route.Selected == 1 ? RoutingMode.Global : RoutingMode.Russia;
-        AppLog.I("ui", "маршрутизация: " + (mode == RoutingMode.Global ? "всё через VPN" : "Россия напрямую"));
+        RoutingMode mode = _route.Selected == 1 ? RoutingMode.TunnelAll : RoutingMode.RuDirectRest;
+        AppLog.I("ui", "маршрутизация: " + (mode == RoutingMode.TunnelAll ? "всё через VPN" : "Россия напрямую"));
         // Reselecting the current mode does not restart the connection.
         if (_store.Current.RoutingMode == mode) return;
 

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using MiveNix.Core;
 using MiveNix.Core.Diagnostics;
+using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
 
 namespace MiveNix.Win7
@@ -676,7 +677,7 @@ namespace MiveNix.Win7
                         ShowPage("servers");
                         return false;
                     case DiagnosisAction.FallBack:
-                        _store.Update(s => s.RoutingMode = RoutingMode.ProxyAll);
+                        _store.Update(s => s.RoutingMode = RoutingMode.TunnelAll);
                         if (!(_supervisor.Status is ServiceStatus.Off))
                         {
                             await _supervisor.StopAsync(false);

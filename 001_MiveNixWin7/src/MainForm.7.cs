@@ -283,7 +283,7 @@ namespace MiveNix.Win7
             direct.Click += async (_, _) =>
             {
                 AppLog.I("ui", "сервисы: вернуть «Россия напрямую»");
-                _store.Update(s => s.RoutingMode = RoutingMode.Default);
+                _store.Update(s => s.RoutingMode = RoutingMode.RuDirectRest);
                 Render();
                 // The new mode is applied by restarting a running service. When it is off, the
                 // setting is only stored.
@@ -324,7 +324,7 @@ namespace MiveNix.Win7
             _servicesSubtitle.Text = changed.Count == 0 ? "Всё как по умолчанию" : $"Изменено: {changed.Count} {Plural(changed.Count, "сервис", "сервиса", "сервисов")}";
             // Reset is shown whenever any choice is stored, even in "all" mode.
             Ui.SetShown(_servicesReset, s.ServiceChoices.Count > 0);
-            var all = s.RoutingMode == RoutingMode.AllTraffic;
+            var all = s.RoutingMode == RoutingMode.TunnelAll;
             Ui.SetShown(_servicesAll, all);
             if (_servicesBusy) return;
             var sig = string.Join("|", new object[]
