@@ -28,7 +28,8 @@ public sealed class LeakGuard : IDisposable
         this.dynamic = dynamic;
     }
 
-    /// <summary>Whether the process runs as administrator, which the filtering engine requires.</summary>
+    /// <summary>Whether the process runs as administrator, which the filtering engine requires.
+    /// Mono on Linux answers the same question for root.</summary>
     public static bool IsElevated()
     {
         using var identity = WindowsIdentity.GetCurrent();
