@@ -52,7 +52,7 @@ internal sealed class CompanionPanel : Pressable
     int LineHeight(Line line, int width)
     {
         int title = Ui.Measure("Ag", TitleFont).Height;
-        int caption = line.Caption.Length > 0 ? Painted.S(1) + Ui.Measure(line.Caption, CaptionFont, CaptionWidth(width), wrap: true).Height : 0;
+        int caption = line.Caption.Length > 0 ? Painted.S(1) + Ui.Measure(line.Caption, CaptionFont, CaptionWidth(width), multiline: true).Height : 0;
         return Painted.S(8) + title + caption + Painted.S(8);
     }
 
@@ -207,7 +207,7 @@ internal sealed class CompanionPanel : Pressable
                 // The chevron is centred on the title line, not on the whole row, so multi-line
                 // captions do not pull it down.
                 var chev = new RectangleF(right, rc.Y + Painted.S(8) + (Ui.Measure("Ag", TitleFont).Height - size) / 2f, size, size);
-                GroupHeader.Chevron(g, chev, facingUp: true, Painted.P.Muted);
+                GroupHeader.Chevron(g, chev, down: true, Painted.P.Muted);
                 right -= Painted.S(4);
             }
 
@@ -227,7 +227,7 @@ internal sealed class CompanionPanel : Pressable
             {
                 // This must use the same CaptionWidth(Width) as LineHeight, so the wrapped text
                 // fills exactly the height reserved for the row.
-                int captionHeight = Ui.Measure(line.Caption, CaptionFont, CaptionWidth(Width), wrap: true).Height;
+                int captionHeight = Ui.Measure(line.Caption, CaptionFont, CaptionWidth(Width), multiline: true).Height;
                 Ui.Text(g, line.Caption, CaptionFont, new Rectangle(rc.X + Painted.S(8), titleY + titleHeight + Painted.S(1), CaptionWidth(Width), captionHeight), Painted.P.Muted, wrapped);
             }
         }

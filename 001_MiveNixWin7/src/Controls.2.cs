@@ -152,9 +152,9 @@ internal sealed class VerdictCard : Painted
     { if (disposing) Spin.Use(this, false); base.Dispose(disposing); }
 
     private Color Color => _severity switch {
-        DiagnosisSeverity.Good => Painted.P.Good,
+        DiagnosisSeverity.Ok => Painted.P.Good,
         DiagnosisSeverity.Warning => Painted.P.Warn,
-        DiagnosisSeverity.Problem => Painted.P.Bad,
+        DiagnosisSeverity.Fail => Painted.P.Bad,
         _ => Painted.P.Accent,
     };
 
@@ -190,7 +190,7 @@ internal sealed class VerdictCard : Painted
         using (var soft = new SolidBrush(Ui.Alpha(accent, Painted.P.IsDark ? 0.24 : 0.16))) g.FillEllipse(soft, badge);
         var inner = RectangleF.Inflate(badge, -S(10), -S(10));
         if (_severity is null) Spin.Draw(g, inner, accent, S(2.4f));
-        else Icons.Draw(g, _severity switch { DiagnosisSeverity.Good => Glyph.Check, DiagnosisSeverity.Warning => Glyph.Warning, _ => Glyph.Close }, inner, accent);
+        else Icons.Draw(g, _severity switch { DiagnosisSeverity.Ok => Glyph.Check, DiagnosisSeverity.Warning => Glyph.Warning, _ => Glyph.Close }, inner, accent);
 
         var left = (int)badge.Right + S(14);
         var width = TextWidth(Width);

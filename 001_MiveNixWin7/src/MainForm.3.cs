@@ -219,7 +219,7 @@ namespace MiveNix.Win7
             info.Controls.Add(routeCard);
 
             var checkCard = Box.Card(Fill.Surface, Edge.Border);
-            checkCard.Controls.Add(new InfoRow(Glyph.Bolt)
+            checkCard.Controls.Add(new InfoRow(Glyph.Bolt, false)
             {
                 Title = "Проверка соединения",
                 Subtitle = "Внешний адрес и доступ к российским сайтам",
@@ -567,7 +567,7 @@ namespace MiveNix.Win7
             // scaling, 1100 wide with the 212 nav and 2×10 padding leaves 868, which gives two
             // columns.
             bool two = _page == "home" && avail >= S(860);
-            _homeGrid.Flow = two ? Flow.Horizontal : Flow.Vertical;
+            _homeGrid.Flow = two ? Flow.Columns : Flow.Stack;
             // Setup is capped narrower at S(480). Two-column home gets S(1120) and every other
             // page S(760).
             _host.MaxContentWidth = _page == "setup" ? S(480) : two ? S(1120) : S(760);

@@ -84,7 +84,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             _ => status.ToString(),
         });
         _status.Tone = status is ServiceStatus.Failed ? Tone.Bad
-            : status is ServiceStatus.Off ? Tone.Muted : Tone.Normal;
+            : status is ServiceStatus.Off ? Tone.Muted : Tone.Text;
         _status.TextFont = status is ServiceStatus.Off ? Ui.Font(10.5f) : Ui.Semibold(11f);
 
         // Баннер про защиту показывается только пока VPN НЕ работает: это строка про то, что

@@ -42,7 +42,7 @@ namespace MiveNix.Win7
                 TorvotraToast.Show(
                     days <= 0 ? "Срок подписки истёк" : "Подписка заканчивается",
                     days <= 0 ? "Продлите её, чтобы VPN снова заработал." : "Осталось " + days + " дн.",
-                    days <= 0 ? Tone.Danger : Tone.Warn,
+                    days <= 0 ? Tone.Bad : Tone.Warn,
                     ShowFromTray);
             }
         }
