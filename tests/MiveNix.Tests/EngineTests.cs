@@ -24,7 +24,7 @@ public class EngineTests
         mode, TunMode: mode == RoutingMode.RuDirectRest, mixedPort, apiPort, "secret", Temp(),
         Path.Combine(Repo(), "001_MiveNixWin7", "rulesets"), [.. entries.Select(e => e.Tag)], entries[0].Tag, "info",
         ["example.org", "10.1.0.0/16"], ["ya.ru"], "", 0,
-        new Dictionary<string, ServiceRoute> { ["game.exe"] = ServiceRoute.Direct }, new Dictionary<string, ServiceRoute>(), ["game"], []);
+        new Dictionary<string, ServiceRoute> { ["game.exe"] = ServiceRoute.Direct, ["C:/Games/Game (x)/"] = ServiceRoute.Vpn }, new Dictionary<string, ServiceRoute>(), ["game"], []);
 
     static int FreePort()
     {
@@ -66,7 +66,8 @@ public class EngineTests
         var ru = mode == RoutingMode.RuDirectRest;
         Assert.Equal("proxy", (string)json["route"]!["final"]!);
         Assert.Equal(ru, rules.Any(r => r!["rule_set"]?[0]?.ToString() == "geosite-ru" && (string)r["outbound"]! == "direct"));
-        Assert.Equal(ru, rules.Any(r => r!["process_name"] is not null));
+        Assert.Equal(ru, rules.Any(r => r!["process_name"]?[0]?.ToString() == "game.exe" && (string)r["outbound"]! == "direct"));
+        Assert.Equal(ru, rules.Any(r => r!["process_path_regex"]?[0]?.ToString() == @"(?i)^C:\\Games\\Game \(x\)\\" && (string)r["outbound"]! == "proxy"));
         Assert.Equal(ru, json["inbounds"]!.AsArray().Any(i => (string)i!["type"]! == "tun"));
         if (ru) Assert.True(File.Exists((string)json["route"]!["rule_set"]![0]!["path"]!));
         Assert.Contains(rules, r => r!["ip_cidr"]?[0]?.ToString() == "10.1.0.0/16" && r["domain_suffix"]?[0]?.ToString() == "example.org"

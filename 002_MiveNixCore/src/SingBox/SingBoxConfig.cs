@@ -158,15 +158,27 @@ internal static class SingBoxConfig
         };
     }
 
+    /// <summary>
+    /// Маршруты программ: имя процесса — process_name, папка игры («C:/Games/Game/») — всё, что
+    /// запущено из неё (process_path_regex).
+    /// </summary>
     static void AddProcessRoutes(JsonArray rules, IReadOnlyDictionary<string, ServiceRoute> routes, string network)
     {
         foreach (var (route, outbound) in new[] { (ServiceRoute.Direct, DirectTag), (ServiceRoute.Vpn, GroupTag) })
         {
-            var names = routes.Where(r => r.Value == route).Select(r => r.Key).ToList();
+            var keys = routes.Where(r => r.Value == route).Select(r => r.Key).ToList();
+            var names = keys.Where(k => !k.Contains('/')).ToList();
+            var folders = keys.Where(k => k.Contains('/')).Select(FolderRegex).ToList();
             if (names.Count > 0)
                 rules.Add(new JsonObject { ["process_name"] = Array(names), ["network"] = network, ["outbound"] = outbound });
+            if (folders.Count > 0)
+                rules.Add(new JsonObject { ["process_path_regex"] = Array(folders), ["network"] = network, ["outbound"] = outbound });
         }
     }
+
+    /// <summary>Начало пути процесса в Windows-виде, без учёта регистра (синтаксис RE2).</summary>
+    static string FolderRegex(string folder)
+        => "(?i)^" + string.Concat(folder.Replace('/', '\\').Select(c => @"\.+*?()|[]{}^$".IndexOf(c) >= 0 ? "\\" + c : c.ToString()));
 
     /// <summary>Правило из списка строк: адреса и сети — ip_cidr, остальное — домен с поддоменами.</summary>
     static JsonObject? ListRule(IReadOnlyList<string> lines, string outbound)
