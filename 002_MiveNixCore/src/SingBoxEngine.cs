@@ -25,6 +25,7 @@ public sealed class SingBoxEngine : ICoreEngine
 
     readonly string _dataDir;
     CoreConfig? _config;
+    CoreConfig? _running;
     HttpClient? _api;
     CancellationTokenSource? _traffic;
     IReadOnlyDictionary<string, string> _probeErrors = new Dictionary<string, string>();
@@ -48,7 +49,7 @@ public sealed class SingBoxEngine : ICoreEngine
 
     public async Task StartAsync(CoreConfig config, CancellationToken ct)
     {
-        _config = config;
+        _running = config;
         await RunAsync(ConfigFile, JsonNode.Parse(config.Text)!.AsObject(), ct).ConfigureAwait(false);
         var traffic = _traffic = new CancellationTokenSource();
         _ = Task.Run(() => ReadTrafficAsync(traffic.Token));
@@ -139,8 +140,9 @@ public sealed class SingBoxEngine : ICoreEngine
 
     public async Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool measuring)
     {
-        var config = _config ?? throw new InvalidOperationException("конфигурация ядра ещё не собрана");
+        // Работающее ядро меряет свои входы; без него — входы последней собранной конфигурации.
         var own = !Process.IsRunning;
+        var config = (own ? null : _running) ?? _config ?? throw new InvalidOperationException("конфигурация ядра ещё не собрана");
         if (own)
         {
             // Замер без сеанса: то же ядро с теми же выходами, но без входящих — ни порта, ни TUN.
