@@ -71,7 +71,7 @@ public sealed class DpiModule
         var root = JsonNode.Parse(json) as JsonObject
             ?? throw new InvalidDataException("модуль DPI не объект");
         // A missing, non-numeric or non-integer schema reads as 0 and is rejected below.
-        var schema = root["schema"] is JsonValue sv && sv.TryGetValue<int>(out var n) ? n : 0;
+        var schema = root["schema"] is JsonValue schemaValue && schemaValue.TryGetValue<int>(out var n) ? n : 0;
         if (schema != 1)
             throw new InvalidDataException($"модуль DPI схемы {schema}, клиент понимает только 1");
 
