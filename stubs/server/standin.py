@@ -6,15 +6,19 @@
 #     written in <data>/sub/<name>.headers ("Header: value" lines); 404 when the file is missing;
 #   - the update server: GET /update/<path> answers with the file <data>/update/<path> (release index, package);
 #   - the internet hosts the program names, chosen by the Host header: www.gstatic.com (/generate_204 -> 204),
-#     api.ipify.org (the caller's address as text, or JSON with ?format=json), ya.ru (a small HTML page).
+#     api.ipify.org (the caller's address as text, or JSON with ?format=json), ya.ru (a small HTML page);
+#   - with --servers, the subscription's VPN servers as far as reachability goes: each listed TCP port accepts and
+#     holds connections (the sing-box stand-in uses an entry only while its server answers at its address).
 # Those hosts are https in the program, so the same handler also listens with TLS, using a local test certificate
 # authority and a server certificate made once with the openssl CLI in <data>/state/ (trust.sh makes the names
 # reach 127.0.0.1 and makes the system and Mono trust that authority).
-# Usage: python3 standin.py --data <dir> [--http-port N] [--https-port N] [--bind ADDR] [--report-path P] [--init]
+# Usage: python3 standin.py --data <dir> [--http-port N] [--https-port N] [--bind ADDR] [--report-path P]
+#        [--servers PORT,PORT-PORT] [--init]
 import argparse
 import email.parser
 import json
 import os
+import socket
 import ssl
 import subprocess
 import sys
@@ -208,6 +212,20 @@ class Server(ThreadingHTTPServer):
                                       sys.exc_info()[1]), flush=True)
 
 
+def ports(text):
+    for part in filter(None, text.split(",")):
+        low, _, high = part.partition("-")
+        yield from range(int(low), int(high or low) + 1)
+
+
+def hold(bind, port):
+    """Accepts connections on the port and keeps them open until the peer closes them."""
+    listener = socket.create_server((bind, port))
+    while True:
+        conn, _ = listener.accept()
+        threading.Thread(target=lambda c: (c.recv(1 << 16) and None, c.close()), args=(conn,), daemon=True).start()
+
+
 def main():
     root = os.geteuid() == 0
     ap = argparse.ArgumentParser(description="Stand-in for the report, subscription, update and internet servers.")
@@ -216,6 +234,7 @@ def main():
     ap.add_argument("--https-port", type=int, default=443 if root else 8443)
     ap.add_argument("--bind", default="127.0.0.1")
     ap.add_argument("--report-path", default="/report")
+    ap.add_argument("--servers", default="", help="TCP ports that answer as the entries' servers, e.g. 10443-10447")
     ap.add_argument("--init", action="store_true", help="make the folders and certificates, then exit")
     args = ap.parse_args()
     args.data = os.path.abspath(args.data)
@@ -231,6 +250,8 @@ def main():
                Server((args.bind, args.https_port), "https", args, tls)]
     for s in servers:
         threading.Thread(target=s.serve_forever, daemon=True).start()
+    for port in ports(args.servers):
+        threading.Thread(target=hold, args=(args.bind, port), daemon=True).start()
     print("stand-in: http://%s:%d  https://%s:%d  data %s" % (args.bind, args.http_port, args.bind,
           args.https_port, args.data), flush=True)
     try:
