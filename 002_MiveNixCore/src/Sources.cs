@@ -15,6 +15,12 @@ public sealed class Sources
     /// <summary>Где ищутся обновления.</summary>
     public string UpdateUrl { get; set; } = "";
 
+    /// <summary>
+    /// Куда на деле ведут адреса, которые программа называет сама (публичные DNS разведки):
+    /// «8.8.8.8» → «127.0.0.1» направляет их на эту машину. Адреса вне списка — как есть.
+    /// </summary>
+    public Dictionary<string, string> AddressMap { get; set; } = new();
+
     /// <summary>A missing file means nothing is configured.</summary>
     public static Sources Load(string path) =>
         File.Exists(path)

@@ -49,8 +49,12 @@ public sealed class DirectNet
 
     public IReadOnlyList<IPAddress> ProviderDns { get; }
 
+    /// <summary>Подмена адресов из sources.json рядом с программой (Sources.AddressMap).</summary>
+    private readonly Dictionary<string, string> addressMap;
+
     private DirectNet(NetworkInterface? nic)
     {
+        addressMap = Sources.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sources.json")).AddressMap;
         Nic = nic;
         if (nic == null)
         {
@@ -121,6 +125,10 @@ public sealed class DirectNet
         var dns = ProviderDns.Count > 0 ? string.Join(", ", ProviderDns.Select(d => d.ToString())) : "не заданы";
         return $"адаптер: {kind}, «{Nic.Description}»{speed}{v6}; шлюз {Gateway4?.ToString() ?? "?"}, DNS {dns}";
     }
+
+    /// <summary>Адрес, куда на деле слать вместо названного: по карте из sources.json, иначе он сам.</summary>
+    public IPAddress Map(IPAddress address)
+        => addressMap.TryGetValue(address.ToString(), out var to) ? IPAddress.Parse(to) : address;
 
     public bool IsWifi => Nic?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211;
 
@@ -276,7 +284,7 @@ public sealed class DirectNet
     {
         foreach (var d in ProviderDns)
             yield return d;
-        yield return IPAddress.Parse("77.88.8.8");
+        yield return Map(IPAddress.Parse("77.88.8.8"));
     }
 
     /// <summary>
@@ -343,7 +351,7 @@ public sealed class DirectNet
     {
         var query = BuildQuery(host, type, out _);
         query[0] = query[1] = 0;
-        using var connection = Connect(IPAddress.Parse(ip), 443, 4000);
+        using var connection = Connect(Map(IPAddress.Parse(ip)), 443, 4000);
         connection.ReceiveTimeout = 4000;
         connection.SendTimeout = 4000;
         using var ssl = new SslStream(new NetworkStream(connection, false), false);

@@ -168,10 +168,11 @@ public static class ReconRules
     }
 
     /// <summary>
-    /// Stalled or Cut means a connection was established before the stop, so the server's address
-    /// is reachable. The port lists and the address-versus-protocol conclusion rely on this.
+    /// Stalled or Cut means a connection was established before the stop, and TcpRefused means the
+    /// host answered with a reset, so in all three the server's address is reachable. The port
+    /// lists and the address-versus-protocol conclusion rely on this.
     /// </summary>
-    static bool Passed(ProbeResult r) => r.Ok || r.Stage is Stage.Stalled or Stage.Cut;
+    static bool Passed(ProbeResult r) => r.Ok || r.Stage is Stage.Stalled or Stage.Cut or Stage.TcpRefused;
 
     public static string? PortsLine(IReadOnlyList<ProbeResult> results)
     {
