@@ -2,7 +2,7 @@
 # Starts MiveNix under Mono with the stand-ins of stubs/ on this machine (run as root from the repo root):
 # builds, starts stubs/server/standin.py as the report, subscription, update servers, the internet hosts and the
 # demo subscription's VPN servers, makes the hosts and the test CA trusted (stubs/server/trust.sh), points the
-# built program's sources.json at the stand-in, and runs the window (under Xvfb where there is no display).
+# built program's sources.json at the stand-in (and the public resolvers the code names at this machine), and runs the window (under Xvfb where there is no display).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 data=${STANDIN_DATA:-/tmp/mivenix-standin}
@@ -17,7 +17,8 @@ trap 'kill $server 2>/dev/null' EXIT
 cat > "$out/sources.json" <<JSON
 {
   "reportUrl": "http://127.0.0.1:8080/report",
-  "updateUrl": "http://127.0.0.1:8080/update/index.json"
+  "updateUrl": "http://127.0.0.1:8080/update/index.json",
+  "addressMap": { "8.8.8.8": "127.0.0.1", "77.88.8.8": "127.0.0.1", "1.1.1.1": "127.0.0.1" }
 }
 JSON
 echo "subscription link to paste: http://127.0.0.1:8080/sub/demo"
