@@ -39,6 +39,9 @@ public abstract class Entry
                                  : Protocol == Protocol.Tuic ? 5
                                  : 6;
 
+    /// <summary>Вход недавно не отвечал в этой сети: при смене входа он пробуется последним (ставит Supervisor по памяти сети).</summary>
+    public bool AvoidFirst { get; set; }
+
     protected abstract string Identity();
 
     /// <summary>Display label: the name, or host:port when the link carried none.</summary>
