@@ -447,7 +447,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         {
             var running = _supervisor.Status is not ServiceStatus.Off;
             if (running)
-                await _supervisor.StopAsync(restartTun: false);
+                await _supervisor.StopAsync(userIntent: false);
             if (Program.RelaunchElevated([running ? "--minimized" : ""]))
             {
                 _supervisor.Note("режим TUN: перезапуск с правами администратора");
@@ -470,7 +470,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         {
             // A running core is restarted so the new TunMode takes effect; TunMode is set between
             // stop and start.
-            await _supervisor.StopAsync(restartTun: true);
+            await _supervisor.StopAsync(userIntent: true);
             _store.Update(s => s.TunMode = on && Program.IsAdministrator());
             _supervisor.Start();
         }
@@ -505,7 +505,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             // При включённом VPN новая подписка встаёт активной — прокси должен начать работать.
             if (wasOn && _store.Current.ActiveProfileId != before)
             {
-                await _supervisor.StopAsync(restartTun: true);
+                await _supervisor.StopAsync(userIntent: true);
                 _supervisor.Start();
             }
         }

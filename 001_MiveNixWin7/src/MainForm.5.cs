@@ -302,7 +302,7 @@ public sealed partial class MainForm : Form, IMessageFilter
 
         // A changed routing mode only takes effect after a restart, and only when the connection
         // is on.
-        await _supervisor.StopAsync(restart: true);
+        await _supervisor.StopAsync(userIntent: true);
         _supervisor.Start();
     }
 

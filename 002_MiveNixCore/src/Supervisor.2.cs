@@ -26,17 +26,17 @@ public sealed partial class Supervisor : IAsyncDisposable
     /// <summary>Задержки замеренных входов.</summary>
     public IReadOnlyDictionary<string, int>? ServerPings
     {
-        get => md;
-        private set => md = value;
+        get => _serverPings;
+        private set => _serverPings = value;
     }
 
     public async Task<IReadOnlyDictionary<string, int>> MeasureServersAsync()
     {
-        kk = await FetchEntriesAsync(DefaultCts());
+        _entries = await FetchEntriesAsync(DefaultCts());
         var started = Stopwatch.StartNew();
-        var pings = await kh!.MeasureAsync(
+        var pings = await _engine!.MeasureAsync(
             shareProxy: ShareProxyAddress(), testerMode: false, pacify: Pacify(), measuring: true);
-        LogProbe(pings, kh, started, "замер");
+        LogProbe(pings, _engine, started, "замер");
         return ServerPings = pings;
     }
 
@@ -51,22 +51,22 @@ public sealed partial class Supervisor : IAsyncDisposable
     public async Task<IReadOnlyList<GroupStatus>> MeasureAsync(
         CancellationToken ct, string kind = "по запросу")
     {
-        kk = await FetchEntriesAsync(ct);
+        _entries = await FetchEntriesAsync(ct);
         var started = Stopwatch.StartNew();
-        var latest = await kh!.MeasureAsync(
-            ShareProxyAddress(), kb.Current.TesterMode, Pacify(), measuring: true);
+        var latest = await _engine!.MeasureAsync(
+            ShareProxyAddress(), _store.Current.TesterMode, Pacify(), measuring: true);
         RememberMeasurement(latest);
-        LogProbe(latest, kh, started, kind);
+        LogProbe(latest, _engine, started, kind);
         return Groups;
     }
 
-    bool Sensitive => kb.Current.SensitiveAi;
+    bool Sensitive => _store.Current.SensitiveAi;
 
     public string? PinnedEntryTag
     {
         get
         {
-            var tag = kb.Current.PinnedEntryTag;
+            var tag = _store.Current.PinnedEntryTag;
             return string.IsNullOrEmpty(tag) ? null : tag;
         }
     }
@@ -83,9 +83,9 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     CoreConfig BuildConfig(IReadOnlyList<Entry> entries, string? preferred)
     {
-        var memory = kb.Current.Memory.GetValueOrDefault(km!);
+        var memory = _store.Current.Memory.GetValueOrDefault(_network!);
         var ordered = EntryPlanner.Order(entries, memory, NowUnix());
-        var settings = kb.Current;
+        var settings = _store.Current;
         var pinned = !string.IsNullOrEmpty(settings.PinnedEntryTag) &&
                      ordered.Any(e => e.Tag == settings.PinnedEntryTag)
             ? settings.PinnedEntryTag
@@ -103,49 +103,49 @@ public sealed partial class Supervisor : IAsyncDisposable
                 ? (settings.CustomDirect, settings.CustomProxy)
                 : ServiceCatalog.Apply(settings.CustomDirect, settings.CustomProxy, settings.ServiceChoices);
         var (tcpRoutes, udpRoutes, matched) = ServiceCatalog.ProcessRoutes(settings.ServiceChoices);
-        var dpi = Dpi.Routes(settings, kh!.Kind, km);
+        var dpi = _dpiKill ? [] : Dpi.Routes(settings, _engine!.Kind, _network);
         var engine = new EngineSettings(
-            settings.RoutingMode, settings.TunMode, ky, kz,
-            la, ke.DataDir, ke.RuleSetDir,
+            settings.RoutingMode, settings.TunMode, _mixedPort, _apiPort,
+            _apiSecret, _paths.DataDir, _paths.RuleSetDir,
             [..ordered.Select(e => e.Tag)], chosen,
             settings.TesterMode ? "info" : "warn",
-            direct, proxy, lb, settings.LanShare ? settings.LanSharePort : 0,
+            direct, proxy, _remoteDns, settings.LanShare ? settings.LanSharePort : 0,
             tcpRoutes, udpRoutes, matched, dpi);
         AppLog.EntryLabels = entries
             .GroupBy(e => e.ShortDescription())
             .ToDictionary(g => g.Key, g => g.First().Tag);
-        var config = kh.Build(entries, engine);
+        var config = _engine.Build(entries, engine);
         var signature = DpiBypass.Signature(dpi);
         // Log only when the DPI route set changed, or when it is non-empty; an unchanged empty set
         // stays quiet on every rebuild.
-        if (signature != le || dpi.Count > 0)
+        if (signature != _dpiSignature || dpi.Count > 0)
         {
             AppLog.I("dpi", dpi.Count == 0
                 ? "маршрут обхода DPI: нет, всё по обычным правилам"
                 : "маршрут обхода DPI: " + string.Join("; ", dpi.Select(d => d.ToString()))
-                  + $", ядро {kh.Kind}");
+                  + $", ядро {_engine.Kind}");
         }
-        le = signature;
+        _dpiSignature = signature;
         // Keep only entries the core actually accepted, in planner order, so later switching never
         // picks a tag the built config lacks.
-        kk = [..ordered.Where(e => config.EntryTags.Contains(e.Tag))];
+        _entries = [..ordered.Where(e => config.EntryTags.Contains(e.Tag))];
         // The chosen tag may have been dropped by the core build; fall back to the first accepted
         // tag. This assumes the config holds at least one tag.
-        kl = config.EntryTags.Contains(chosen) ? chosen : config.EntryTags[0];
+        _currentEntry = config.EntryTags.Contains(chosen) ? chosen : config.EntryTags[0];
         return config;
     }
 
     string SessionSummary()
     {
-        var settings = kb.Current;
+        var settings = _store.Current;
         var pings = CurrentPings();
         // Zero means the active entry has no measured delay, and the delay is then left out of the
         // summary.
-        var delay = kl is not null && pings.TryGetValue(kl, out var ms) ? ms : 0;
+        var delay = _currentEntry is not null && pings.TryGetValue(_currentEntry, out var ms) ? ms : 0;
         var coreInfo = "";
         try
         {
-            var core = kh;
+            var core = _engine;
             if (core is not null && core.Process.IsRunning)
             {
                 // Pid defaults to 0 when absent; any failure reading the core process just leaves
@@ -158,21 +158,21 @@ public sealed partial class Supervisor : IAsyncDisposable
         catch
         {
         }
-        return $"сеанс: режим {settings.RoutingMode}, TUN {YesNo(settings.TunMode)}, вход {AppLog.Entry(kl)}{(delay > 0 ? $", задержка {delay} мс" : "")}, "
+        return $"сеанс: режим {settings.RoutingMode}, TUN {YesNo(settings.TunMode)}, вход {AppLog.Entry(_currentEntry)}{(delay > 0 ? $", задержка {delay} мс" : "")}, "
                + "закреплён " + YesNo(!string.IsNullOrEmpty(settings.PinnedEntryTag))
                + ", чувствительные нейросети " + YesNo(Sensitive)
                + ", раздача по сети " + YesNo(settings.LanShare) + ", "
-               + $"трафик ↓{jr / 1024} КБ ↑{js / 1024} КБ{coreInfo}{(mb ? ", у сети нет интернета" : "")}{(mc ? ", сервер сообщил о сбое пути за входом" : "")}";
+               + $"трафик ↓{_tunRxAtLastCheck / 1024} КБ ↑{_tunTxAtLastCheck / 1024} КБ{coreInfo}{(_noNet ? ", у сети нет интернета" : "")}{(_serverDown ? ", сервер сообщил о сбое пути за входом" : "")}";
     }
 
     void StartSubscriptionPass(string reason)
     {
         // At most one subscription refresh runs at a time; a request while one is in flight is
         // dropped, not queued.
-        var running = kp;
+        var running = _lastProbe;
         if (running is not null && !running.IsCompleted)
             return;
-        kp = Task.Run(() => RefreshSubscriptionAsync(reason));
+        _lastProbe = Task.Run(() => RefreshSubscriptionAsync(reason));
     }
 
     IReadOnlyDictionary<string, int> CurrentPings()
@@ -196,7 +196,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         {
             // A missing or zero pid adds nothing; memory read failures are ignored, so the total
             // can undercount.
-            var pid = (kh?.Process.Pid).GetValueOrDefault();
+            var pid = (_engine?.Process.Pid).GetValueOrDefault();
             if (pid > 0)
                 total += Process.GetProcessById(pid).PrivateMemorySize64;
         }
@@ -220,7 +220,7 @@ public sealed partial class Supervisor : IAsyncDisposable
     void LogSwitch(string? from, string to, string reason, ICoreEngine engine, Stopwatch started)
     {
         // Record a point 30000 ms (30 seconds) after this switch.
-        kw = NowUnix() + 30000;
+        _switchHoldUntil = NowUnix() + 30000;
         Note($"переключение: {AppLog.Entry(from)} → {AppLog.Entry(to)}; причина: {reason}; путь: {(engine.LastSelectInfo.Length > 0 ? engine.LastSelectInfo : "—")}; всего {started.ElapsedMilliseconds} мс");
     }
 
@@ -236,15 +236,15 @@ public sealed partial class Supervisor : IAsyncDisposable
             return;
         }
         // Same network key means nothing to do; a failed key read is treated as no change.
-        if (key == km)
+        if (key == _network)
             return;
-        Note("сеть сменилась: " + km + " → " + key);
-        kt.OnNetworkChanged(km, key);
-        km = key;
-        ks = key;
+        Note("сеть сменилась: " + _network + " → " + key);
+        _testerWatch.OnNetworkChanged(_network, key);
+        _network = key;
+        _dpiNetwork = key;
         // Capture the core kind now so the background reprobe uses the engine that was current at
         // the change, even if the core is replaced later.
-        if (kb.Current.DpiDirect && kh is { } core)
+        if (_store.Current.DpiDirect && _engine is { } core)
         {
             var kind = core.Kind;
             Task.Run(() => ReprobeDpiAsync(kind));
@@ -267,10 +267,10 @@ public sealed partial class Supervisor : IAsyncDisposable
     {
         // Health is logged at most once every 300000 ms (5 minutes); the next allowed time is set
         // before any work.
-        if (NowUnix() < jq)
+        if (NowUnix() < _nextHealthAt)
             return;
-        jq = NowUnix() + 300000;
-        var item = kl is not null
+        _nextHealthAt = NowUnix() + 300000;
+        var item = _currentEntry is not null
             ? Groups.SelectMany(g => g.Items).FirstOrDefault(IsActiveItem)
             : null;
         var delay = item?.DelayMs ?? 0;
@@ -285,39 +285,39 @@ public sealed partial class Supervisor : IAsyncDisposable
         }
         try
         {
-            var pid = (kh?.Process.Pid).GetValueOrDefault();
+            var pid = (_engine?.Process.Pid).GetValueOrDefault();
             if (pid > 0)
                 coreMb = Process.GetProcessById(pid).PrivateMemorySize64 / 1048576;
         }
         catch
         {
         }
-        var state = $"состояние: вход {AppLog.Entry(kl)}, задержка {(delay > 0 ? delay + " мс" : "нет замера")}, за сеанс ↓{jr / 1024} КБ ↑{js / 1024} КБ, ";
-        Note(state + $"память приложения {appMb} МБ (куча .NET {GC.GetTotalMemory(false) / 1048576} МБ, потоков {ThreadCount()}), ядра {coreMb} МБ, процесс ядра {(kh?.Process.Pid).GetValueOrDefault()}, запусков ядра {kg.Values.Sum(c => c.StartCount)}");
+        var state = $"состояние: вход {AppLog.Entry(_currentEntry)}, задержка {(delay > 0 ? delay + " мс" : "нет замера")}, за сеанс ↓{_tunRxAtLastCheck / 1024} КБ ↑{_tunTxAtLastCheck / 1024} КБ, ";
+        Note(state + $"память приложения {appMb} МБ (куча .NET {GC.GetTotalMemory(false) / 1048576} МБ, потоков {ThreadCount()}), ядра {coreMb} МБ, процесс ядра {(_engine?.Process.Pid).GetValueOrDefault()}, запусков ядра {_engines.Values.Sum(c => c.StartCount)}");
     }
 
     void ApplySystemProxy()
     {
-        if (kb.Current.TunMode || !kb.Current.ManageSystemProxy)
+        if (_store.Current.TunMode || !_store.Current.ManageSystemProxy)
             return;
         // Snapshot the user's proxy only once; a second apply while already set would capture our
         // own loopback address and lose the real original.
-        lc ??= SystemProxy.Read();
-        SystemProxy.Set("127.0.0.1", ky);
+        _proxySnapshot ??= SystemProxy.Read();
+        SystemProxy.Set("127.0.0.1", _mixedPort);
     }
 
     void RestoreSystemProxy()
     {
         // Take and null the snapshot first, so a repeated restore is a no-op and never reapplies
         // an old setting.
-        var saved = lc;
-        lc = null;
+        var saved = _proxySnapshot;
+        _proxySnapshot = null;
         if (saved is null)
             return;
         // Clear rather than restore when the saved setting already pointed at our own loopback
         // port: that snapshot was taken while this app's proxy was still set, so restoring it
         // would leave the system pointing at a dead local port.
-        if (saved.Enabled && saved.Server.StartsWith("127.0.0.1:", StringComparison.Ordinal) && SystemProxy.PointsTo(ky))
+        if (saved.Enabled && saved.Server.StartsWith("127.0.0.1:", StringComparison.Ordinal) && SystemProxy.PointsTo(_mixedPort))
         {
             SystemProxy.Clear();
             return;
@@ -327,7 +327,7 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     void StopCore()
     {
-        kh?.Stop();
+        _engine?.Stop();
         Groups = [];
         Traffic = new TrafficSample(0, 0);
     }
@@ -338,7 +338,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         if (!Equals(Status, status))
             AppLog.I("status", Describe(status));
         Status = status;
-        lv?.Invoke(status);
+        StatusChanged?.Invoke(status);
     }
 
     static string Describe(ServiceStatus status) => status switch
@@ -357,7 +357,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         // An empty notice clears the shown text without writing a log line.
         if (notice.Length > 0)
             Note(notice);
-        lw?.Invoke(notice);
+        NoticeChanged?.Invoke(notice);
     }
 
     /// <summary>

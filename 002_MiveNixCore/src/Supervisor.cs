@@ -7,9 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MiveNix.Core.Diagnostics;
 using MiveNix.Core.Dpi;
-using MiveNix.Core.Hwid;
 using MiveNix.Core.Model;
-using MiveNix.Core.Outbound;
 using MiveNix.Core.Platform;
 using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
@@ -122,8 +120,8 @@ public sealed partial class Supervisor : IAsyncDisposable
         catch { _coreLog = null; }
         AppLog.Init(Path.Combine(paths.DataDir, "logs"));
         if (diag != null) AppLog.Secrets = () => diag.SecretsNow();
-        _testerWatch = new(diag, Note, WatchedHosts, () => ProxyPort, null);
-        _guard = new LeakGuardController(GuardApps, () => _store.Current.TunMode, m => AppLog.I("guard", m), null);
+        _testerWatch = new(diag, Note, WatchedHosts, () => _engines.Values.Sum(e => e.StartCount), null);
+        _guard = new LeakGuardController(GuardApps, () => _store.Current.LeakGuardAllowLan, m => AppLog.I("guard", m), null);
         _dpi = new DpiBypass(paths.DataDir, null, "DPI_KEY_PLACEHOLDER");
         if (diag != null) diag.Dpi = DpiDeveloperText;
     }
@@ -138,7 +136,7 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     public void WarmUpDpi()
     {
-        _ = Task.Run(() => _dpi.WarmAsync());
+        _ = Task.Run(() => _dpi.RefreshAsync());
     }
 
     public DpiServiceStatus DpiStatus(string serviceId = "youtube") =>
@@ -220,7 +218,9 @@ public sealed partial class Supervisor : IAsyncDisposable
         if (kind == CoreKind.Xray) created = new MiveNix.Core.Xray.XrayEngine(_paths.XrayExe, _paths.DataDir, _coreLog);
         else created = new SingBoxEngine(_paths.SingBoxExe, _paths.DataDir, _coreLog);
         e = created;
-        e.Process.LogLine += line => _aiTraffic.Raw(line);
+        e.Process.LogLine += line => _aiTraffic.Feed(line);
+        e.Process.LogLine += line => { CoreLog?.Invoke(line); CaptureDiag(line); };
+        e.TrafficChanged += (down, up) => OnTraffic(e, down, up);
         _engines[kind] = e;
         return e;
     }
@@ -317,7 +317,7 @@ public sealed partial class Supervisor : IAsyncDisposable
     public Task DisableForeignAsync()
         => Task.Run(() => ForeignVpnKiller.KillAll());
 
-    public static IReadOnlyList<DiagnosisCheck> DiagnosisPlan => ma;
+    public static IReadOnlyList<DiagnosisCheck> DiagnosisPlan => DiagnosisEngine.Plan;
 
     public async Task<MiveNix.Core.Diagnostics.Diagnosis> DiagnoseAsync(IProgress<MiveNix.Core.Diagnostics.DiagnosisCheck>? progress, CancellationToken ct)
     {
@@ -342,7 +342,7 @@ public sealed partial class Supervisor : IAsyncDisposable
             LaunchOwner = async () =>
             {
                 var launch = await _dpi.RefreshAsync().ConfigureAwait(false);
-                InjectDpiKill(_store.Current.LastGoodServer);
+                InjectDpiKill(_store.Current.Memory.GetValueOrDefault(_network)?.PreferredTag);
                 await StartAsync().ConfigureAwait(false);
                 await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
                 var (_, owner) = await ClientOwners(ct).ConfigureAwait(false);
