@@ -65,7 +65,8 @@ public sealed partial class Supervisor
 
     bool IsActiveItem(GroupItem item) => item.Tag == _currentEntry;
 
-    public async Task StartAsync()
+    /// <summary>Включает VPN (Start) и ждёт первого итога подключения.</summary>
+    async Task StartAsync()
     {
         Start();
         // Ждём первого итога: работает, не вышло или остановлено; дольше полуминуты не ждём.
@@ -103,7 +104,7 @@ public sealed partial class Supervisor
             if (userIntent)
             {
                 GuardCancelReapply();
-                _guard.Release();
+                if (_guard.State != GuardState.Off) _guard.Release();
             }
             if (wasOn) Note("остановлено" + (userIntent ? "" : " (VPN вернётся при следующем запуске)") + ". " + _testerWatch.SessionSummary().Trim());
             SetStatus(new ServiceStatus.Off());
@@ -190,6 +191,7 @@ public sealed partial class Supervisor
             await _engine.StartAsync(config, ct).ConfigureAwait(false);
             _entrySince = NowUnix();
             _failures = 0;
+            _lastEntries = entries;
             ApplySystemProxy();
             if (GuardWanted) _ = Task.Run(_guard.TunnelUp);
             Note($"ядро {_engine.Name} запущено: прокси 127.0.0.1:{_mixedPort}, входов {_entries.Count}, вход {AppLog.Entry(_currentEntry)}");
@@ -262,8 +264,12 @@ public sealed partial class Supervisor
                 return "ядро остановилось: " + (engine.Process.RecentLogs().LastOrDefault() ?? "без сообщения");
             if (_lastRepo != RepositoryStamp())
             {
-                Note("подписка обновилась — пересобираем конфигурацию");
-                await ReloadAsync().ConfigureAwait(false);
+                _lastRepo = RepositoryStamp();
+                if (!(_store.Current.Profile?.Entries ?? []).Select(e => e.Tag).SequenceEqual(_lastEntries.Select(e => e.Tag)))
+                {
+                    Note("в подписке другие входы — пересобираем конфигурацию");
+                    await ReloadAsync().ConfigureAwait(false);
+                }
             }
 
             if ((await GetAsync(ProbeUrl, _mixedPort, probeMs, ct).ConfigureAwait(false)).Ok)
