@@ -106,7 +106,7 @@ public sealed partial class Supervisor
                 GuardCancelReapply();
                 if (_guard.State != GuardState.Off) _guard.Release();
             }
-            if (wasOn) Note("остановлено" + (userIntent ? "" : " (VPN вернётся при следующем запуске)") + ". " + _testerWatch.SessionSummary().Trim());
+            if (wasOn) Note("остановлено. " + _testerWatch.SessionSummary().Trim());
             SetStatus(new ServiceStatus.Off());
         }
         finally
@@ -169,38 +169,28 @@ public sealed partial class Supervisor
     /// <summary>Собирает конфигурацию из входов и (пере)запускает с ней ядро; вызывается под _sem.</summary>
     async Task LaunchAsync(CancellationToken ct)
     {
-        _tunStartInProgress = true;
-        try
+        _engine = Engine(EffectiveKind);
+        if (_mixedPort == 0)
         {
-            _engine = Engine(EffectiveKind);
-            var fresh = _mixedPort == 0;
-            if (fresh)
-            {
-                _network = _dpiNetwork = NetworkNow();
-                _mixedPort = FreePort();
-                _apiPort = FreePort();
-                _apiSecret = Guid.NewGuid().ToString("N");
-                _tunRxAtLastCheck = _tunTxAtLastCheck = 0;
-                _nextProbeAt = 0;
-            }
-            var entries = await SubscriptionEntriesAsync(ct).ConfigureAwait(false);
-            var config = _config = BuildConfig(entries, _currentEntry);
-            _dpiKill = false;
-            _lastRepo = RepositoryStamp();
-            if (GuardWanted) GuardEngage();
-            await _engine.StartAsync(config, ct).ConfigureAwait(false);
-            _entrySince = NowUnix();
-            _failures = 0;
-            _lastEntries = entries;
-            ApplySystemProxy();
-            if (GuardWanted) _ = Task.Run(_guard.TunnelUp);
-            Note($"ядро {_engine.Name} запущено: прокси 127.0.0.1:{_mixedPort}, входов {_entries.Count}, вход {AppLog.Entry(_currentEntry)}");
-            await RefreshGroupsAsync(ct).ConfigureAwait(false);
+            _network = _dpiNetwork = NetworkNow();
+            _mixedPort = FreePort();
+            _apiPort = FreePort();
+            _apiSecret = Guid.NewGuid().ToString("N");
+            _tunRxAtLastCheck = _tunTxAtLastCheck = 0;
+            _nextProbeAt = 0;
         }
-        finally
-        {
-            _tunStartInProgress = false;
-        }
+        var entries = await SubscriptionEntriesAsync(ct).ConfigureAwait(false);
+        var config = _config = BuildConfig(entries, _currentEntry);
+        _dpiKill = false;
+        _lastRepo = RepositoryStamp();
+        if (GuardWanted) GuardEngage();
+        await _engine.StartAsync(config, ct).ConfigureAwait(false);
+        _failures = 0;
+        _lastEntries = entries;
+        ApplySystemProxy();
+        if (GuardWanted) _ = Task.Run(_guard.TunnelUp);
+        Note($"ядро {_engine.Name} запущено: прокси 127.0.0.1:{_mixedPort}, входов {_entries.Count}, вход {AppLog.Entry(_currentEntry)}");
+        await RefreshGroupsAsync(ct).ConfigureAwait(false);
     }
 
     /// <summary>Пересобирает конфигурацию (маршруты, сервисы, раздача) и перезапускает ядро, не прерывая наблюдение.</summary>
@@ -400,7 +390,6 @@ public sealed partial class Supervisor
         }
         _allBad = false;
         _currentEntry = next.Tag;
-        _entrySince = NowUnix();
         _failures = 0;
         LogSwitch(from, next.Tag, reason, engine, started);
         _testerWatch.OnSwitch(from, next.Tag, reason);
@@ -430,8 +419,7 @@ public sealed partial class Supervisor
                 return;
             }
             _currentEntry = tag;
-            _entrySince = NowUnix();
-            _failures = 0;
+                _failures = 0;
             LogSwitch(from, tag, "закреплён вручную", engine, started);
             _testerWatch.OnSwitch(from, tag, "закреплён вручную");
             if (Status is ServiceStatus.Connected) SetStatus(new ServiceStatus.Connected(tag));
