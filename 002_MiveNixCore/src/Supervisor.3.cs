@@ -352,7 +352,7 @@ public sealed partial class Supervisor
 
     /// <summary>
     /// Меняет вход в группе работающего ядра на первый живой по замеру. Закреплённый вход,
-    /// который перестал отвечать, откреплятся. false — живого нет или ядро не переключило.
+    /// который перестал отвечать, открепляется. false — живого нет или ядро не переключило.
     /// </summary>
     async Task<bool> SwitchAsync(string reason, CancellationToken ct)
     {
