@@ -277,7 +277,9 @@ public sealed partial class MainForm : Form, IMessageFilter
         System.Threading.ThreadPool.QueueUserWorkItem(_ => WaitForImports());
 
         // Without a subscription the first-run page is shown instead of home. The link import
-        // comes after the first render so it can update the visible page.
+        // comes after the first render so it can update the visible page. ShowPage posts the setup
+        // animation with BeginInvoke, which needs the window's handle.
+        CreateHandle();
         ShowPage(_store.Current.HasSubscription ? "home" : "setup");
         Render();
         if (link != null) ImportFromLink(link);
