@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using MiveNix.Core.Diagnostics;
 using MiveNix.Core.Storage;
 using Xunit;
+using static MiveNix.Tests.SubscriptionStandIn;
 
 namespace MiveNix.Tests;
 
@@ -60,11 +61,7 @@ public sealed class DiagTests : IDisposable
     {
         var server = Path.Combine(_data, "server");
         int port = FreePort();
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "MiveNix.sln"))) root = Path.GetDirectoryName(root)!;
-        _standIn = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(root, "stubs", "server", "standin.py")}\" --data \"{server}\" --http-port {port} --https-port {FreePort()}")
-            { UseShellExecute = false, RedirectStandardOutput = true });
+        _standIn = Start(server, port, FreePort());
         File.WriteAllText(_sources, $"{{\"reportUrl\": \"http://127.0.0.1:{port}/report\"}}");
         var diag = new DiagCenter(_data, new SettingsStore(_data), "test", "1.0", _ => { });
         var zip = DiagnosticsBundle.Create(Path.Combine(_data, "diagnostics"), "архив", [], "T", diag.Redact);
@@ -86,12 +83,4 @@ public sealed class DiagTests : IDisposable
         Assert.Contains(stored, f => Path.GetFileName(f).StartsWith("user_") && File.ReadAllBytes(f).SequenceEqual(File.ReadAllBytes(zip)));
     }
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }

@@ -6,6 +6,7 @@ using MiveNix.Core;
 using MiveNix.Core.Model;
 using MiveNix.Core.Routing;
 using Xunit;
+using static MiveNix.Tests.SubscriptionStandIn;
 
 namespace MiveNix.Tests;
 
@@ -26,14 +27,6 @@ public class EngineTests
         ["example.org", "10.1.0.0/16"], ["ya.ru"], "", 0,
         new Dictionary<string, ServiceRoute> { ["game.exe"] = ServiceRoute.Direct, ["C:/Games/Game (x)/"] = ServiceRoute.Vpn }, new Dictionary<string, ServiceRoute>(), ["game"], []);
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     [Theory]
     [InlineData(RoutingMode.RuDirectRest)]

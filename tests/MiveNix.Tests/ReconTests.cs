@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using MiveNix.Core.Diagnostics;
 using MiveNix.Core.Recon;
 using Xunit;
+using static MiveNix.Tests.SubscriptionStandIn;
 
 namespace MiveNix.Tests;
 
@@ -22,11 +23,7 @@ public sealed class ReconTests : IDisposable
         var server = Path.Combine(_data, "server");
         Directory.CreateDirectory(Path.Combine(server, "update"));
         File.WriteAllBytes(Path.Combine(server, "update", "blob"), new byte[ReconPlan.DataBytes]);
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "MiveNix.sln"))) root = Path.GetDirectoryName(root)!;
-        _standIn = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(root, "stubs", "server", "standin.py")}\" --data \"{server}\" --http-port {FreePort()} --https-port {_https}")
-            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _standIn = Start(server, FreePort(), _https);
         for (var i = 0; i < 100 && !Accepts(_https); i++) Thread.Sleep(100);
     }
 
@@ -97,12 +94,4 @@ public sealed class ReconTests : IDisposable
         catch (SocketException) { return false; }
     }
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }

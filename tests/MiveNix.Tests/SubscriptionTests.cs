@@ -16,11 +16,7 @@ public sealed class SubscriptionStandIn : IDisposable
 
     public SubscriptionStandIn()
     {
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "MiveNix.sln"))) root = Path.GetDirectoryName(root)!;
-        _process = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(root, "stubs", "server", "standin.py")}\" --data \"{Data}\" --http-port {_port} --https-port {_httpsPort}")
-            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _process = Start(Data, _port, _httpsPort);
         for (var i = 0; i < 100; i++)
         {
             try { using var c = new TcpClient("127.0.0.1", _port); return; }
@@ -39,7 +35,17 @@ public sealed class SubscriptionStandIn : IDisposable
 
     public string Https(string name) => $"https://127.0.0.1:{_httpsPort}/sub/{name}";
 
-    static int FreePort()
+    /// <summary>Starts stubs/server/standin.py serving <paramref name="data"/> on the two ports.</summary>
+    public static Process Start(string data, int httpPort, int httpsPort)
+    {
+        var root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "MiveNix.sln"))) root = Path.GetDirectoryName(root)!;
+        return Process.Start(new ProcessStartInfo("python3",
+            $"\"{Path.Combine(root, "stubs", "server", "standin.py")}\" --data \"{data}\" --http-port {httpPort} --https-port {httpsPort}")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+    }
+
+    public static int FreePort()
     {
         var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
