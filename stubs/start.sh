@@ -2,7 +2,8 @@
 # Starts MiveNix under Mono with the stand-ins of stubs/ on this machine (run as root from the repo root):
 # builds, starts stubs/server/standin.py as the report, subscription, update servers, the internet hosts and the
 # demo subscription's VPN servers, makes the hosts and the test CA trusted (stubs/server/trust.sh), points the
-# built program's sources.json at the stand-in (and the public resolvers the code names at this machine), and runs the window (under Xvfb where there is no display).
+# built program's sources.json at the stand-in (and the public resolvers the code names at this machine), and
+# runs the window (under Xvfb where there is no display). Arguments are passed on to the program.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 data=${STANDIN_DATA:-/tmp/mivenix-standin}
