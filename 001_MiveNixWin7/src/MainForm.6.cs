@@ -141,8 +141,9 @@ namespace MiveNix.Win7
             if (!_exiting && e.CloseReason == CloseReason.UserClosing)
             {
                 e.Cancel = true;
-                Hide();
+                // ShowInTaskbar пересоздаёт окно: под Mono пересозданное после Hide снова видно.
                 ShowInTaskbar = false;
+                Hide();
                 return;
             }
             base.OnFormClosing(e);
