@@ -52,6 +52,6 @@ internal sealed class QrForm : Form
         float logo = (float)(n * cell * QrCode.LogoFraction);
         var centre = new RectangleF(area.X + (size - logo) / 2f, area.Y + (size - logo) / 2f, logo, logo);
         g.FillRectangle(Brushes.White, RectangleF.Inflate(centre, cell / 2f, cell / 2f));
-        Theme.DrawShield(g, centre, Theme.Shield, 0f);
+        Theme.DrawShield(g, centre, Theme.Shield, 1f);
     }
 }
