@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using MiveNix.Core;
+using MiveNix.Core.Model;
 using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
 using Xunit;
@@ -76,11 +78,21 @@ public class RoutingTests
     }
 
     [Fact]
-    public void CustomRulesCountAddressesAndDomains()
+    public void CustomRulesCountWhatTheConfigurationRoutes()
     {
-        var rules = CustomRules.Parse(["10.20.0.0/16", "1.2.3.4 # офис", "MyCompany.ru", "госуслуги.рф", "10.20", "не адрес", "# всё"]);
+        List<string> lines = ["10.20.0.0/16", "1.2.3.4 # офис", "MyCompany.ru", "госуслуги.рф", "10.20", "не адрес", "# всё"];
+        var rules = CustomRules.Parse(lines);
         Assert.Equal(["10.20.0.0/16", "1.2.3.4/32"], rules.Ips);
         Assert.Equal(["mycompany.ru", "xn--c1aapkosapc.xn--p1ai"], rules.Domains);
+
+        // The built configuration routes exactly what «Для разработчика» counts, and nothing it skips.
+        var entry = new Entry.Trojan("t", "t.example", 443, "pw", Transport.Tcp.Instance);
+        var dir = Path.GetTempPath();
+        var config = new SingBoxEngine("sing-box", dir, null).Build([entry], new EngineSettings(RoutingMode.TunnelAll, false, 2080, 9090, "x",
+            dir, dir, [entry.Tag], entry.Tag, "info", lines, [], "", 0, new Dictionary<string, ServiceRoute>(), new Dictionary<string, ServiceRoute>(), [], []));
+        var rule = JsonNode.Parse(config.Text)!["route"]!["rules"]!.AsArray().Single(r => r!["ip_cidr"] != null)!;
+        Assert.Equal(rules.Ips, rule["ip_cidr"]!.AsArray().Select(x => (string)x!));
+        Assert.Equal(rules.Domains, rule["domain_suffix"]!.AsArray().Select(x => (string)x!));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MiveNix.Core.Model;
@@ -147,7 +146,7 @@ internal static class SingBoxConfig
             servers.Add(new JsonObject { ["type"] = "tcp", ["tag"] = "remote", ["server"] = s.RemoteDns, ["detour"] = GroupTag });
         var rules = new JsonArray();
         if (ru) rules.Add(new JsonObject { ["rule_set"] = new JsonArray(RuRuleSet), ["server"] = "local" });
-        var domains = s.Direct.Where(l => Cidr(l) is null).Select(Domain).Where(d => d.Length > 0).ToList();
+        var domains = CustomRules.Parse(s.Direct).Domains;
         if (domains.Count > 0) rules.Add(new JsonObject { ["domain_suffix"] = Array(domains), ["server"] = "local" });
         return new JsonObject
         {
@@ -180,16 +179,11 @@ internal static class SingBoxConfig
     static string FolderRegex(string folder)
         => "(?i)^" + string.Concat(folder.Replace('/', '\\').Select(c => @"\.+*?()|[]{}^$".IndexOf(c) >= 0 ? "\\" + c : c.ToString()));
 
-    /// <summary>Правило из списка строк: адреса и сети — ip_cidr, остальное — домен с поддоменами.</summary>
+    /// <summary>Правило из списка строк, как их читает CustomRules (и «Для разработчика»): адреса и сети — ip_cidr, домены — с поддоменами.</summary>
     static JsonObject? ListRule(IReadOnlyList<string> lines, string outbound)
     {
-        var cidrs = new List<string>();
-        var domains = new List<string>();
-        foreach (var line in lines)
-        {
-            if (Cidr(line) is { } cidr) cidrs.Add(cidr);
-            else if (Domain(line) is { Length: > 0 } domain) domains.Add(domain);
-        }
+        var parsed = CustomRules.Parse(lines);
+        var (cidrs, domains) = (parsed.Ips, parsed.Domains);
         if (cidrs.Count == 0 && domains.Count == 0) return null;
         var rule = new JsonObject();
         if (domains.Count > 0) rule["domain_suffix"] = Array(domains);
@@ -197,17 +191,6 @@ internal static class SingBoxConfig
         rule["outbound"] = outbound;
         return rule;
     }
-
-    static string? Cidr(string line)
-    {
-        var text = line.Trim();
-        var slash = text.IndexOf('/');
-        var address = slash < 0 ? text : text.Substring(0, slash);
-        if (!IPAddress.TryParse(address, out _)) return null;
-        return slash < 0 || int.TryParse(text.Substring(slash + 1), out _) ? text : null;
-    }
-
-    static string Domain(string line) => line.Trim().TrimStart('*').TrimStart('.').ToLowerInvariant();
 
     static JsonArray Array(IEnumerable<string> items) => new([.. items.Select(i => (JsonNode?)JsonValue.Create(i))]);
 
