@@ -30,7 +30,6 @@ internal class Box : Panel, IBackground
         Radius = Ui.S(12);
     }
 
-    /// <summary>A surface card: filled, edged, rounded, with room inside.</summary>
     /// <summary>How far a child is held off its place while it slides in; see ScrollHost.Cascade.</summary>
     static readonly Dictionary<Control, int> Lifts = new();
 
@@ -44,6 +43,7 @@ internal class Box : Panel, IBackground
         c.Parent?.PerformLayout();
     }
 
+    /// <summary>A surface card: filled, edged, rounded, with room inside.</summary>
     public static Box Card(Fill fill, Edge edge) => new()
     {
         Fill = fill, Edge = edge, Padding = new Padding(Ui.S(16)), Gap = Ui.S(10),

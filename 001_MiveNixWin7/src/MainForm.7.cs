@@ -232,7 +232,7 @@ namespace MiveNix.Win7
                 bool sent = _diag.Enabled && _diag.Report(DiagKind.Diagnosis, outcome.Report, true);
                 ReconRunner.Remember(Program.DataDir, outcome);
 
-                // NoNet maps to Bad and Normal maps to Ok. Every other mode shows as Warn.
+                // NoNet maps to Fail and Normal maps to Ok. Every other mode shows as Warning.
                 var tier = outcome.Verdict.Mode == NetMode.NoNet ? DiagnosisSeverity.Fail
                     : outcome.Verdict.Mode == NetMode.Normal ? DiagnosisSeverity.Ok : DiagnosisSeverity.Warning;
                 var tail = sent ? "Отчёт отправлен разработчику. Спасибо!"
