@@ -47,6 +47,7 @@ public sealed class ReconTests : IDisposable
         Assert.Equal(progress[progress.Count - 1].Total, progress[progress.Count - 1].Done);
         Assert.Contains("Данные после рукопожатия: идут — наш сервер в РФ", outcome.Verdict.Lines);
         Assert.Contains("Пинг наш сервер в РФ, ICMP: ~", outcome.Report);
+        Assert.Contains("Пинг DNS Google 8.8.8.8, ICMP: ~", outcome.Report);   // answered here, through sources.json
         Assert.Equal(new[] { IPAddress.Loopback }, icmpOpened);
 
         Assert.Empty(ReconRunner.History(_data));
@@ -70,6 +71,8 @@ public sealed class ReconTests : IDisposable
 
     ReconInput Input(int foreignPort)
     {
+        // The address the plan names goes to this machine (the test's sources.json), never out.
+        Assert.Equal(IPAddress.Loopback, DirectNet.Find().Map(IPAddress.Parse("8.8.8.8")));
         var closed = FreePort();
         return new ReconInput("Чебоксары, Ростелеком", false, "тест", [
             new(ReconGroup.Ru, "ya.ru", "127.0.0.1", _https, "ya.ru"),
@@ -77,6 +80,7 @@ public sealed class ReconTests : IDisposable
             new(ReconGroup.Foreign, "google.com", "127.0.0.1", foreignPort, "google.com"),
             new(ReconGroup.Foreign, "github.com", "127.0.0.1", foreignPort, "github.com"),
             new(ReconGroup.Ping, "наш сервер в РФ, ICMP", "127.0.0.1", _https, null, ProbeKind.PingIcmp, Samples: 3),
+            new(ReconGroup.Ping, "DNS Google 8.8.8.8, ICMP", "8.8.8.8", 443, null, ProbeKind.PingIcmp, Samples: 3),
             new(ReconGroup.Data, "наш сервер в РФ", "127.0.0.1", _https, null, ProbeKind.Download, "/update/blob", ReconPlan.DataBytes),
             new(ReconGroup.Ports, $"порт {_https}", "127.0.0.1", _https, null, ProbeKind.Tcp),
             new(ReconGroup.Ports, $"порт {closed}", "127.0.0.1", closed, null, ProbeKind.Tcp),
