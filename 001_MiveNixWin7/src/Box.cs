@@ -85,7 +85,14 @@ internal class Box : Panel, IBackground
         if (need == Height) return;
         // A docked box sizes itself; any other tells its parent, which gives it the new height.
         if (Dock is DockStyle.Top or DockStyle.Bottom) Height = need;
-        else Parent?.PerformLayout();
+        else
+        {
+            // The parent may give a new width too; this box's layout is still running then, so a resize
+            // would not lay it out again (Mono lays a box shown after being hidden out before its parent).
+            int width = Width;
+            Parent?.PerformLayout();
+            if (Width != width) Place(Width, true);
+        }
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)

@@ -79,6 +79,27 @@ public class UiToolkitTests
     }
 
     [Fact]
+    public void ASectionShownAfterBeingHiddenTakesThePagesWidth()
+    {
+        using var form = new Form { Size = new Size(900, 700) };
+        var host = new ScrollHost { Dock = DockStyle.Fill, MaxContentWidth = 760 };
+        form.Controls.Add(host);
+        var page = new Box { Gap = 10 };
+        var section = new Box { Gap = 8 };
+        var card = Box.Card(Fill.Surface, Edge.Border);
+        section.Controls.AddRange(new Control[] { new SectionLabel("Что видно"), card });
+        page.Controls.Add(section);
+        MiveNix.Win7.Ui.SetShown(section, false);
+        host.Content = page;
+        form.Show();
+
+        card.Controls.Add(new TextLine("Российские сайты: 0 из 27", 9.5f));
+        MiveNix.Win7.Ui.SetShown(section, true);
+        Assert.Equal(760, section.Width);
+        Assert.Equal(760, card.Width);
+    }
+
+    [Fact]
     public void SwitchingLightToDarkChangesCurrentAndFiresChanged()
     {
         Theme.Set(ThemeMode.Light);
