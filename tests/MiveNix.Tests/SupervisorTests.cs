@@ -2,8 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using MiveNix.Core;
 using MiveNix.Core.Platform;
+using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
 using MiveNix.Core.Subscription;
 using Xunit;
@@ -61,6 +63,7 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     readonly List<TcpListener> _servers = [];
     readonly List<ServiceStatus> _seen = [];
     Supervisor? _supervisor;
+    string _data = "";
 
     /// <summary>An entry's server: accepts and closes, which is all the core stand-in asks of it.</summary>
     TcpListener Server()
@@ -81,6 +84,7 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "MiveNix.sln"))) root = Path.GetDirectoryName(root)!;
         var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mivenix-sup-" + Guid.NewGuid().ToString("N"))).FullName;
+        _data = data;
         var store = new SettingsStore(data);
         store.Update(s => { s.TunMode = false; s.ManageSystemProxy = true; s.LeakGuard = false; s.Engine = CoreKind.SingBox; });
         var repository = new SubscriptionRepository(store, new Sources(), "1.0-test", false);
@@ -150,6 +154,32 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
         lock (_seen) Assert.Contains(_seen, s => s is ServiceStatus.Reconnecting);
         Assert.Null(supervisor.PinnedEntryTag);
         Assert.Equal(entries[1].Tag, supervisor.Groups.Single(g => g.IsPrimary).SelectedTag);
+    }
+
+    [Fact]
+    public async Task ServiceChoicesRouteInRussiaDirectAndAreKeptButNotAppliedInTunnelAll()
+    {
+        var a = Server();
+        var (supervisor, store) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\n");
+        JsonArray Rules() => JsonNode.Parse(File.ReadAllText(Path.Combine(_data, SingBoxEngine.ConfigFile)))!["route"]!["rules"]!.AsArray();
+        string? To(string domain) => (string?)Rules().FirstOrDefault(r => r!["domain_suffix"]?.AsArray().Any(d => (string?)d == domain) == true)?["outbound"];
+        supervisor.Start();
+        await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
+
+        // As the Services page does: each choice is stored and the running core gets the new rules.
+        await supervisor.SetServiceChoiceAsync("youtube", ServiceRoute.Direct);
+        await supervisor.SetServiceChoiceAsync("yandex", ServiceRoute.Vpn);
+        Assert.Equal(("direct", "proxy"), (To("youtube.com"), To("yandex.ru")));
+        Assert.Contains(Rules(), r => r!["process_name"] != null);
+
+        // As «Маршрутизация» does: the mode is stored, then the core restarts.
+        store.Update(s => s.RoutingMode = RoutingMode.TunnelAll);
+        await supervisor.StopAsync(userIntent: true);
+        supervisor.Start();
+        await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
+        Assert.Equal((null, null), (To("youtube.com"), To("yandex.ru")));
+        Assert.DoesNotContain(Rules(), r => r!["process_name"] != null);
+        Assert.Equal(2, store.Current.ServiceChoices.Count);
     }
 
     [Fact]
