@@ -11,10 +11,13 @@ namespace MiveNix.Tests;
 
 /// <summary>
 /// DiagCenter reads sources.json beside the program, here the test's own folder, so the tests that
-/// write it live in this one class and run one after another.
+/// write it live in this one class and run one after another, and not beside the recon tests, which read
+/// the test project's own copy (its address map); that copy is put back after each test.
 /// </summary>
+[Collection("sources.json")]
 public sealed class DiagTests : IDisposable
 {
+    static readonly string Own = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sources.json"));
     readonly string _data = Path.Combine(Path.GetTempPath(), "mivenix-diag-" + Guid.NewGuid().ToString("N"));
     readonly string _sources = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sources.json");
     Process? _standIn;
@@ -22,7 +25,7 @@ public sealed class DiagTests : IDisposable
     public void Dispose()
     {
         if (_standIn is { HasExited: false }) _standIn.Kill();
-        File.Delete(_sources);
+        File.WriteAllText(_sources, Own);
         Directory.Delete(_data, true);
     }
 

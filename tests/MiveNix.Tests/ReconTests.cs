@@ -12,6 +12,7 @@ namespace MiveNix.Tests;
 /// Recon runs on the stand-in server (stubs/server/standin.py): the "Russian" sites, the foreign
 /// sites, our server and its ports are all 127.0.0.1 ports that the test opens or leaves closed.
 /// </summary>
+[Collection("sources.json")]
 public sealed class ReconTests : IDisposable
 {
     readonly string _data = Path.Combine(Path.GetTempPath(), "mivenix-recon-" + Guid.NewGuid().ToString("N"));
