@@ -419,7 +419,7 @@ public sealed partial class Supervisor
                 return;
             }
             _currentEntry = tag;
-                _failures = 0;
+            _failures = 0;
             LogSwitch(from, tag, "закреплён вручную", engine, started);
             _testerWatch.OnSwitch(from, tag, "закреплён вручную");
             if (Status is ServiceStatus.Connected) SetStatus(new ServiceStatus.Connected(tag));
@@ -429,6 +429,20 @@ public sealed partial class Supervisor
         {
             _sem.Release();
         }
+    }
+
+    /// <summary>
+    /// Проверка «что сломалось» сама переводит группу ядра с входа, который не открывает интернет,
+    /// на живой: наблюдение берёт выбранный ядром вход себе, закрепление другого входа снимается.
+    /// Статус и память сети обновит следующая удачная проверка туннеля.
+    /// </summary>
+    async Task FollowCoreSelectionAsync(CancellationToken ct)
+    {
+        if (!IsRunning) return;
+        await RefreshGroupsAsync(ct).ConfigureAwait(false);
+        if (Groups.FirstOrDefault(g => g.IsPrimary)?.SelectedTag is not { Length: > 0 } tag || tag == _currentEntry) return;
+        _currentEntry = tag;
+        if (PinnedEntryTag is not null && PinnedEntryTag != tag) _store.Update(s => s.PinnedEntryTag = "");
     }
 
     /// <summary>Группы ядра с выбранным входом и задержками; основная — та, через которую идёт трафик.</summary>

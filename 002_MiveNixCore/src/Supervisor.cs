@@ -363,6 +363,7 @@ public sealed partial class Supervisor : IAsyncDisposable
             },
         }, progress, ct).ConfigureAwait(false);
         await SetDiagInterceptAsync(null).ConfigureAwait(false);
+        await FollowCoreSelectionAsync(ct).ConfigureAwait(false);
         return d;
     }
 

@@ -153,6 +153,23 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     }
 
     [Fact]
+    public async Task TheDiagnosisSwitchOffADeadEntryBecomesTheSupervisorsEntry()
+    {
+        var (a, b) = (Server(), Server());
+        var (supervisor, store) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\ntrojan://pw@127.0.0.1:{((IPEndPoint)b.LocalEndpoint).Port}#B\n");
+        var entries = store.Current.Profile!.Entries;
+        supervisor.Start();
+        await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
+        Assert.Equal(entries[0].Tag, supervisor.CurrentEntryTag);
+
+        a.Stop();
+        var d = await supervisor.DiagnoseAsync(null, CancellationToken.None);
+
+        Assert.Contains(d.Done, x => x.Contains("«B»"));
+        Assert.Equal(entries[1].Tag, supervisor.CurrentEntryTag);
+    }
+
+    [Fact]
     public async Task WithNoEntriesAtAllFailedSaysSo()
     {
         // The subscription server has nothing at this link and nothing is saved.
