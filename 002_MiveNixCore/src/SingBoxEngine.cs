@@ -29,6 +29,9 @@ public sealed class SingBoxEngine : ICoreEngine
     HttpClient? _api;
     CancellationTokenSource? _traffic;
     IReadOnlyDictionary<string, string> _probeErrors = new Dictionary<string, string>();
+    // Запуск ядра и замер не идут вместе: замер без сеанса поднимает своё ядро, и каждый
+    // остановил бы процесс другого.
+    readonly SemaphoreSlim _runLock = new(1, 1);
 
     public SingBoxEngine(string exe, string dataDir, RotatingLog? coreLog)
     {
@@ -49,8 +52,16 @@ public sealed class SingBoxEngine : ICoreEngine
 
     public async Task StartAsync(CoreConfig config, CancellationToken ct)
     {
-        _running = config;
-        await RunAsync(ConfigFile, JsonNode.Parse(config.Text)!.AsObject(), ct).ConfigureAwait(false);
+        await _runLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            _running = config;
+            await RunAsync(ConfigFile, JsonNode.Parse(config.Text)!.AsObject(), ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _runLock.Release();
+        }
         var traffic = _traffic = new CancellationTokenSource();
         _ = Task.Run(() => ReadTrafficAsync(traffic.Token));
     }
@@ -140,19 +151,20 @@ public sealed class SingBoxEngine : ICoreEngine
 
     public async Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool measuring)
     {
+        await _runLock.WaitAsync().ConfigureAwait(false);
         // Работающее ядро меряет свои входы; без него — входы последней собранной конфигурации.
         var own = !Process.IsRunning;
-        var config = (own ? null : _running) ?? _config ?? throw new InvalidOperationException("конфигурация ядра ещё не собрана");
-        if (own)
-        {
-            // Замер без сеанса: то же ядро с теми же выходами, но без входящих — ни порта, ни TUN.
-            var measure = JsonNode.Parse(config.Text)!.AsObject();
-            measure["inbounds"] = new JsonArray();
-            measure.Remove("dns");
-            await RunAsync(MeasureFile, measure, CancellationToken.None).ConfigureAwait(false);
-        }
         try
         {
+            var config = (own ? null : _running) ?? _config ?? throw new InvalidOperationException("конфигурация ядра ещё не собрана");
+            if (own)
+            {
+                // Замер без сеанса: то же ядро с теми же выходами, но без входящих — ни порта, ни TUN.
+                var measure = JsonNode.Parse(config.Text)!.AsObject();
+                measure["inbounds"] = new JsonArray();
+                measure.Remove("dns");
+                await RunAsync(MeasureFile, measure, CancellationToken.None).ConfigureAwait(false);
+            }
             // По запросу человека ждём дольше, чем при фоновой проверке.
             var timeout = measuring ? 5000 : 2000;
             if (testerMode)
@@ -177,6 +189,7 @@ public sealed class SingBoxEngine : ICoreEngine
         finally
         {
             if (own) Stop();
+            _runLock.Release();
         }
     }
 

@@ -170,6 +170,20 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     }
 
     [Fact]
+    public async Task MeasuringWhileTheVpnStartsLeavesTheSessionUp()
+    {
+        var (a, b) = (Server(), Server());
+        var (supervisor, _) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\ntrojan://pw@127.0.0.1:{((IPEndPoint)b.LocalEndpoint).Port}#B\n");
+        supervisor.Start();
+        var pings = await supervisor.MeasureServersAsync();
+        await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
+
+        Assert.IsType<ServiceStatus.Connected>(supervisor.Status);
+        Assert.True(supervisor.CurrentEngine!.Process.IsRunning);
+        Assert.All(pings.Values, ms => Assert.True(ms > 0));
+    }
+
+    [Fact]
     public async Task WithNoEntriesAtAllFailedSaysSo()
     {
         // The subscription server has nothing at this link and nothing is saved.
