@@ -184,6 +184,17 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     }
 
     [Fact]
+    public void ALocalSystemProxyNothingListensOnIsNoOtherVpn()
+    {
+        var other = Server();
+        SystemProxy.Restore(new SystemProxy.Snapshot(true, $"127.0.0.1:{((IPEndPoint)other.LocalEndpoint).Port}", ""));
+        Assert.Contains(ForeignVpn.Scan(0, 0), f => f.Kind == ForeignKind.Proxy);
+
+        other.Stop();
+        Assert.DoesNotContain(ForeignVpn.Scan(0, 0), f => f.Kind == ForeignKind.Proxy);
+    }
+
+    [Fact]
     public async Task WithNoEntriesAtAllFailedSaysSo()
     {
         // The subscription server has nothing at this link and nothing is saved.

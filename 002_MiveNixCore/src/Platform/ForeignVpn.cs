@@ -140,7 +140,7 @@ public static class ForeignVpn
         {
             var proxy = SystemProxy.Read();
             var local = proxy.Server.StartsWith("127.", StringComparison.Ordinal) || proxy.Server.StartsWith("localhost:", StringComparison.OrdinalIgnoreCase);
-            if (proxy.Enabled && local && (mixedPort == 0 || !proxy.Server.EndsWith(":" + mixedPort, StringComparison.Ordinal)))
+            if (proxy.Enabled && local && (mixedPort == 0 || !proxy.Server.EndsWith(":" + mixedPort, StringComparison.Ordinal)) && Listens(proxy.Server))
                 found.Add(new ForeignItem { Kind = ForeignKind.Proxy, Name = proxy.Server, TakesAllTraffic = true });
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException)
@@ -182,6 +182,19 @@ public static class ForeignVpn
             if (alive) left.Add(item);
         }
         return left;
+    }
+
+    /// <summary>
+    /// Слушает ли кто-то адрес прокси «хост:порт». Настройка, оставшаяся от закрытой программы
+    /// (в том числе от нашей, упавшей с включённым VPN), ни с кем не спорит: подключение её заменит.
+    /// </summary>
+    static bool Listens(string server)
+    {
+        var colon = server.LastIndexOf(':');
+        if (colon < 0 || !int.TryParse(server.Substring(colon + 1), out var port)) return false;
+        using var client = new System.Net.Sockets.TcpClient();
+        try { return client.ConnectAsync(server.Substring(0, colon), port).Wait(1000) && client.Connected; }
+        catch (Exception e) when (e is AggregateException or ArgumentException) { return false; }
     }
 
     static HashSet<int> OwnPids(int ownerPid)
