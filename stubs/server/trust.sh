@@ -20,7 +20,8 @@ for name in www.gstatic.com api.ipify.org ya.ru; do
 done
 
 python3 "$here/standin.py" --data "$data" --init >/dev/null
-cp "$data/state/ca.crt" /usr/local/share/ca-certificates/standin-test-ca.crt
+# one file per data dir: the stand-ins of several data dirs (start.sh, the tests) are trusted side by side
+cp "$data/state/ca.crt" "/usr/local/share/ca-certificates/standin-test-ca-$(printf %s "$data" | cksum | cut -d" " -f1).crt"
 update-ca-certificates >/dev/null
 cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 echo "trusted: $data/state/ca.crt"
