@@ -63,7 +63,7 @@ public class HistoryTests
     {
         // history.json of the program is copied beside the tests, as it is beside the exe.
         HistoryRelease own = VersionHistory.Current.ReleasesFor(HistoryPlatform.Win7).First();
-        Assert.Equal(VersionHistory.BareVersion("v1.0.0+3f2a"), own.Version);
+        Assert.Equal(VersionHistory.BareVersion(MiveNix.Win7.Program.Version), own.Version);
         Assert.Contains(own.Sections, s => s.Kind == HistoryKind.New && s.Items.Count > 0);
     }
 }
