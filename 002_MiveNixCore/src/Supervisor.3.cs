@@ -346,6 +346,7 @@ public sealed partial class Supervisor
         var tag = _currentEntry ?? "";
         if (Status is ServiceStatus.Connected connected && connected.EntryTag == tag) return;
         _store.Update(s => MemoryFor(s).RecordSuccess(tag, NowUnix()));
+        _store.Update(s => s.EditHealth(s.ActiveProfileId, h => h.FailedRounds = 0));
         SetStatus(new ServiceStatus.Connected(tag));
         Note(SessionSummary());
     }
@@ -379,6 +380,7 @@ public sealed partial class Supervisor
         if (next is null || pings.GetValueOrDefault(next.Tag) <= 0)
         {
             _allBad = true;
+            _store.Update(s => s.EditHealth(s.ActiveProfileId, h => h.FailedRounds++));
             Note(AllServersBad + ": " + reason);
             StartSubscriptionPass(AllServersBad);
             return false;

@@ -101,6 +101,10 @@ public class SubscriptionTests(SubscriptionStandIn server) : IClassFixture<Subsc
         Assert.Equal((first, 2), (repo.Current.SubUrl, s.Profile!.Entries.Count));
         Assert.True(active.Parse()!.Info!.IsExpired(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         Assert.Equal("127.0.0.1", s.Profiles[1].DisplayName);
+        // Rounds with no entry answering outlive a refresh that brings the same entries.
+        store.Update(x => x.EditHealth(active.Id, h => h.FailedRounds = SubscriptionHealth.DeadAfterRounds));
+        await repo.RefreshAsync(first, CancellationToken.None, false);
+        Assert.True(store.Current.IsDead(active));
 
         var missing = await Assert.ThrowsAsync<SubscriptionFetchException>(() =>
             repo.RefreshAsync(first.Replace("first", "nothing"), CancellationToken.None, true));

@@ -89,12 +89,14 @@ public sealed class SubscriptionRepository
                 record = new SubscriptionProfileRecord { Id = Guid.NewGuid().ToString("N").Substring(0, 12), Url = url };
                 s.Profiles.Add(record);
             }
+            var changed = record.Body != body;
             record.Body = body;
             record.Headers = headers;
             record.FetchedAtEpochMillis = fetchedAt;
             record.DisplayName = profile.Title.Length > 0 ? profile.Title
                 : record.DisplayName.Length > 0 ? record.DisplayName : uri.Host;
-            s.EditHealth(record.Id, h => { h.FetchFailures = 0; h.FailedRounds = 0; h.LastError = ""; });
+            // Пустые круги считает супервизор: те же входы в ответе панели их не обнуляют.
+            s.EditHealth(record.Id, h => { h.FetchFailures = 0; h.FailedRounds = changed ? 0 : h.FailedRounds; h.LastError = ""; });
             if (activate || s.ActiveProfileId.Length == 0 || s.ActiveProfileId == record.Id || SubscriptionProfiles.Active(s) is null)
                 SubscriptionProfiles.Activate(s, record.Id);
         });
