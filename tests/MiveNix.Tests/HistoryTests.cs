@@ -63,7 +63,9 @@ public class HistoryTests
     {
         // history.json of the program is copied beside the tests, as it is beside the exe.
         HistoryRelease own = VersionHistory.Current.ReleasesFor(HistoryPlatform.Win7).First();
-        Assert.Equal(VersionHistory.BareVersion(MiveNix.Win7.Program.Version), own.Version);
+        // The program's version as Program.Version writes it; typeof leaves Program's data folder unread (MainFormTests sets it).
+        var v = typeof(MiveNix.Win7.Program).Assembly.GetName().Version;
+        Assert.Equal($"{v.Major}.{v.Minor}.{v.Build}", own.Version);
         Assert.Contains(own.Sections, s => s.Kind == HistoryKind.New && s.Items.Count > 0);
     }
 }
