@@ -11,8 +11,10 @@ namespace MiveNix.Tests;
 
 /// <summary>
 /// DiagCenter reads sources.json beside the program, here the test's own folder, so the tests that
-/// write it live in this one class and run one after another.
+/// write it live in this one class and run one after another; they run alone (the window's collection), as the
+/// supervisor's tests switch the shared AppLog to their own folder.
 /// </summary>
+[Collection(nameof(MainFormTests))]
 public sealed class DiagTests : IDisposable
 {
     readonly string _data = Path.Combine(Path.GetTempPath(), "mivenix-diag-" + Guid.NewGuid().ToString("N"));
