@@ -346,6 +346,7 @@ public sealed partial class Supervisor
         var tag = _currentEntry ?? "";
         if (Status is ServiceStatus.Connected connected && connected.EntryTag == tag) return;
         _store.Update(s => MemoryFor(s).RecordSuccess(tag, NowUnix()));
+        _store.Update(s => s.EditHealth(s.ActiveProfileId, h => h.FailedRounds = 0));
         SetStatus(new ServiceStatus.Connected(tag));
         Note(SessionSummary());
     }
@@ -379,6 +380,7 @@ public sealed partial class Supervisor
         if (next is null || pings.GetValueOrDefault(next.Tag) <= 0)
         {
             _allBad = true;
+            _store.Update(s => s.EditHealth(s.ActiveProfileId, h => h.FailedRounds++));
             Note(AllServersBad + ": " + reason);
             StartSubscriptionPass(AllServersBad);
             return false;
@@ -419,7 +421,7 @@ public sealed partial class Supervisor
                 return;
             }
             _currentEntry = tag;
-                _failures = 0;
+            _failures = 0;
             LogSwitch(from, tag, "закреплён вручную", engine, started);
             _testerWatch.OnSwitch(from, tag, "закреплён вручную");
             if (Status is ServiceStatus.Connected) SetStatus(new ServiceStatus.Connected(tag));
@@ -429,6 +431,20 @@ public sealed partial class Supervisor
         {
             _sem.Release();
         }
+    }
+
+    /// <summary>
+    /// Проверка «что сломалось» сама переводит группу ядра с входа, который не открывает интернет,
+    /// на живой: наблюдение берёт выбранный ядром вход себе, закрепление другого входа снимается.
+    /// Статус и память сети обновит следующая удачная проверка туннеля.
+    /// </summary>
+    async Task FollowCoreSelectionAsync(CancellationToken ct)
+    {
+        if (!IsRunning) return;
+        await RefreshGroupsAsync(ct).ConfigureAwait(false);
+        if (Groups.FirstOrDefault(g => g.IsPrimary)?.SelectedTag is not { Length: > 0 } tag || tag == _currentEntry) return;
+        _currentEntry = tag;
+        if (PinnedEntryTag is not null && PinnedEntryTag != tag) _store.Update(s => s.PinnedEntryTag = "");
     }
 
     /// <summary>Группы ядра с выбранным входом и задержками; основная — та, через которую идёт трафик.</summary>

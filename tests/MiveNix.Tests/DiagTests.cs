@@ -11,10 +11,11 @@ namespace MiveNix.Tests;
 
 /// <summary>
 /// DiagCenter reads sources.json beside the program, here the test's own folder, so the tests that
-/// write it live in this one class and run one after another, and not beside the recon tests, which read
-/// the test project's own copy (its address map); that copy is put back after each test.
+/// write it live in this one class and run one after another; they run alone (the window's collection), as the
+/// supervisor's tests switch the shared AppLog to their own folder. The test project's own copy (the recon tests' address
+/// map) is put back after each test.
 /// </summary>
-[Collection("sources.json")]
+[Collection(nameof(MainFormTests))]
 public sealed class DiagTests : IDisposable
 {
     static readonly string Own = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sources.json"));

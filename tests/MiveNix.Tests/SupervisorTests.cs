@@ -183,6 +183,48 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     }
 
     [Fact]
+    public async Task TheDiagnosisSwitchOffADeadEntryBecomesTheSupervisorsEntry()
+    {
+        var (a, b) = (Server(), Server());
+        var (supervisor, store) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\ntrojan://pw@127.0.0.1:{((IPEndPoint)b.LocalEndpoint).Port}#B\n");
+        var entries = store.Current.Profile!.Entries;
+        supervisor.Start();
+        await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
+        Assert.Equal(entries[0].Tag, supervisor.CurrentEntryTag);
+
+        a.Stop();
+        var d = await supervisor.DiagnoseAsync(null, CancellationToken.None);
+
+        Assert.Contains(d.Done, x => x.Contains("«B»"));
+        Assert.Equal(entries[1].Tag, supervisor.CurrentEntryTag);
+    }
+
+    [Fact]
+    public async Task MeasuringWhileTheVpnStartsLeavesTheSessionUp()
+    {
+        var (a, b) = (Server(), Server());
+        var (supervisor, _) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\ntrojan://pw@127.0.0.1:{((IPEndPoint)b.LocalEndpoint).Port}#B\n");
+        supervisor.Start();
+        var pings = await supervisor.MeasureServersAsync();
+        await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
+
+        Assert.IsType<ServiceStatus.Connected>(supervisor.Status);
+        Assert.True(supervisor.CurrentEngine!.Process.IsRunning);
+        Assert.All(pings.Values, ms => Assert.True(ms > 0));
+    }
+
+    [Fact]
+    public void ALocalSystemProxyNothingListensOnIsNoOtherVpn()
+    {
+        var other = Server();
+        SystemProxy.Restore(new SystemProxy.Snapshot(true, $"127.0.0.1:{((IPEndPoint)other.LocalEndpoint).Port}", ""));
+        Assert.Contains(ForeignVpn.Scan(0, 0), f => f.Kind == ForeignKind.Proxy);
+
+        other.Stop();
+        Assert.DoesNotContain(ForeignVpn.Scan(0, 0), f => f.Kind == ForeignKind.Proxy);
+    }
+
+    [Fact]
     public async Task WithNoEntriesAtAllFailedSaysSo()
     {
         // The subscription server has nothing at this link and nothing is saved.
