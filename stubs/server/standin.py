@@ -24,6 +24,7 @@ import subprocess
 import sys
 import threading
 import time
+import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlsplit
 
@@ -42,7 +43,10 @@ def make_certs(state):
     ext = os.path.join(state, "server.ext")
     if not os.path.exists(ca_crt):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-sha256", "-days", "3650",
-                        "-keyout", ca_key, "-out", ca_crt, "-subj", "/CN=Local stand-in test CA",
+                        # a name of its own per data dir: Mono keeps one trusted CA per name, so two data dirs' CAs
+                        # (the tests', start.sh's) of one name were never trusted side by side
+                        "-keyout", ca_key, "-out", ca_crt,
+                        "-subj", "/CN=Local stand-in test CA %08x" % zlib.crc32(os.path.abspath(state).encode()),
                         "-addext", "basicConstraints=critical,CA:TRUE",
                         "-addext", "keyUsage=critical,keyCertSign,cRLSign"], check=True, capture_output=True)
     if not os.path.exists(crt) or os.path.getmtime(crt) < os.path.getmtime(ca_crt):
