@@ -30,8 +30,8 @@ public sealed partial class Supervisor
     long _switchHoldUntil;
     int _apiPort;
     string _apiSecret = "";
-    // DNS за туннелем для режима TUN: своего нет, работает системный.
-    readonly string _remoteDns = "";
+    // DNS за туннелем для режима TUN: публичный, через группу входов (SingBoxConfig.Dns).
+    readonly string _remoteDns = "1.1.1.1";
     string _dpiSignature = "";
     volatile bool _noNet;
     volatile bool _serverDown;

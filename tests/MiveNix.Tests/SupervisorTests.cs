@@ -161,8 +161,20 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     {
         var a = Server();
         var (supervisor, store) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\n");
-        JsonArray Rules() => JsonNode.Parse(File.ReadAllText(Path.Combine(_data, SingBoxEngine.ConfigFile)))!["route"]!["rules"]!.AsArray();
-        string? To(string domain) => (string?)Rules().FirstOrDefault(r => r!["domain_suffix"]?.AsArray().Any(d => (string?)d == domain) == true)?["outbound"];
+        store.Update(s => { s.TunMode = true; s.CustomDirect = ["example.org"]; });
+        JsonNode Config() => JsonNode.Parse(File.ReadAllText(Path.Combine(_data, SingBoxEngine.ConfigFile)))!;
+        JsonArray Rules() => Config()["route"]!["rules"]!.AsArray();
+        bool Has(JsonNode? rule, string domain) => rule?["domain_suffix"]?.AsArray().Any(d => (string?)d == domain) == true;
+        string? To(string domain) => (string?)Rules().FirstOrDefault(r => Has(r, domain))?["outbound"];
+        // TUN: names resolve at the remote server through the proxy group; what goes direct, at the system resolver.
+        void DnsFollows(bool ru)
+        {
+            var dns = Config()["dns"]!;
+            var remote = dns["servers"]!.AsArray().Single(x => (string?)x!["tag"] == "remote")!;
+            Assert.Equal(("1.1.1.1", "proxy", "remote"), ((string?)remote["server"], (string?)remote["detour"], (string?)dns["final"]));
+            var local = dns["rules"]!.AsArray().Where(r => (string?)r!["server"] == "local").ToList();
+            Assert.Equal((ru, ru, true), (local.Any(r => r!["rule_set"] != null), local.Any(r => Has(r, "youtube.com")), local.Any(r => Has(r, "example.org"))));
+        }
         supervisor.Start();
         await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
 
@@ -171,6 +183,7 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
         await supervisor.SetServiceChoiceAsync("yandex", ServiceRoute.Vpn);
         Assert.Equal(("direct", "proxy"), (To("youtube.com"), To("yandex.ru")));
         Assert.Contains(Rules(), r => r!["process_name"] != null);
+        DnsFollows(ru: true);
 
         // As «Маршрутизация» does: the mode is stored, then the core restarts.
         store.Update(s => s.RoutingMode = RoutingMode.TunnelAll);
@@ -179,6 +192,7 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
         await Until(() => supervisor.Status is ServiceStatus.Connected or ServiceStatus.Failed, 30);
         Assert.Equal((null, null), (To("youtube.com"), To("yandex.ru")));
         Assert.DoesNotContain(Rules(), r => r!["process_name"] != null);
+        DnsFollows(ru: false);
         Assert.Equal(2, store.Current.ServiceChoices.Count);
     }
 
