@@ -1,22 +1,21 @@
 #!/usr/bin/env python3
 # Stand-in server for the outside servers the program talks to, run on this machine for runs and tests.
 # It plays:
-#   - the developer's report endpoint: POST /report[/...] stores each request body as a file in <data>/reports/;
+#   - the developer's report endpoint: POST /report stores each request body in <data>/reports/ as a file named
+#     after its X-Kind and X-Name headers;
 #   - the bot's subscription server: GET /sub/<name> answers with <data>/sub/<name> and the response headers
 #     written in <data>/sub/<name>.headers ("Header: value" lines); 404 when the file is missing;
 #   - the update server: GET /update/<path> answers with the file <data>/update/<path> (release index, package);
 #   - the internet hosts the program names, chosen by the Host header: www.gstatic.com (/generate_204 -> 204),
-#     api.ipify.org (the caller's address as text, or JSON with ?format=json), ya.ru (a small HTML page);
+#     api.ipify.org (the caller's address as text), ya.ru (a small HTML page);
 #   - with --servers, the subscription's VPN servers as far as reachability goes: each listed TCP port accepts and
 #     holds connections (the sing-box stand-in uses an entry only while its server answers at its address).
 # Those hosts are https in the program, so the same handler also listens with TLS, using a local test certificate
 # authority and a server certificate made once with the openssl CLI in <data>/state/ (trust.sh makes the names
 # reach 127.0.0.1 and makes the system and Mono trust that authority).
-# Usage: python3 standin.py --data <dir> [--http-port N] [--https-port N] [--bind ADDR] [--report-path P]
+# Usage: python3 standin.py --data <dir> [--http-port N] [--https-port N] [--bind ADDR]
 #        [--servers PORT,PORT-PORT] [--init]
 import argparse
-import email.parser
-import json
 import os
 import socket
 import ssl
@@ -26,7 +25,7 @@ import threading
 import time
 import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, unquote, urlsplit
+from urllib.parse import unquote, urlsplit
 
 TLS_HOSTS = ["www.gstatic.com", "api.ipify.org", "ya.ru"]
 YA_PAGE = """<!DOCTYPE html>
@@ -88,7 +87,7 @@ class Handler(BaseHTTPRequestHandler):
             self.send_header("Content-Type", ctype)
             self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        if code != 204 and self.command != "HEAD":
+        if code != 204:
             self.wfile.write(body)
 
     def host(self):
@@ -96,16 +95,12 @@ class Handler(BaseHTTPRequestHandler):
         return host[1:].split("]")[0] if host.startswith("[") else host.split(":")[0]
 
     def do_GET(self):
-        url = urlsplit(self.path)
-        path, query, host = unquote(url.path), parse_qs(url.query), self.host()
+        path, host = unquote(urlsplit(self.path).path), self.host()
         data = self.server.data
         if host == "www.gstatic.com":
             return self.send(204) if path == "/generate_204" else self.send(404, b"not found\n")
         if host == "api.ipify.org":
-            ip = self.client_address[0]
-            if query.get("format", ["text"])[0] == "json":
-                return self.send(200, json.dumps({"ip": ip}).encode(), "application/json")
-            return self.send(200, ip.encode())
+            return self.send(200, self.client_address[0].encode())
         if host == "ya.ru":
             return self.send(200, YA_PAGE.encode(), "text/html; charset=utf-8")
         if path.startswith("/sub/"):
@@ -136,49 +131,17 @@ class Handler(BaseHTTPRequestHandler):
             return self.send(200, body, ctype)
         self.send(404, b"not found\n")
 
-    do_HEAD = do_GET
-
-    def read_body(self):
-        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
-            body = b""
-            while True:
-                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-                if size == 0:
-                    while self.rfile.readline() not in (b"\r\n", b"\n", b""):
-                        pass
-                    return body
-                body += self.rfile.read(size)
-                self.rfile.readline()
-        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
-
     def do_POST(self):
-        url = urlsplit(self.path)
-        path, query = unquote(url.path), parse_qs(url.query)
-        body = self.read_body()
-        prefix = self.server.report_path
-        if self.host() in TLS_HOSTS or not (path == prefix or path.startswith(prefix.rstrip("/") + "/")):
+        body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        if self.host() in TLS_HOSTS or unquote(urlsplit(self.path).path) != "/report":
             return self.send(404, b"not found\n")
-        name = self.headers.get("X-Name") or query.get("name", [""])[0] or path[len(prefix):].strip("/")
-        kind = self.headers.get("X-Kind") or query.get("kind", [""])[0]
-        parts = [(name, body)]
-        ctype = self.headers.get("Content-Type") or ""
-        if ctype.lower().startswith("multipart/form-data"):
-            msg = email.parser.BytesParser().parsebytes(b"Content-Type: " + ctype.encode() + b"\r\n\r\n" + body)
-            if msg.is_multipart():
-                parts = [(p.get_filename() or p.get_param("name", header="content-disposition") or name,
-                          p.get_payload(decode=True) or b"") for p in msg.get_payload()]
-        stored = [self.store(kind, n, b) for n, b in parts]
-        self.note = " stored " + ", ".join(stored)
-        self.send(200, ("ok " + " ".join(stored) + "\n").encode())
+        stored = self.store(self.headers.get("X-Kind", ""), self.headers.get("X-Name", ""), body)
+        self.note = " stored " + stored
+        self.send(200, ("ok " + stored + "\n").encode())
 
     def store(self, kind, name, body):
         folder = os.path.join(self.server.data, "reports")
-        name = safe_name(name)
-        if not name:
-            name = time.strftime("%Y%m%d-%H%M%S") + "-%03d" % (time.time() * 1000 % 1000)
-            name += ".zip" if body.startswith(b"PK\x03\x04") else ".txt"
-        if kind:
-            name = safe_name(kind) + "_" + name
+        name = safe_name(kind) + "_" + safe_name(name)
         with _lock:
             base, ext, n = *os.path.splitext(name), 1
             while os.path.exists(os.path.join(folder, name)):
@@ -204,7 +167,7 @@ class Server(ThreadingHTTPServer):
 
     def __init__(self, addr, scheme, args, tls=None):
         super().__init__(addr, Handler)
-        self.scheme, self.data, self.report_path, self.tls = scheme, args.data, args.report_path, tls
+        self.scheme, self.data, self.tls = scheme, args.data, tls
 
     def finish_request(self, request, client_address):
         if self.tls:  # the handshake runs in the request's own thread, so one slow client blocks no one
@@ -237,7 +200,6 @@ def main():
     ap.add_argument("--http-port", type=int, default=8080)
     ap.add_argument("--https-port", type=int, default=443 if root else 8443)
     ap.add_argument("--bind", default="127.0.0.1")
-    ap.add_argument("--report-path", default="/report")
     ap.add_argument("--servers", default="", help="TCP ports that answer as the entries' servers, e.g. 10443-10447")
     ap.add_argument("--init", action="store_true", help="make the folders and certificates, then exit")
     args = ap.parse_args()
