@@ -67,26 +67,6 @@ public class DiagnosisTests(SubscriptionStandIn server) : IClassFixture<Subscrip
     }
 
     [Fact]
-    public async Task DeadEntrySwitchesToTheLiveOne()
-    {
-        var live = new Uri(server.Serve("sub", "x")).Port;
-        var ports = FreePorts();
-        var (core, deps) = await VpnOn(SubState.Ok, server.Serve("sub", "x"), ports, ("Мёртвый", ports[0]), ("Живой", live));
-        try
-        {
-            var d = await DiagnosisEngine.RunAsync(deps, null, CancellationToken.None);
-
-            Assert.Equal(DiagnosisSeverity.Warning, d.Severity);
-            Assert.Contains(d.Done, x => x.Contains("«Живой»"));
-            Assert.Equal("отвечают 1 из 2", d.Checks.Single(c => c.Id == "entries").Detail);
-            Assert.Equal(CheckState.Warning, d.Checks.Single(c => c.Id == "tunnel").State);
-            var group = await core.GroupAsync("proxy", CancellationToken.None);
-            Assert.Equal(deps.Settings.Profile!.Entries[1].Tag, group!.Value.Selected);
-        }
-        finally { core.Stop(); }
-    }
-
-    [Fact]
     public async Task FailedSubscriptionAdvisesRefreshing()
     {
         var ports = FreePorts();

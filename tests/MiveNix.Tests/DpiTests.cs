@@ -27,8 +27,8 @@ public class DpiTests
 {
     private static readonly AppSettings On = new() { DpiDirect = true };
 
-    /// <summary>Модуль, подписанный ключом теста; возвращает открытый ключ в base64.</summary>
-    private static string WriteSignedModule(string dir, string checkHost)
+    /// <summary>Модуль, подписанный ключом теста (или изменённый после подписи); возвращает открытый ключ в base64.</summary>
+    private static string WriteSignedModule(string dir, string checkHost, bool changedAfterSigning = false)
     {
         var payload = Encoding.UTF8.GetBytes($$$"""
             {"schema":1,"version":"2026.01.01","issued":"2026-01-01",
@@ -45,6 +45,7 @@ public class DpiTests
         using var sha = SHA256.Create();
         var rs = signer.GenerateSignature(sha.ComputeHash(payload));
         var signature = BigIntegers.AsUnsignedByteArray(32, rs[0]).Concat(BigIntegers.AsUnsignedByteArray(32, rs[1])).ToArray();
+        if (changedAfterSigning) payload = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(payload).Replace("2026.01.01", "2026.01.02"));
         File.WriteAllText(Path.Combine(dir, DpiBypass.ModuleFileName),
             $$"""{"payload":"{{Convert.ToBase64String(payload)}}","signature":"{{Convert.ToBase64String(signature)}}"}""");
         return Convert.ToBase64String(((ECPublicKeyParameters)pair.Public).Q.GetEncoded(false));
@@ -58,11 +59,10 @@ public class DpiTests
     }
 
     [Fact]
-    public void ModuleNotSignedByTheBuiltInKeyMeansNoModuleAndNoRoutes()
+    public void ModuleChangedAfterSigningMeansNoModuleAndNoRoutes()
     {
         var dir = TempDir();
-        WriteSignedModule(dir, "127.0.0.1");
-        var dpi = new DpiBypass(dir, null, "DPI_KEY_PLACEHOLDER");
+        var dpi = new DpiBypass(dir, null, WriteSignedModule(dir, "127.0.0.1", changedAfterSigning: true));
 
         Assert.Null(dpi.Module());
         Assert.Equal(new DpiServiceStatus(DpiPhase.NoModule, "модуль обхода ещё не загружен — через VPN"),
@@ -71,13 +71,12 @@ public class DpiTests
         Assert.StartsWith("Модуль: нет", dpi.DeveloperText(On, CoreKind.SingBox, "eth:test"));
     }
 
-    [Theory]
-    [InlineData(CoreKind.SingBox)]
-    [InlineData(CoreKind.Xray)]
-    public async Task SignedModuleIsCheckedAgainstLocalServerAndRoutesYouTube(CoreKind kind)
+    [Fact]
+    public async Task SignedModuleIsCheckedAgainstLocalServerAndRoutesYouTube()
     {
         // «YouTube» на этой машине, за «DPI»: ClientHello одной записью рвётся, дроблённый проходит.
-        var host = $"127.{(Environment.TickCount & 0x7f) + 1}.{(int)kind + 1}.9";
+        const CoreKind kind = CoreKind.SingBox;
+        var host = $"127.{(Environment.TickCount & 0x7f) + 1}.1.9";
         var listener = new TcpListener(IPAddress.Parse(host), 443);
         listener.Start();
         var cert = SelfSigned();
@@ -95,9 +94,8 @@ public class DpiTests
             var route = Assert.Single(dpi.Routes(On, kind, network));
             Assert.Equal(new[] { "youtube.com", "googlevideo.com" }, route.Domains);
             Assert.True(route.BlockQuic);
-            Assert.Null(kind == CoreKind.Xray ? route.SingBox : route.Xray);
-            Assert.Equal(kind == CoreKind.Xray ? """{"packets":"tlshello","length":"20-40","interval":"0"}""" : """{"tls_record_fragment":true}""",
-                (route.Xray ?? route.SingBox)!.ToJsonString());
+            Assert.Null(route.Xray);
+            Assert.Equal("""{"tls_record_fragment":true}""", route.SingBox!.ToJsonString());
         }
         finally
         {

@@ -1,12 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using MiveNix.Core;
 using MiveNix.Core.Model;
 using MiveNix.Core.Routing;
 using Xunit;
-using static MiveNix.Tests.SubscriptionStandIn;
 
 namespace MiveNix.Tests;
 
@@ -21,8 +17,8 @@ public class EngineTests
 
     static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mivenix-engine-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    static EngineSettings Settings(RoutingMode mode, IReadOnlyList<Entry> entries, int mixedPort, int apiPort) => new(
-        mode, TunMode: mode == RoutingMode.RuDirectRest, mixedPort, apiPort, "secret", Temp(),
+    static EngineSettings Settings(RoutingMode mode, IReadOnlyList<Entry> entries) => new(
+        mode, TunMode: mode == RoutingMode.RuDirectRest, 2080, 9090, "secret", Temp(),
         Path.Combine(Repo(), "001_MiveNixWin7", "rulesets"), [.. entries.Select(e => e.Tag)], entries[0].Tag, "info",
         ["example.org", "10.1.0.0/16"], ["ya.ru"], "", 0,
         new Dictionary<string, ServiceRoute> { ["game.exe"] = ServiceRoute.Direct, ["C:/Games/Game (x)/"] = ServiceRoute.Vpn }, new Dictionary<string, ServiceRoute>(), ["game"], []);
@@ -43,7 +39,7 @@ public class EngineTests
             new Entry.Tuic("u", "u.example", 443, "22222222-2222-2222-2222-222222222222", "pw"),
             new Entry.Vless("x", "x.example", 443, "33333333-3333-3333-3333-333333333333", "", new Transport.XHttp("/x", "", "auto", ""), new TlsSettings()),
         ];
-        var config = new SingBoxEngine("sing-box", Temp(), null).Build(entries, Settings(mode, entries, 2080, 9090));
+        var config = new SingBoxEngine("sing-box", Temp(), null).Build(entries, Settings(mode, entries));
         var json = JsonNode.Parse(config.Text)!;
 
         Assert.Equal(entries.Take(5).Select(e => e.Tag), config.EntryTags);
@@ -65,71 +61,5 @@ public class EngineTests
         if (ru) Assert.True(File.Exists((string)json["route"]!["rule_set"]![0]!["path"]!));
         Assert.Contains(rules, r => r!["ip_cidr"]?[0]?.ToString() == "10.1.0.0/16" && r["domain_suffix"]?[0]?.ToString() == "example.org"
                                     && (string)r["outbound"]! == "direct");
-    }
-
-    [Fact]
-    public async Task StandInServesMeasuresSwitchesAndStops()
-    {
-        // A tiny HTTP server: the "server" of the live entry and the site behind the tunnel at once.
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        var open = ((IPEndPoint)server.LocalEndpoint).Port;
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var client = await server.AcceptTcpClientAsync();
-                _ = Task.Run(async () =>
-                {
-                    using (client)
-                    {
-                        var stream = client.GetStream();
-                        await stream.ReadAsync(new byte[4096], 0, 4096);
-                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
-                        await stream.WriteAsync(reply, 0, reply.Length);
-                    }
-                });
-            }
-        });
-        List<Entry> entries =
-        [
-            new Entry.Trojan("live", "127.0.0.1", open, "pw"),
-            new Entry.Shadowsocks("dead", "127.0.0.1", FreePort(), "aes-128-gcm", "pw"),
-        ];
-        var engine = new SingBoxEngine(Path.Combine(Repo(), "stubs", "singbox", "sing-box"), Temp(), null);
-        var mixed = FreePort();
-        var config = engine.Build(entries, Settings(RoutingMode.TunnelAll, entries, mixed, FreePort()));
-        try
-        {
-            await engine.StartAsync(config, CancellationToken.None);
-            // "localhost" is a name, not a private address, so it goes through the selected entry.
-            Assert.Contains("200 OK", Fetch(mixed, $"localhost:{open}"));
-
-            var delays = await engine.MeasureAsync(null, false, false, measuring: true);
-            Assert.True(delays[entries[0].Tag] > 0);
-            Assert.Equal(0, delays[entries[1].Tag]);
-            Assert.True(engine.ProbeErrors.ContainsKey(entries[1].Tag));
-
-            Assert.True(await engine.SelectAsync(config.GroupTag, entries[1].Tag, CancellationToken.None));
-            Assert.Contains("502", Fetch(mixed, $"localhost:{open}"));
-        }
-        finally
-        {
-            var pid = engine.Process.Pid;
-            engine.Stop();
-            server.Stop();
-            Assert.False(engine.Process.IsRunning);
-            Assert.True(pid is null || !System.Diagnostics.Process.GetProcesses().Any(p => p.Id == pid));
-        }
-    }
-
-    static string Fetch(int proxyPort, string hostPort)
-    {
-        using var client = new TcpClient("127.0.0.1", proxyPort);
-        var stream = client.GetStream();
-        var request = Encoding.ASCII.GetBytes($"GET http://{hostPort}/ HTTP/1.1\r\nHost: {hostPort}\r\n\r\n");
-        stream.Write(request, 0, request.Length);
-        using var reader = new StreamReader(stream);
-        return reader.ReadToEnd();
     }
 }

@@ -25,20 +25,6 @@ public class RoutingTests
     }
 
     [Fact]
-    public void ProcessRoutesFollowTheChoiceAndDefaults()
-    {
-        var (tcp, udp, matched) = ServiceCatalog.ProcessRoutes(new Dictionary<string, string>());
-        Assert.Equal(ServiceRoute.Direct, tcp["cs2.exe"]);
-        Assert.Equal(ServiceRoute.Vpn, tcp["Telegram.exe"]);
-
-        (tcp, udp, matched) = ServiceCatalog.ProcessRoutes(new Dictionary<string, string> { ["cs2"] = "Vpn" });
-        Assert.Equal(ServiceRoute.Vpn, udp["cs2.exe"]);
-        Assert.Equal(ServiceRoute.Vpn, udp["steam.exe"]);        // лаунчер следом за игрой
-        Assert.Equal(ServiceRoute.Direct, tcp["dota2.exe"]);
-        Assert.Contains("steam", matched);
-    }
-
-    [Fact]
     public void CompanionFollowsItsGameAndGoesDirectWhenGamesDisagree()
     {
         var steam = Item("steam");

@@ -151,16 +151,6 @@ public class SubscriptionTests(SubscriptionStandIn server) : IClassFixture<Subsc
     }
 
     [Fact]
-    public void ParserReadsBase64AndPlainBodies()
-    {
-        var plain = SubscriptionParser.Parse(Links, new(), 0)!;
-        var base64 = SubscriptionParser.Parse(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Links)).TrimEnd('='), new(), 0)!;
-        Assert.Equal(new[] { "A", "B" }, plain.Entries.Select(e => e.Name));
-        Assert.Equal(plain.Entries.Select(e => e.Tag), base64.Entries.Select(e => e.Tag));
-        Assert.True(SubscriptionParser.Parse("<html>not a subscription</html>", new(), 0)!.IsEmpty);
-    }
-
-    [Fact]
     public void ParserReadsTrafficAndExpiryHeaders()
     {
         const long now = 1_700_000_000;

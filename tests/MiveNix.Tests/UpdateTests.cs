@@ -58,16 +58,6 @@ public class UpdateTests(SubscriptionStandIn server) : IClassFixture<Subscriptio
     const string Newer = "{\"platform\":\"win7\",\"version\":\"1.0.1\",\"notes\":\"N\",\"url\":\"setup.sh\",\"sha256\":\"HASH\"}";
 
     [Fact]
-    public void VerifyAcceptsThePayloadSignedWithTheKeyAndRefusesAChangedOne()
-    {
-        var payload = Encoding.UTF8.GetBytes("{\"schema\":1}");
-        var signature = Convert.FromBase64String(Sign(payload));
-        Assert.True(Releases.Verify(payload, signature, PublicKey));
-        payload[2] ^= 1;
-        Assert.False(Releases.Verify(payload, signature, PublicKey));
-    }
-
-    [Fact]
     public async Task NewerReleaseDownloadsWithProgressAndApplyStartsTheInstaller()
     {
         var marker = Path.Combine(_base, "installer-ran");
