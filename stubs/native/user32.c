@@ -32,7 +32,6 @@ static uint32_t tick_count(void)
     return (uint32_t)(ts.tv_sec * 1000ULL + ts.tv_nsec / 1000000);
 }
 
-
 intptr_t SendMessage(void *hwnd, int msg, void *wParam, const uint16_t *lParam)
 {
     (void)hwnd; (void)msg; (void)wParam; (void)lParam;
