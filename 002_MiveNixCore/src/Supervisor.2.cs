@@ -187,7 +187,8 @@ public sealed partial class Supervisor : IAsyncDisposable
         long total = 0;
         try
         {
-            total += Process.GetCurrentProcess().PrivateMemorySize64;
+            using var self = Process.GetCurrentProcess();
+            total += self.PrivateMemorySize64;
         }
         catch
         {
@@ -198,7 +199,10 @@ public sealed partial class Supervisor : IAsyncDisposable
             // can undercount.
             var pid = (_engine?.Process.Pid).GetValueOrDefault();
             if (pid > 0)
-                total += Process.GetProcessById(pid).PrivateMemorySize64;
+            {
+                using var core = Process.GetProcessById(pid);
+                total += core.PrivateMemorySize64;
+            }
         }
         catch
         {
@@ -255,7 +259,8 @@ public sealed partial class Supervisor : IAsyncDisposable
     {
         try
         {
-            return Process.GetCurrentProcess().Threads.Count;
+            using var self = Process.GetCurrentProcess();
+            return self.Threads.Count;
         }
         catch
         {
@@ -278,7 +283,8 @@ public sealed partial class Supervisor : IAsyncDisposable
         long coreMb = 0;
         try
         {
-            appMb = Process.GetCurrentProcess().PrivateMemorySize64 / 1048576;
+            using var self = Process.GetCurrentProcess();
+            appMb = self.PrivateMemorySize64 / 1048576;
         }
         catch
         {
@@ -287,7 +293,10 @@ public sealed partial class Supervisor : IAsyncDisposable
         {
             var pid = (_engine?.Process.Pid).GetValueOrDefault();
             if (pid > 0)
-                coreMb = Process.GetProcessById(pid).PrivateMemorySize64 / 1048576;
+            {
+                using var core = Process.GetProcessById(pid);
+                coreMb = core.PrivateMemorySize64 / 1048576;
+            }
         }
         catch
         {
@@ -316,8 +325,8 @@ public sealed partial class Supervisor : IAsyncDisposable
             return;
         // Clear rather than restore when the saved setting already pointed at our own loopback
         // port: that snapshot was taken while this app's proxy was still set, so restoring it
-        // would leave the system pointing at a dead local port.
-        if (saved.Enabled && saved.Server.StartsWith("127.0.0.1:", StringComparison.Ordinal) && SystemProxy.PointsTo(_mixedPort))
+        // would leave the system pointing at a dead local port. Another local proxy is restored.
+        if (saved.Enabled && saved.Server == $"127.0.0.1:{_mixedPort}" && SystemProxy.PointsTo(_mixedPort))
         {
             SystemProxy.Clear();
             return;

@@ -322,47 +322,58 @@ public sealed partial class Supervisor : IAsyncDisposable
     public async Task<MiveNix.Core.Diagnostics.Diagnosis> DiagnoseAsync(IProgress<MiveNix.Core.Diagnostics.DiagnosisCheck>? progress, CancellationToken ct)
     {
         var wasRunning = IsRunning;
+        var restore = Task.CompletedTask;
         await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
-        var (xrayOwnerBefore, coreOwnerBefore) = await ClientOwners(ct);
-        var d = await DiagnosisEngine.RunAsync(new DiagnosisDeps
+        MiveNix.Core.Diagnostics.Diagnosis d;
+        try
         {
-            DataDir = _paths.DataDir,
-            Port = ProxyPort,
-            IsRunning = IsRunning,
-            GuardActive = Guard.IsActiveInSystem,
-            GuardAdopted = GuardWanted,
-            Captured = CapturedLinks,
-            Settings = _store.Current,
-            EffectiveKind = CoreKind.SingBox,
-            ProbeSingBoxOnly = true,
-            SubState = SubState.Token(_repository.Current),
-            SubBase = _repository.Current.SubUrl,
-            XrayOwnerBefore = xrayOwnerBefore,
-            CoreOwnerBefore = coreOwnerBefore,
-            LaunchOwner = async () =>
+            var (xrayOwnerBefore, coreOwnerBefore) = await ClientOwners(ct);
+            d = await DiagnosisEngine.RunAsync(new DiagnosisDeps
             {
-                var launch = await _dpi.RefreshAsync().ConfigureAwait(false);
-                InjectDpiKill(_store.Current.Memory.GetValueOrDefault(_network)?.PreferredTag);
-                await StartAsync().ConfigureAwait(false);
-                await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
-                var (_, owner) = await ClientOwners(ct).ConfigureAwait(false);
-                return owner;
-            },
-            RestoreRunning = () =>
-            {
-                _ = Task.Run(async () =>
+                DataDir = _paths.DataDir,
+                Port = ProxyPort,
+                IsRunning = IsRunning,
+                GuardActive = Guard.IsActiveInSystem,
+                GuardAdopted = GuardWanted,
+                Captured = CapturedLinks,
+                Settings = _store.Current,
+                EffectiveKind = CoreKind.SingBox,
+                ProbeSingBoxOnly = true,
+                SubState = SubState.Token(_repository.Current),
+                SubBase = _repository.Current.SubUrl,
+                XrayOwnerBefore = xrayOwnerBefore,
+                CoreOwnerBefore = coreOwnerBefore,
+                LaunchOwner = async () =>
                 {
-                    try
+                    var launch = await _dpi.RefreshAsync().ConfigureAwait(false);
+                    InjectDpiKill(_store.Current.Memory.GetValueOrDefault(_network)?.PreferredTag);
+                    await StartAsync().ConfigureAwait(false);
+                    await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
+                    var (_, owner) = await ClientOwners(ct).ConfigureAwait(false);
+                    return owner;
+                },
+                RestoreRunning = () =>
+                {
+                    // Awaited before the intercept is cleared, so a late restart cannot turn it on again.
+                    restore = Task.Run(async () =>
                     {
-                        await StopAsync(userIntent: false).ConfigureAwait(false);
-                        await StartAsync().ConfigureAwait(false);
-                        await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
-                    }
-                    catch { /* best-effort: never disturb the user's session */ }
-                });
-            },
-        }, progress, ct).ConfigureAwait(false);
-        await SetDiagInterceptAsync(null).ConfigureAwait(false);
+                        try
+                        {
+                            await StopAsync(userIntent: false).ConfigureAwait(false);
+                            if (!wasRunning) return;
+                            await StartAsync().ConfigureAwait(false);
+                            await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
+                        }
+                        catch { /* best-effort: never disturb the user's session */ }
+                    });
+                },
+            }, progress, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            await restore.ConfigureAwait(false);
+            await SetDiagInterceptAsync(null).ConfigureAwait(false);
+        }
         await FollowCoreSelectionAsync(ct).ConfigureAwait(false);
         return d;
     }

@@ -10,8 +10,8 @@ public class ShareLinkTests
     public void VlessWithReality()
     {
         var e = Assert.IsType<Entry.Vless>(ShareLinkParser.Parse(
-            "vless://11c98341-5dce-4352-ae53-d7e592bba624@vpn.example:443?type=tcp&security=reality&pbk=PUBKEY&sid=ab12&sni=ya.ru&flow=xtls-rprx-vision#%D0%A1%D0%B5%D1%80%D0%B2%D0%B5%D1%80"));
-        Assert.Equal(("vpn.example", 443, "Сервер", "xtls-rprx-vision"), (e.Server, e.Port, e.Name, e.Flow));
+            "vless://11c98341-5dce-4352-ae53-d7e592bba624@vpn.example:443?type=tcp&security=reality&pbk=PUBKEY&sid=ab12&sni=ya.ru&flow=xtls-rprx-vision#%D0%A1%D0%B5%D1%80%D0%B2%D0%B5%D1%80%20🇩🇪"));
+        Assert.Equal(("vpn.example", 443, "Сервер 🇩🇪", "xtls-rprx-vision"), (e.Server, e.Port, e.Name, e.Flow));
         Assert.Equal("ya.ru", e.Tls!.ServerName);
         Assert.Equal("chrome", e.Tls.Fingerprint);
         Assert.Equal(new RealitySettings("PUBKEY", "ab12"), e.Tls.Reality);

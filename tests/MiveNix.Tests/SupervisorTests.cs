@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using MiveNix.Core;
+using MiveNix.Core.Diagnostics;
 using MiveNix.Core.Platform;
 using MiveNix.Core.Routing;
 using MiveNix.Core.Storage;
@@ -112,7 +113,8 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
     {
         var (a, b) = (Server(), Server());
         var (supervisor, store) = await Make($"trojan://pw@127.0.0.1:{((IPEndPoint)a.LocalEndpoint).Port}#A\ntrojan://pw@127.0.0.1:{((IPEndPoint)b.LocalEndpoint).Port}#B\n");
-        var own = new SystemProxy.Snapshot(true, "10.9.8.7:3128", "intranet.local");
+        // The user's own proxy is another local one, on a port of its own.
+        var own = new SystemProxy.Snapshot(true, "127.0.0.1:3128", "intranet.local");
         SystemProxy.Restore(own);
         var traffic = new List<TrafficSample>();
         supervisor.TrafficChanged += t => { lock (traffic) traffic.Add(t); };
@@ -211,6 +213,14 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
 
         Assert.Contains(d.Done, x => x.Contains("«B»"));
         Assert.Equal(entries[1].Tag, supervisor.CurrentEntryTag);
+    }
+
+    [Fact]
+    public async Task ACancelledDiagnosisStopsCatchingTheCoresLog()
+    {
+        var (supervisor, _) = await Make("");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => supervisor.DiagnoseAsync(null, new CancellationToken(true)));
+        Assert.Contains(AppLog.Tail(5), l => l.Contains("ядро за время диагностики"));
     }
 
     [Fact]

@@ -153,13 +153,13 @@ public sealed class DpiBypass
             // touch the disk.
             if ((File.Exists(ModulePath) ? File.ReadAllText(ModulePath) : "") != text)
             {
-                // The module is written to a temporary file first and then copied over. A crash
+                // The module is written to a temporary file first and then moved over. A crash
                 // mid-write leaves the old module in place instead of a half-written one that
                 // would fail its signature.
                 var tmp = ModulePath + ".tmp";
                 File.WriteAllText(tmp, text);
-                File.Copy(tmp, ModulePath, true);
-                File.Delete(tmp);
+                if (File.Exists(ModulePath)) File.Replace(tmp, ModulePath, null);
+                else File.Move(tmp, ModulePath);
             }
             var changed = module.Version != before;
             // The module is announced once per instance even when the version has not changed, so
@@ -580,8 +580,8 @@ public sealed class DpiBypass
             // The temporary file keeps a partly written verdict file from replacing a good one.
             var tmp = VerdictsPath + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(_verdictFile, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
-            File.Copy(tmp, VerdictsPath, true);
-            File.Delete(tmp);
+            if (File.Exists(VerdictsPath)) File.Replace(tmp, VerdictsPath, null);
+            else File.Move(tmp, VerdictsPath);
         }
         catch (Exception ex)
         {

@@ -337,8 +337,7 @@ internal sealed class RawUri
 
             var c = value[i];
 
-            // The condition needs a character after the two hex digits, so a "%XX" at the very end
-            // of the string stays undecoded.
+            // Both hex digits must be there; a cut "%X" at the end stays as it is.
             if (c == '%' && i + 2 < value.Length
 
                 && byte.TryParse(value.Substring(i + 1, 2), NumberStyles.HexNumber, null, out var b))
@@ -356,10 +355,12 @@ internal sealed class RawUri
             {
 
                 // Non-escape characters are re-encoded to UTF-8 so mixed literal and escaped text
-                // decodes as one byte sequence.
-                bytes.AddRange(System.Text.Encoding.UTF8.GetBytes(c.ToString()));
+                // decodes as one byte sequence; a surrogate pair (an emoji) is encoded whole.
+                var n = char.IsHighSurrogate(c) && i + 1 < value.Length && char.IsLowSurrogate(value[i + 1]) ? 2 : 1;
 
-                i++;
+                bytes.AddRange(System.Text.Encoding.UTF8.GetBytes(value.Substring(i, n)));
+
+                i += n;
 
             }
 

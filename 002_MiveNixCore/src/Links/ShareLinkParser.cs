@@ -350,15 +350,12 @@ public static class ShareLinkParser
 
         else
 
-        { // старый вид: base64(method:pass@host:port) целиком до первого '/'
+        { // старый вид: base64(method:pass@host:port) целиком, без '/' в конце
 
             // In the legacy form the whole authority is base64, so RawUri's host is not used; host
             // and port come from the decoded text.
-            var remainder = u.RawAuthority;
-
-            var slash = remainder.IndexOf('/');
-
-            if (slash >= 0) remainder = remainder[..slash];
+            // Only a trailing '/' is a path: standard base64 holds '/' itself.
+            var remainder = u.RawAuthority.TrimEnd('/');
 
             var decoded = Base64Util.DecodeToString(remainder);
 

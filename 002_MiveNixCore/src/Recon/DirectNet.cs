@@ -212,7 +212,18 @@ public sealed class DirectNet
     private volatile string resolverUsed = "";
 
     public IReadOnlyList<IPAddress> Resolve(string host)
-        => resolveCache.GetOrAdd(host, h => Task.Run(() => ResolveNow(h))).GetAwaiter().GetResult();
+    {
+        try
+        {
+            return resolveCache.GetOrAdd(host, h => Task.Run(() => ResolveNow(h))).GetAwaiter().GetResult();
+        }
+        catch (IOException)
+        {
+            // Nobody answered: the next lookup asks again instead of getting this failure from the cache.
+            resolveCache.TryRemove(host, out _);
+            throw;
+        }
+    }
 
     private IReadOnlyList<IPAddress> ResolveNow(string host)
     {
@@ -276,8 +287,10 @@ public sealed class DirectNet
 
     private void NoteResolver(string resolver)
     {
-        if (resolverUsed.Length == 0 || !resolverUsed.Contains(resolver))
-            resolverUsed = resolverUsed.Length == 0 ? resolver : resolverUsed + ", " + resolver;
+        // Lookups finish on several threads at once: the read and the write go together.
+        lock (resolveCache)
+            if (resolverUsed.Length == 0 || !resolverUsed.Contains(resolver))
+                resolverUsed = resolverUsed.Length == 0 ? resolver : resolverUsed + ", " + resolver;
     }
 
     private IEnumerable<IPAddress> DnsServers()
