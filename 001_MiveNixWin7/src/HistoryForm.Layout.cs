@@ -188,10 +188,11 @@ namespace MiveNix.Win7
                     continue;
                 }
 
-                // Each release whose version is not below the commit's, compared as plain ordinal
-                // text, is assigned to the first such commit only. RemoveAll keeps any release
+                // Each release whose version is not below the commit's, compared as numbers (1.10
+                // after 1.9), is assigned to the first such commit only. RemoveAll keeps any release
                 // from being listed twice.
-                var tops = pending.Where(r => string.Compare(r.Version, c.Version, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                System.Version number = MiveNix.Core.Update.Releases.Number(c.Version);
+                var tops = pending.Where(r => Comparer<System.Version>.Default.Compare(MiveNix.Core.Update.Releases.Number(r.Version), number) >= 0).ToList();
                 pending.RemoveAll(r => tops.Contains(r));
                 yield return (tops, new List<HistoryCommit> { c });
             }

@@ -143,9 +143,8 @@ public sealed partial class MainForm : Form, IMessageFilter
 
         RenderProfiles(settings, isRunning);
         Ui.SetShown(_removeHint, isRunning);
-        // Re-enables the measure button on every render, including one triggered while a
-        // measurement is still running.
-        _measure.Enabled = true;
+        // The measure button stays off while a measurement is still running.
+        _measure.Enabled = !_measuring;
 
         RenderEntries();
         RenderServerCard();
@@ -378,6 +377,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private async Task MeasureAsync()
     {
         AppLog.I("ui", "замерить входы");
+        _measuring = true;
         _measure.Enabled = false;
         try
         {
@@ -394,6 +394,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
         finally
         {
+            _measuring = false;
             _measure.Enabled = true;
         }
         RenderEntries();
@@ -488,13 +489,17 @@ public sealed partial class MainForm : Form, IMessageFilter
     private async Task ImportAsync(string url, bool activate = true)
     {
         AppLog.I("ui", "добавить подписку");
-        // _busy prevents concurrent imports; it is reset in finally even when the import fails.
+        // _busy prevents concurrent imports, from before the confirmation is asked; it is reset in
+        // finally even when the import fails.
         if (_busy)
             return;
+        _busy = true;
         // The foreign-use confirmation is asked only for the first subscription.
         if (!_store.Current.HasSubscription && !await ConfirmForeignAsync())
+        {
+            _busy = false;
             return;
-        _busy = true;
+        }
         try
         {
             var before = _store.Current.ActiveProfileId;

@@ -27,6 +27,7 @@ namespace MiveNix.Win7 {
         private readonly UpdateService _updates;
         private readonly SubscriptionAutoRefresh _autoRefresh;
         private bool _busy;
+        private bool _measuring;
         private bool _exiting;
         private double _sessionDown;
         private double _sessionUp;
