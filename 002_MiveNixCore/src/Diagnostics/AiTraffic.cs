@@ -44,8 +44,8 @@ public sealed class AiTraffic(Action<string, bool> write, Func<DateTime>? now = 
         // Only a single colon is treated as a port separator, so "chatgpt.com:443" becomes
         // "chatgpt.com". An IPv6 address has several colons and stays whole.
         if (colon > 0 && d.IndexOf(':') == colon) d = d[..colon]; // убираем порт, IPv6 не трогаем
-        foreach (var (domain1, service) in Domains)
-            if (d == domain1 || d.EndsWith("." + domain1, StringComparison.Ordinal)) return service;
+        foreach (var (known, service) in Domains)
+            if (d == known || d.EndsWith("." + known, StringComparison.Ordinal)) return service;
         return null;
     }
 
@@ -68,7 +68,7 @@ public sealed class AiTraffic(Action<string, bool> write, Func<DateTime>? now = 
     }
 
     private readonly Dictionary<string, Open> _open = new();
-    private readonly List<(DateTime When, string Service)> _recent = [];
+    private readonly List<(DateTime When, string Via)> _recent = [];
     private readonly Func<DateTime> _now = now ?? (static () => DateTime.UtcNow);
 
     /// <summary>
@@ -146,7 +146,7 @@ public sealed class AiTraffic(Action<string, bool> write, Func<DateTime>? now = 
             var hits = _recent.Where(x => x.When >= cutoff).ToList();
             // The second tuple element holds the exit name (Via), not a service name. If the
             // window has no breaks, the result is an empty string.
-            var through = hits.GroupBy(x => x.Service).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
+            var through = hits.GroupBy(x => x.Via).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
             return (hits.Count, through);
         }
     }
