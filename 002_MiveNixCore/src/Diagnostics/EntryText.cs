@@ -10,8 +10,8 @@ public static class EntryText
 {
 	public static string Describe(Entry e)
 	{
-		string text = e.Protocol.ToString().ToUpperInvariant();
-		string[] array = new string[2]
+		string protocol = e.Protocol.ToString().ToUpperInvariant();
+		string[] parts = new string[2]
 		{
 			(((e as Entry.Vless)?.Transport ?? (e as Entry.Trojan)?.Transport) switch
 			{
@@ -25,11 +25,11 @@ public static class EntryText
 		};
 		// Empty parts are dropped, so an entry with no transport and no TLS shows the protocol
 		// alone.
-		string text2 = string.Join("+", array.Where((string a) => a.Length > 0));
-		if (text2.Length <= 0)
+		string layers = string.Join("+", parts.Where((string a) => a.Length > 0));
+		if (layers.Length <= 0)
 		{
-			return text;
+			return protocol;
 		}
-		return text + " · " + text2;
+		return protocol + " · " + layers;
 	}
 }
