@@ -126,17 +126,17 @@ public sealed class TesterWatch
 		if (offlineCount > 0)
 		{
 			// An outage still in progress is added up to now, so the total is correct mid-outage.
-			long num = ((offlineSince != 0L) ? (clock() - offlineSince) : 0);
-			stringBuilder.AppendLine($"  сеть без интернета: {offlineCount} раз, всего {(offlineMillis + num) / 1000} с{((offlineSince != 0L) ? ", сейчас тоже" : "")}");
+			long ongoing = ((offlineSince != 0L) ? (clock() - offlineSince) : 0);
+			stringBuilder.AppendLine($"  сеть без интернета: {offlineCount} раз, всего {(offlineMillis + ongoing) / 1000} с{((offlineSince != 0L) ? ", сейчас тоже" : "")}");
 		}
 		if (serverDownCount > 0)
 		{
-			long num2 = ((serverDownSince != 0L) ? (clock() - serverDownSince) : 0);
-			stringBuilder.AppendLine($"  сервер сообщал о сбое пути за входом: {serverDownCount} раз, всего {(serverDownMillis + num2) / 1000} с{((serverDownSince != 0L) ? ", сейчас тоже" : "")}");
+			long ongoing = ((serverDownSince != 0L) ? (clock() - serverDownSince) : 0);
+			stringBuilder.AppendLine($"  сервер сообщал о сбое пути за входом: {serverDownCount} раз, всего {(serverDownMillis + ongoing) / 1000} с{((serverDownSince != 0L) ? ", сейчас тоже" : "")}");
 		}
-		foreach (string item in recentSwitches)
+		foreach (string line in recentSwitches)
 		{
-			stringBuilder.AppendLine("  " + item);
+			stringBuilder.AppendLine("  " + line);
 		}
 		return stringBuilder.ToString();
 	}
@@ -165,12 +165,12 @@ public sealed class TesterWatch
 		{
 			return;
 		}
-		long num = clock() - offlineSince;
-		offlineMillis += num;
+		long lasted = clock() - offlineSince;
+		offlineMillis += lasted;
 		offlineSince = 0L;
 		if (On)
 		{
-			note($"тестер: интернет в сети вернулся через {num / 1000} с");
+			note($"тестер: интернет в сети вернулся через {lasted / 1000} с");
 		}
 	}
 
@@ -197,12 +197,12 @@ public sealed class TesterWatch
 		{
 			return;
 		}
-		long num = clock() - serverDownSince;
-		serverDownMillis += num;
+		long lasted = clock() - serverDownSince;
+		serverDownMillis += lasted;
 		serverDownSince = 0L;
 		if (On)
 		{
-			note($"тестер: сервер снова выпускает трафик через {num / 1000} с");
+			note($"тестер: сервер снова выпускает трафик через {lasted / 1000} с");
 		}
 	}
 
@@ -217,10 +217,10 @@ public sealed class TesterWatch
 		{
 			return;
 		}
-		long num = clock();
-		recentReconnects.Enqueue(num);
+		long now = clock();
+		recentReconnects.Enqueue(now);
 		// Drop reconnects older than the window, measured from the newest one.
-		while (recentReconnects.Count > 0 && num - recentReconnects.Peek() > LoopWindowMillis)
+		while (recentReconnects.Count > 0 && now - recentReconnects.Peek() > LoopWindowMillis)
 		{
 			recentReconnects.Dequeue();
 		}
@@ -297,29 +297,29 @@ public sealed class TesterWatch
 		{
 			return;
 		}
-		if (!delayHistory.TryGetValue(tag, out List<int> value))
+		if (!delayHistory.TryGetValue(tag, out List<int> history))
 		{
-			value = new List<int>();
-			delayHistory[tag] = value;
+			history = new List<int>();
+			delayHistory[tag] = history;
 		}
-		if (value.Count >= 3)
+		if (history.Count >= 3)
 		{
 			// Upper median of up to seven recent delays, for example {80,90,100,120} gives 100.
-			int num = value.OrderBy((int x) => x).ElementAt(value.Count / 2);
+			int median = history.OrderBy((int x) => x).ElementAt(history.Count / 2);
 			// A jump must be both more than three times the median and more than 300 ms above it:
 			// with a median of 100, 301 ms passes the first test but not the second, and 401 ms
 			// passes both.
-			if (delay > num * 3 && delay - num > 300)
+			if (delay > median * 3 && delay - median > 300)
 			{
-				Anomaly($"скачок задержки входа {tag}: {delay} мс против обычных {num} мс");
+				Anomaly($"скачок задержки входа {tag}: {delay} мс против обычных {median} мс");
 			}
 		}
 		// The new sample joins the history even after a jump, so a lasting rise soon becomes the
 		// normal level.
-		value.Add(delay);
-		if (value.Count > 7)
+		history.Add(delay);
+		if (history.Count > 7)
 		{
-			value.RemoveAt(0);
+			history.RemoveAt(0);
 		}
 	}
 
@@ -387,9 +387,9 @@ public sealed class TesterWatch
 		stringBuilder.AppendLine("аномалия: " + text);
 		stringBuilder.Append(SessionSummary());
 		stringBuilder.AppendLine("--- журнал, последние строки ---");
-		foreach (string item in journalTail())
+		foreach (string line in journalTail())
 		{
-			stringBuilder.AppendLine(item);
+			stringBuilder.AppendLine(line);
 		}
 		// Unlike OnMeasured, the result of Report is ignored here.
 		diag?.Report(DiagKind.Log, stringBuilder.ToString());
