@@ -28,7 +28,7 @@ public sealed class DiagQueue
     private readonly object sync = new();
     private readonly Random random = new();
 
-    public static Nullable<DiagKind> KindOf(string path)
+    public static DiagKind? KindOf(string path)
     {
         string[] split = Path.GetFileName(path).Split('_');
         if (split.Length <= 1)
