@@ -150,12 +150,12 @@ namespace MiveNix.Core.Storage
         }
 
         private static void Capture<T>(List<DefaultChange> changes, string group, string key, string title,
-            T current, T value, Func<T, string> text, Action<AppSettings> apply)
+            T current, T factory, Func<T, string> text, Action<AppSettings> apply)
         {
             // The default equality comparer is used. For strings this compares text; for enums and
             // bools it compares value.
-            if (EqualityComparer<T>.Default.Equals(current, value)) return;
-            changes.Add(new DefaultChange(group, key, title, text(current), text(value), apply));
+            if (EqualityComparer<T>.Default.Equals(current, factory)) return;
+            changes.Add(new DefaultChange(group, key, title, text(current), text(factory), apply));
         }
 
         private static string OnOff(bool value) => value ? "включено" : "выключено";
