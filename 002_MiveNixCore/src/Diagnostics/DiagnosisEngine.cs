@@ -49,9 +49,9 @@ public static class DiagnosisEngine
             SensitiveAi = deps.Settings.SensitiveAi,
             XrayEngine = deps.EffectiveKind == CoreKind.Xray,
         };
-        var names = (deps.Settings.Profile?.Entries ?? [])
+        var entries = (deps.Settings.Profile?.Entries ?? [])
             .GroupBy(e => e.Tag).ToDictionary(g => g.Key, g => g.First());
-        string Name(string tag) => names.TryGetValue(tag, out var e) ? e.DisplayName : tag;
+        string Name(string tag) => entries.TryGetValue(tag, out var e) ? e.DisplayName : tag;
 
         void Set(string id, CheckState state, string detail)
         {
@@ -93,7 +93,7 @@ public static class DiagnosisEngine
             {
                 SubState.Failed => (CheckState.Warning, "прошлое обновление не удалось, сейчас сервер отвечает"),
                 SubState.Empty => (CheckState.Warning, "сервер отвечает, но входов в подписке нет"),
-                _ => (CheckState.Ok, $"сервер отвечает, входов {names.Count}"),
+                _ => (CheckState.Ok, $"сервер отвечает, входов {entries.Count}"),
             };
         }).ConfigureAwait(false);
 
@@ -109,7 +109,7 @@ public static class DiagnosisEngine
             var current = "";
             await Run("entries", async () =>
             {
-                f.EntriesTotal = names.Count;
+                f.EntriesTotal = entries.Count;
                 JsonNode? group = null;
                 try
                 {
@@ -130,7 +130,7 @@ public static class DiagnosisEngine
                 f.EntriesTotal = tags.Count;
                 f.EntriesAlive = measured.Count(ms => ms > 0);
                 f.CurrentEntry = Name(current);
-                f.CurrentTransport = names.TryGetValue(current, out var entry) ? EntryText.Describe(entry) : "";
+                f.CurrentTransport = entries.TryGetValue(current, out var entry) ? EntryText.Describe(entry) : "";
                 if (f.EntriesAlive == 0) return (CheckState.Failed, $"ни один из {f.EntriesTotal} не ответил");
                 return (f.EntriesAlive < f.EntriesTotal ? CheckState.Warning : CheckState.Ok, $"отвечают {f.EntriesAlive} из {f.EntriesTotal}");
             }).ConfigureAwait(false);
@@ -146,7 +146,7 @@ public static class DiagnosisEngine
                 if (api is not null && best is not null && await SelectAsync(api.Value, best, ct).ConfigureAwait(false))
                 {
                     f.SwitchedTo = f.CurrentEntry = Name(best);
-                    f.CurrentTransport = names.TryGetValue(best, out var entry) ? EntryText.Describe(entry) : "";
+                    f.CurrentTransport = entries.TryGetValue(best, out var entry) ? EntryText.Describe(entry) : "";
                     return (CheckState.Warning, $"{via}не открывается, перевёл на «{f.SwitchedTo}»");
                 }
                 return (CheckState.Failed, $"{via}не открывается");
