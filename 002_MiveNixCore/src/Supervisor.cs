@@ -335,7 +335,7 @@ public sealed partial class Supervisor : IAsyncDisposable
                 IsRunning = IsRunning,
                 GuardActive = Guard.IsActiveInSystem,
                 GuardAdopted = GuardWanted,
-                Captured = CapturedLinks,
+                AiTraffic = CapturedLinks,
                 Settings = _store.Current,
                 EffectiveKind = CoreKind.SingBox,
                 ProbeSingBoxOnly = true,

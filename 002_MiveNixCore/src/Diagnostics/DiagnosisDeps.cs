@@ -24,7 +24,7 @@ public sealed class DiagnosisDeps
     public bool GuardAdopted { get; init; }
 
     /// <summary>Соединения к нейросетям из журнала ядра: их обрывы.</summary>
-    public AiTraffic? Captured { get; init; }
+    public AiTraffic? AiTraffic { get; init; }
 
     public AppSettings Settings { get; init; } = new();
 

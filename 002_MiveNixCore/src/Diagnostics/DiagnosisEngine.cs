@@ -175,7 +175,7 @@ public static class DiagnosisEngine
         {
             await Run("ai", async () =>
             {
-                var (breaks, through) = deps.Captured?.RecentBreaks(AiWindow) ?? (0, "");
+                var (breaks, through) = deps.AiTraffic?.RecentBreaks(AiWindow) ?? (0, "");
                 // Один домен на сервис: открывается ли он через туннель сейчас.
                 var services = AiTraffic.Domains.GroupBy(d => d.Service).Select(g => g.First()).ToList();
                 var reached = await Task.WhenAll(services.Select(s => GetAsync(deps.Port, $"https://{s.Domain}/", TunnelMs, ct))).ConfigureAwait(false);
