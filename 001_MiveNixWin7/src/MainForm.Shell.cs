@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private readonly AboutLine _aboutNet = new(".NET Framework");
     private readonly AboutLine _aboutAdmin = new("Права администратора");
 
-    private readonly MainForm.HeaderBar _header = new();
+    private readonly HeaderBar _header = new();
     private readonly BrandHeader _brand = new();
     private readonly StatusPill _pill = new();
     private readonly RoundButton _themeButton = new(Glyph.Contrast) { AccessibleName = "Тема оформления" };
@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private readonly ToolStripMenuItem _menuLight = new("Светлая");
     private readonly ToolStripMenuItem _menuDark = new("Тёмная");
     private readonly ContextMenuStrip _trayMenu = new();
-    private readonly MainForm.NavPanel _nav = new();
+    private readonly NavPanel _nav = new();
     private readonly NavItem _navHome = new(Glyph.Home, "Главная");
     private readonly NavItem _navServers = new(Glyph.Server, "Серверы");
     private readonly NavItem _navSubs = new(Glyph.Key, "Подписки");
