@@ -334,7 +334,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
         // With three or more profiles nothing is added and seeding is not marked, so it is tried
         // again on later runs.
-        if (settings.Profiles.Count >= 3) return;
+        if (settings.Profiles.Count >= SubscriptionProfiles.Max) return;
         // It becomes active only when it is the first profile, so it never displaces the user's
         // choice.
         var activate = settings.Profiles.Count == 0;
