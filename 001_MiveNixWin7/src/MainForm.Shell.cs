@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         _trayRelease = new ToolStripMenuItem("Выпустить интернет (защита от утечек)") { Visible = false };
         _trayRelease.Click += (_, _) => { AppLog.I("ui", "защита от утечек: выпустить интернет"); _supervisor.ReleaseGuardNow(); ShowToast("Интернет выпущен. Защита включится при следующем «Подключить»."); };
         _trayPause = new ToolStripMenuItem("Пустить на минуту (вход в Wi-Fi по порталу)") { Visible = false };
-        _trayPause.Click += (_, _) => { AppLog.I("ui", "защита от утечек: пауза на минуту"); _supervisor.Guard.Pause(60); };
+        _trayPause.Click += (_, _) => { AppLog.I("ui", "защита от утечек: пауза на минуту"); _supervisor.Guard.Pause(LeakGuardController.PauseSeconds); };
         _trayMenu.Items.AddRange(new ToolStripItem[] { openItem, _trayToggle, _trayRelease, _trayPause, new ToolStripSeparator(), exitItem });
         Ui.StyleMenu(_trayMenu);
         _tray = new NotifyIcon { Text = "MiveNix", Icon = IconFor(Theme.Shield), Visible = true, ContextMenuStrip = _trayMenu };
