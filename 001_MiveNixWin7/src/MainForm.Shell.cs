@@ -297,7 +297,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         _updates.Start(
             () => (bool)Invoke(() => (!Visible || WindowState == FormWindowState.Minimized) && (!_supervisor.IsRunning || UserIdle.Minutes() >= 10)),
             version => SafeInvoke(() => ApplyUpdateAndExitAsync(version,
-                $"автообновление: окно скрыто, " + (_supervisor.IsRunning ? $"компьютер не трогали {UserIdle.Minutes()} мин" : "VPN выключен"))));
+                "автообновление: окно скрыто, " + (_supervisor.IsRunning ? $"компьютер не трогали {UserIdle.Minutes()} мин" : "VPN выключен"))));
         _ = MaintenanceAsync();
 
         // Seeding comes last so it sees the final state of the store after any link import.
