@@ -25,13 +25,13 @@ namespace MiveNix.Win7
 
         private Box BuildSetup()
         {
-            var p = new Box { Gap = Ui.S(10) };
-            p.Controls.Add(_setupShield);
-            p.Controls.Add(new TextLine("Добавьте подписку", 16.5f, Tone.Text, false, true)
+            var page = new Box { Gap = Ui.S(10) };
+            page.Controls.Add(_setupShield);
+            page.Controls.Add(new TextLine("Добавьте подписку", 16.5f, Tone.Text, false, true)
             {
                 Align = System.Drawing.ContentAlignment.TopCenter,
             });
-            p.Controls.Add(new TextLine("Вставьте ссылку из бота. Больше ничего настраивать не нужно.", 10f, Tone.Muted)
+            page.Controls.Add(new TextLine("Вставьте ссылку из бота. Больше ничего настраивать не нужно.", 10f, Tone.Muted)
             {
                 Align = System.Drawing.ContentAlignment.TopCenter,
                 Margin = new Padding(0, 0, 0, S(10)),
@@ -51,15 +51,15 @@ namespace MiveNix.Win7
                 if (_url.Text.Trim().Length > 0) ImportFromLink(_url.Text.Trim());
             };
             card.Controls.Add(Row(paste, save));
-            p.Controls.Add(card);
+            page.Controls.Add(card);
 
             var steps = new Box { Gap = Ui.S(6), Padding = new Padding(S(6), S(8), 0, 0) };
             steps.Controls.Add(new TextLine("1   Откройте бота MiveNix и скопируйте ссылку подписки", 9.5f, Tone.Muted));
             steps.Controls.Add(new TextLine("2   Нажмите «Вставить» и «Сохранить»", 9.5f, Tone.Muted));
             steps.Controls.Add(new TextLine("3   На главной нажмите большую кнопку", 9.5f, Tone.Muted));
-            p.Controls.Add(steps);
-            p.Controls.Add(new MadeBy { Margin = new Padding(0, S(18), 0, 0) });
-            return p;
+            page.Controls.Add(steps);
+            page.Controls.Add(new MadeBy { Margin = new Padding(0, S(18), 0, 0) });
+            return page;
         }
 
         private Box BuildHome()
