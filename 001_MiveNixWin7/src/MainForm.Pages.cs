@@ -364,7 +364,7 @@ namespace MiveNix.Win7
                 case "home": case "subs": case "guide": case "services": case "settings":
                     // Content pages cascade their direct children. Null content yields an empty
                     // sequence rather than null.
-                    return (_host.Content != null ? _host.Content.Controls.Cast<Control>() : null) ?? Enumerable.Empty<Control>();
+                    return _host.Content?.Controls.Cast<Control>() ?? Enumerable.Empty<Control>();
                 default: return Enumerable.Empty<Control>();
             }
         }
