@@ -260,20 +260,20 @@ public sealed partial class MainForm : Form, IMessageFilter
     private void RenderServerCard()
     {
         var entries = _store.Current.Profile?.Entries ?? [];
-        var orphan = _supervisor.PinnedEntryTag;
+        var pinned = _supervisor.PinnedEntryTag;
         // A pinned tag that no longer exists in the current subscription is ignored, so the card
         // does not show an entry that has vanished.
-        if (orphan is not null && entries.All(e => e.Tag != orphan))
-            orphan = null;
+        if (pinned is not null && entries.All(e => e.Tag != pinned))
+            pinned = null;
         var running = _supervisor.Status is not ServiceStatus.Off;
         // While running, the live entry wins; when Off, only a valid pin is shown, otherwise
         // "Автоматически".
-        var tag = (running ? _supervisor.CurrentEntryTag : null) ?? orphan;
+        var tag = (running ? _supervisor.CurrentEntryTag : null) ?? pinned;
         var current = entries.FirstOrDefault(e => e.Tag == tag);
         _serverRow.Refresh(
             current is null ? "Автоматически" : EntryName(current),
             current is null ? $"Входов в подписке: {entries.Count} · выбор по задержке"
-            : orphan is not null ? "Закреплён вручную · " + Describe(current)
+            : pinned is not null ? "Закреплён вручную · " + Describe(current)
             : "Выбран автоматически · " + Describe(current));
         var delay = current is not null
             && Delays().TryGetValue(current.Tag, out var d) ? d : 0;
