@@ -352,9 +352,9 @@ public sealed partial class MainForm : Form, IMessageFilter
             // A ping of -1 means UDP that cannot be measured, a positive value is milliseconds,
             // and anything else (0 or below) means no answer. No ping record leaves the line
             // empty.
-            row.Extra = pings.TryGetValue(e.Tag, out var server)
-                ? server == -1 ? "UDP, не меряется"
-                : server > 0 ? $"до сервера {server} мс" : "сервер не отвечает" : "";
+            row.Extra = pings.TryGetValue(e.Tag, out var serverPing)
+                ? serverPing == -1 ? "UDP, не меряется"
+                : serverPing > 0 ? $"до сервера {serverPing} мс" : "сервер не отвечает" : "";
             row.Selected = pinned == e.Tag;
             row.Badge = e.Tag == current ? "сейчас" : "";
             row.BadgeColor = palette.Accent;
