@@ -567,7 +567,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         // text; the new one starts from the value currently shown.
         _progressTimer?.Stop();
         _progressTimer?.Dispose();
-        _progressTimer = Motion.Run(280, t =>
+        _progressTimer = Motion.Run(Motion.Large, t =>
         {
             _progressShown = from + (to - from) * t;
             _updateButton.Text = $"Скачивание {_progressShown * 100:0} %";
