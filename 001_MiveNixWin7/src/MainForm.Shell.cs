@@ -25,7 +25,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private readonly AboutLine _aboutNet = new(".NET Framework");
     private readonly AboutLine _aboutAdmin = new("Права администратора");
 
-    private readonly MainForm.HeaderBar _header = new();
+    private readonly HeaderBar _header = new();
     private readonly BrandHeader _brand = new();
     private readonly StatusPill _pill = new();
     private readonly RoundButton _themeButton = new(Glyph.Contrast) { AccessibleName = "Тема оформления" };
@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form, IMessageFilter
     private readonly ToolStripMenuItem _menuLight = new("Светлая");
     private readonly ToolStripMenuItem _menuDark = new("Тёмная");
     private readonly ContextMenuStrip _trayMenu = new();
-    private readonly MainForm.NavPanel _nav = new();
+    private readonly NavPanel _nav = new();
     private readonly NavItem _navHome = new(Glyph.Home, "Главная");
     private readonly NavItem _navServers = new(Glyph.Server, "Серверы");
     private readonly NavItem _navSubs = new(Glyph.Key, "Подписки");
@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         _trayRelease = new ToolStripMenuItem("Выпустить интернет (защита от утечек)") { Visible = false };
         _trayRelease.Click += (_, _) => { AppLog.I("ui", "защита от утечек: выпустить интернет"); _supervisor.ReleaseGuardNow(); ShowToast("Интернет выпущен. Защита включится при следующем «Подключить»."); };
         _trayPause = new ToolStripMenuItem("Пустить на минуту (вход в Wi-Fi по порталу)") { Visible = false };
-        _trayPause.Click += (_, _) => { AppLog.I("ui", "защита от утечек: пауза на минуту"); _supervisor.Guard.Pause(60); };
+        _trayPause.Click += (_, _) => { AppLog.I("ui", "защита от утечек: пауза на минуту"); _supervisor.Guard.Pause(LeakGuardController.PauseSeconds); };
         _trayMenu.Items.AddRange(new ToolStripItem[] { openItem, _trayToggle, _trayRelease, _trayPause, new ToolStripSeparator(), exitItem });
         Ui.StyleMenu(_trayMenu);
         _tray = new NotifyIcon { Text = "MiveNix", Icon = IconFor(Theme.Shield), Visible = true, ContextMenuStrip = _trayMenu };
@@ -297,7 +297,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         _updates.Start(
             () => (bool)Invoke(() => (!Visible || WindowState == FormWindowState.Minimized) && (!_supervisor.IsRunning || UserIdle.Minutes() >= 10)),
             version => SafeInvoke(() => ApplyUpdateAndExitAsync(version,
-                $"автообновление: окно скрыто, " + (_supervisor.IsRunning ? $"компьютер не трогали {UserIdle.Minutes()} мин" : "VPN выключен"))));
+                "автообновление: окно скрыто, " + (_supervisor.IsRunning ? $"компьютер не трогали {UserIdle.Minutes()} мин" : "VPN выключен"))));
         _ = MaintenanceAsync();
 
         // Seeding comes last so it sees the final state of the store after any link import.
@@ -334,7 +334,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
         // With three or more profiles nothing is added and seeding is not marked, so it is tried
         // again on later runs.
-        if (settings.Profiles.Count >= 3) return;
+        if (settings.Profiles.Count >= SubscriptionProfiles.Max) return;
         // It becomes active only when it is the first profile, so it never displaces the user's
         // choice.
         var activate = settings.Profiles.Count == 0;
