@@ -49,7 +49,7 @@ public sealed class DpiBypass
     /// <summary>
     /// The cap applies to the total stored verdicts, not to each network separately.
     /// </summary>
-    private const int KeepPerNetwork = 24;
+    private const int MaxVerdicts = 24;
     private readonly string _dataDir;
     private readonly Func<DpiCheck, DpiFragment, double, int, DpiCheckResult>? _runner;
     private readonly object _gate = new();
@@ -278,7 +278,7 @@ public sealed class DpiBypass
                 _verdictFile.Verdicts[Key(network, kind)] = verdict;
                 // Only the 24 newest verdicts are kept across all network and core pairs, counted
                 // by CheckedAt. The one just added is the newest, so it always survives.
-                foreach (var old in _verdictFile.Verdicts.OrderByDescending(c => c.Value.CheckedAt).Skip(KeepPerNetwork).Select(c => c.Key).ToList())
+                foreach (var old in _verdictFile.Verdicts.OrderByDescending(c => c.Value.CheckedAt).Skip(MaxVerdicts).Select(c => c.Key).ToList())
                     _verdictFile.Verdicts.Remove(old);
                 // Saving happens under the lock, so the file always matches the in-memory
                 // dictionary.
