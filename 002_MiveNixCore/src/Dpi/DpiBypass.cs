@@ -420,7 +420,7 @@ public sealed class DpiBypass
             // Services later in the module order are the first to be cut.
             if (budget < 500)
             {
-                Step($"{service.Id} · {label} · {target}: не проверено, бюджет подбора {25} с исчерпан");
+                Step($"{service.Id} · {label} · {target}: не проверено, бюджет подбора 25 с исчерпан");
                 return (false, "бюджет подбора исчерпан");
             }
             // The first failed check ends the strategy. Later checks are not run.
