@@ -17,7 +17,7 @@ public sealed class DpiVerdictFile
 {
 
     /// <summary>
-    /// Keyed by service; the key format is set by the writers of this file.
+    /// Keyed by network and core, as "network|core".
     /// </summary>
     public Dictionary<string, DpiVerdict> Verdicts { get; set; } = new();
 
