@@ -61,15 +61,15 @@ public sealed class DirectNet
             ProviderDns = Array.Empty<IPAddress>();
             return;
         }
-        var pr = nic.GetIPProperties();
-        try { Index4 = pr.GetIPv4Properties()?.Index ?? 0; } catch { }
-        try { Index6 = pr.GetIPv6Properties()?.Index ?? 0; } catch { }
-        Local4 = pr.UnicastAddresses.Select(x => x.Address)
+        var properties = nic.GetIPProperties();
+        try { Index4 = properties.GetIPv4Properties()?.Index ?? 0; } catch { }
+        try { Index6 = properties.GetIPv6Properties()?.Index ?? 0; } catch { }
+        Local4 = properties.UnicastAddresses.Select(x => x.Address)
             .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
-        Gateway4 = pr.GatewayAddresses.Select(g => g.Address)
+        Gateway4 = properties.GatewayAddresses.Select(g => g.Address)
             .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork
                 && !a.Equals(IPAddress.Any));
-        ProviderDns = pr.DnsAddresses
+        ProviderDns = properties.DnsAddresses
             .Where(a => a.AddressFamily == AddressFamily.InterNetwork
                 || a.AddressFamily == AddressFamily.InterNetworkV6
                     && !a.IsIPv6SiteLocal
@@ -87,7 +87,7 @@ public sealed class DirectNet
         if (!bind)
             return new DirectNet(null);
 
-        var oct = Planner.ServerPing.PhysicalInterfaceIndex();
+        var index = Planner.ServerPing.PhysicalInterfaceIndex();
         NetworkInterface? nic = null;
         try
         {
@@ -95,7 +95,7 @@ public sealed class DirectNet
             {
                 try
                 {
-                    return oct != 0 && x.GetIPProperties().GetIPv4Properties()?.Index == oct;
+                    return index != 0 && x.GetIPProperties().GetIPv4Properties()?.Index == index;
                 }
                 catch
                 {
