@@ -54,8 +54,8 @@ public static class Icmp {
         if (handle == IntPtr.Zero || handle == new IntPtr(-1))
             return new Echo(Outcome.Error, null, 0, (uint)Runtime::Marshal.GetLastWin32Error());
         // For a 32-byte probe this reserves 64 + 32 + 8 + 1024 = 1128 bytes.
-        var buffer = 64 + size + 8 + 1024;   // Windows wants room for at least one error ICMP
-        var replyBuf = Runtime::Marshal.AllocHGlobal(buffer);
+        var replySize = 64 + size + 8 + 1024;   // Windows wants room for at least one error ICMP
+        var replyBuf = Runtime::Marshal.AllocHGlobal(replySize);
         try {
             var data = new byte[size];
             // The payload repeats the 23 letters 'a' through 'w'.
@@ -70,7 +70,7 @@ public static class Icmp {
 
             var sw = Stopwatch.StartNew();
             var ret = IcmpSendEcho2Ex(handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
-                                      src, dst, data, (ushort)size, ref opt, replyBuf, (uint)buffer, (uint)timeoutMillis);
+                                      src, dst, data, (ushort)size, ref opt, replyBuf, (uint)replySize, (uint)timeoutMillis);
             // Used when the call fails and there is no reply time to read. Floored at 1 ms.
             var fallback = Math.Max(1, (int)sw.ElapsedMilliseconds);
 
