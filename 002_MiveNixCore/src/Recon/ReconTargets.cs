@@ -22,7 +22,7 @@ public static class ReconTargets {
     public const string Url = "https://recon.example/dl/recon.json";
     public const int Max = 60;
 
-    const string File = "recon-targets.json";
+    const string FileName = "recon-targets.json";
 
     public static ReconTargetsFile Parse(string text, string publicKey = "BHlrx24bboeG9LmKdjhKclumknsMRQdn2TMeuVwkgJjj752UmIKjO31REMNMFER09aZp2Mdob/NQx4ckfmds/Ss=") {
         var env = JsonSerializer.Deserialize<SignedIndex>(text) ?? throw new InvalidDataException("пустой файл целей разведки");
@@ -72,7 +72,7 @@ public static class ReconTargets {
         return result;
     }
 
-    static string FilePath(string dataDir) => Path.Combine(dataDir, File);
+    static string FilePath(string dataDir) => Path.Combine(dataDir, FileName);
 
     // тихо: в offline-сборке сети нет, и это нормально. Не обломается - проверка подписи не
     // пропустит то, что подписано другим ключом.
@@ -90,7 +90,7 @@ public static class ReconTargets {
             // leaves the previous file untouched.
             var file = Parse(text);
             Directory.CreateDirectory(dataDir);
-            System.IO.File.WriteAllText(FilePath(dataDir), text);
+            File.WriteAllText(FilePath(dataDir), text);
             AppLog.I("recon", $"цели с сервера обновлены: {file.Targets!.Count} ({file.Issued})");
         }
         catch (CryptographicException ex) { AppLog.W("recon", "цели с сервера отброшены: " + ex.Message); }
@@ -104,10 +104,10 @@ public static class ReconTargets {
     {
         try {
             var path = FilePath(dataDir);
-            if (!System.IO.File.Exists(path)) return (new List<ReconTarget>(), "");
+            if (!File.Exists(path)) return (new List<ReconTarget>(), "");
             // The saved file is verified again on every load, so a copy edited on disk is rejected
             // the same way as a bad download.
-            var file = Parse(System.IO.File.ReadAllText(path));
+            var file = Parse(File.ReadAllText(path));
             return (ToTargets(file), file.Issued ?? "");
         }
         catch { return (new List<ReconTarget>(), ""); }   // файл битый - не повод ломать разведку
