@@ -11,7 +11,7 @@ public sealed record ReconTarget(
     string? SniName = null,
     ProbeKind Kind = ProbeKind.Tls,
     string Path = "/",
-    int Bytes = 262_144,
+    int Bytes = ReconPlan.DownloadBytes,
     int Samples = 0,
     bool Ipv6 = false)
 {

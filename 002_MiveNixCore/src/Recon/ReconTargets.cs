@@ -67,7 +67,7 @@ public static class ReconTargets {
             result.Add(new ReconTarget(g, e.Label.Length > 80 ? e.Label.Substring(0, 80) : e.Label, e.Host, e.Port,
                                        string.IsNullOrWhiteSpace(e.Sni) ? null : e.Sni, kind,
                                        string.IsNullOrEmpty(e.Path) ? "/" : e.Path,
-                                       Math.Min(Math.Max(e.Bytes, 1024), 262144), 0));
+                                       Math.Min(Math.Max(e.Bytes, 1024), ReconPlan.DownloadBytes), 0));
         }
         return result;
     }
