@@ -131,8 +131,8 @@ public static class ReconPlan
     public static List<ReconTarget> Build(string ourHost, IReadOnlyList<Entry> entries, IReadOnlyList<(string Label, string Host)> infraHosts,
         string providerDns = "", IReadOnlyList<ReconTarget>? extra = null)
     {
-        // The list is in insertion order, and nothing here sorts or deduplicates it except the
-        // entries loop at the end.
+        // The list is in insertion order, and nothing here sorts or deduplicates it except
+        // Distinct on infraHosts and the entries loop at the end.
         var targets = new List<ReconTarget>();
 
         foreach (var h in Ru) targets.Add(new ReconTarget(ReconGroup.Ru, h, h, 443, null, ProbeKind.Tls, "/", DownloadBytes));
@@ -153,8 +153,8 @@ public static class ReconPlan
         targets.Add(new ReconTarget(ReconGroup.Ping, "DNS Google 8.8.8.8, ICMP", "8.8.8.8", 443, null, ProbeKind.PingIcmp, "/", DownloadBytes, PingSamples));
         targets.Add(new ReconTarget(ReconGroup.Ping, "Яндекс, TCP (для сравнения)", "ya.ru", 443, null, ProbeKind.PingTcp, "/", DownloadBytes, PingSamples));
         targets.Add(new ReconTarget(ReconGroup.Ping, "Яндекс, ICMP (для сравнения)", "ya.ru", 443, null, ProbeKind.PingIcmp, "/", DownloadBytes, PingSamples));
-        targets.Add(new ReconTarget(ReconGroup.Ping, $"наш сервер в РФ, TCP", ourHost, 443, null, ProbeKind.PingTcp, "/", DownloadBytes, PingSamples));
-        targets.Add(new ReconTarget(ReconGroup.Ping, $"наш сервер в РФ, ICMP", ourHost, 443, null, ProbeKind.PingIcmp, "/", DownloadBytes, PingSamples));
+        targets.Add(new ReconTarget(ReconGroup.Ping, "наш сервер в РФ, TCP", ourHost, 443, null, ProbeKind.PingTcp, "/", DownloadBytes, PingSamples));
+        targets.Add(new ReconTarget(ReconGroup.Ping, "наш сервер в РФ, ICMP", ourHost, 443, null, ProbeKind.PingIcmp, "/", DownloadBytes, PingSamples));
 
         foreach (var (label, host) in TraceTargets(ourHost))
             targets.Add(new ReconTarget(ReconGroup.Trace, label, host, 443, null, ProbeKind.Trace, "/", DownloadBytes));
@@ -224,7 +224,7 @@ public static class ReconPlan
         targets.Add(new ReconTarget(ReconGroup.Download, "наш сервер в РФ", ourHost, 443, null, ProbeKind.Download, "/dl/MiveNix-android.apk", DownloadBytes));
         targets.Add(new ReconTarget(ReconGroup.Download, "Selectel", "speedtest.selectel.ru", 443, null, ProbeKind.Download, "/100MB", DownloadBytes));
         // The query asks for exactly DownloadBytes, so a 262144-byte body is requested.
-        targets.Add(new ReconTarget(ReconGroup.Download, $"Cloudflare", "speed.cloudflare.com", 443, null, ProbeKind.Download, $"/__down?bytes={DownloadBytes}", DownloadBytes));
+        targets.Add(new ReconTarget(ReconGroup.Download, "Cloudflare", "speed.cloudflare.com", 443, null, ProbeKind.Download, $"/__down?bytes={DownloadBytes}", DownloadBytes));
         targets.Add(new ReconTarget(ReconGroup.Download, "Hetzner", "nbg1-speed.hetzner.com", 443, null, ProbeKind.Download, "/100MB.bin", DownloadBytes));
         targets.Add(new ReconTarget(ReconGroup.Download, "Vultr", "fra-de-ping.vultr.com", 443, null, ProbeKind.Download, "/vultr.com.100MB.bin", DownloadBytes));
         targets.Add(new ReconTarget(ReconGroup.Download, "OVH", "proof.ovh.net", 443, null, ProbeKind.Download, "/files/10Mb.dat", DownloadBytes));
