@@ -199,7 +199,7 @@ public static class ReconRules
 
     public static List<string> Loopholes(IReadOnlyList<ProbeResult> results, NetMode mode)
     {
-        var c = new List<string>();
+        var loopholes = new List<string>();
         ProbeResult? Get(string label) =>
             results.FirstOrDefault(r => r.Target.Group == ReconGroup.Data && r.Target.Label == label);
         bool blocked = mode is NetMode.Whitelist or NetMode.Heavy;
@@ -218,11 +218,11 @@ public static class ReconRules
         if (blocked)
         {
             if (throughNet.Count > 0)
-                c.Add("вход ставить в сети, куда идут данные: " + string.Join(", ", throughNet)
+                loopholes.Add("вход ставить в сети, куда идут данные: " + string.Join(", ", throughNet)
                     + ". Пропускают отдельные адреса, а не провайдера целиком: адрес своей"
                     + " машины проверить разведкой (цель с сервера)");
             else if (results.Any(r => r.Target.Group == ReconGroup.Data))
-                c.Add("данные не идут ни в одну проверенную сеть, кроме эталона: нужна машина"
+                loopholes.Add("данные не идут ни в одну проверенную сеть, кроме эталона: нужна машина"
                     + " в сети, которой нет в списке");
         }
 
@@ -232,20 +232,20 @@ public static class ReconRules
         // When every port is silent, the address itself is cut. The protocol hint fires only when
         // some port answers while the TLS data to that server does not move.
         if (ports.Count > 0 && !ports.Any(Passed))
-            c.Add("наш сервер в РФ отрезан по адресу: ни один порт не отвечает, смена порта или протокола не поможет");
+            loopholes.Add("наш сервер в РФ отрезан по адресу: ни один порт не отвечает, смена порта или протокола не поможет");
         else if (ruHost != null && !Answered(ruHost) && ports.Any(Passed))
-            c.Add("до нашего сервера пакеты доходят (порты "
+            loopholes.Add("до нашего сервера пакеты доходят (порты "
                   + string.Join(", ", ports.Where(Passed).Select(r => r.Target.Port))
                   + "), а данные по TLS стоят: режут по протоколу, пробовать другие порты и маскировку");
 
         var asVk = Get("наш сервер под именем vk.com");
         if (asVk != null && Answered(asVk) && ruHost != null && !Answered(ruHost))
-            c.Add("под белым именем (vk.com) данные к нашему серверу идут, под своим — нет:"
+            loopholes.Add("под белым именем (vk.com) данные к нашему серверу идут, под своим — нет:"
                   + " маскировка под белый сайт работает");
 
         var caught = SpoofCaught(results);
         if (caught.Count > 0)
-            c.Add("подмену имени на белое ловят (" + string.Join(", ", caught)
+            loopholes.Add("подмену имени на белое ловят (" + string.Join(", ", caught)
                   + "): Reality с чужим белым именем на таком адресе не пройдёт");
 
         foreach (var plain in results.Where(r => r.Target.Group == ReconGroup.Data
@@ -256,19 +256,19 @@ public static class ReconRules
             var label = plain.Target.Label.Substring(0, plain.Target.Label.Length - " по HTTP".Length);
             var tls = Get(label);
             if (tls != null && !Answered(tls))
-                c.Add("в " + label + " голый HTTP проходит, а HTTPS стоит: режут TLS, транспорт без TLS пройдёт");
+                loopholes.Add("в " + label + " голый HTTP проходит, а HTTPS стоит: режут TLS, транспорт без TLS пройдёт");
         }
 
         var quic443 = results.FirstOrDefault(r => r.Target.Group == ReconGroup.Udp && r.Target.Label == "QUIC наш сервер в РФ");
         // ?.Ok == true is false both when the probe is missing and when it failed.
         if (quic443?.Ok == true && ruHost != null && !Answered(ruHost))
-            c.Add("QUIC (UDP 443) до нашего сервера проходит, а TCP с данными нет:"
+            loopholes.Add("QUIC (UDP 443) до нашего сервера проходит, а TCP с данными нет:"
                   + " вход на QUIC или Hysteria");
 
         var yandexCloud = results.Where(r => r.Target.Group == ReconGroup.Routes && r.Ok
             && r.Target.Label.StartsWith("Yandex", StringComparison.Ordinal)).Select(r => r.Target.Label).ToList();
         if (blocked && yandexCloud.Count > 0)
-            c.Add("открыты службы Yandex Cloud (" + string.Join(", ", yandexCloud) + "): прокси через"
+            loopholes.Add("открыты службы Yandex Cloud (" + string.Join(", ", yandexCloud) + "): прокси через"
                   + " функции или шлюз API Яндекса возможен без своей машины");
 
         var dns = results.Where(r => r.Target.Group == ReconGroup.Udp
@@ -276,7 +276,7 @@ public static class ReconRules
         // DNS resolvers and port 853 are listed only when the results are mixed. When all answer
         // or all stay silent, the line adds nothing.
         if (dns.Any(d => !d.Ok) && dns.Any(d => d.Ok))
-            c.Add("DNS отвечают: " + string.Join(", ", dns.Where(d => d.Ok).Select(d => d.Target.Label))
+            loopholes.Add("DNS отвечают: " + string.Join(", ", dns.Where(d => d.Ok).Select(d => d.Target.Label))
                   + "; молчат: " + string.Join(", ", dns.Where(d => !d.Ok).Select(d => d.Target.Label)));
 
         var clientUp = Get("отдача в Cloudflare");
@@ -284,10 +284,10 @@ public static class ReconRules
         // Upload only needs Ok, because a small upload is enough. Download must move a sensible
         // volume.
         if (clientUp?.Ok == true && clientDown != null && !Answered(clientDown))
-            c.Add("отдача наружу идёт, а приём душат");
+            loopholes.Add("отдача наружу идёт, а приём душат");
 
         if (Squeezed(results))
-            c.Add("зарубежное не рубят, а душат: рукопожатие секунды, данные по капле");
+            loopholes.Add("зарубежное не рубят, а душат: рукопожатие секунды, данные по капле");
 
         // Non-download candidates pass on Ok alone. Download candidates must also move a sensible
         // volume.
@@ -295,8 +295,8 @@ public static class ReconRules
                                            && (r.Target.Kind != ProbeKind.Download || Answered(r)))
             .Select(r => r.Target.Label).ToList();
         if (choosable.Count > 0)
-            c.Add("кандидаты с сервера, которые здесь работают: " + string.Join(", ", choosable));
-        return c;
+            loopholes.Add("кандидаты с сервера, которые здесь работают: " + string.Join(", ", choosable));
+        return loopholes;
     }
 
     /// <summary>Куда данные после рукопожатия идут ощутимым объёмом, а где стоят.</summary>
