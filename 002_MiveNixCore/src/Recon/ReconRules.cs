@@ -383,20 +383,20 @@ public static class ReconRules
         // In Normal mode the filter is not determined at all. NoNet still goes through the checks
         // below.
         if (mode == NetMode.Normal) return FilterKind.None;
-        var mine = results.Where(r => r.Target.Group == ReconGroup.Sni).ToList();
+        var sniProbes = results.Where(r => r.Target.Group == ReconGroup.Sni).ToList();
         // With no SNI probes at all, nothing can be said about the filter. This is decided before
         // the host checks, so an empty set never turns into ByIp.
-        if (mine.Count == 0) return FilterKind.Unclear;
+        if (sniProbes.Count == 0) return FilterKind.Unclear;
         var hosts = new[] { "наш сервер в РФ", "Google", "Hetzner" };
         // By name: some white name gets through while the host's own name explicitly fails. Null
         // results for missing probes never satisfy either side.
         var byName = hosts.Any(host =>
-            (Pair(mine, host, "vk.com") == true || Pair(mine, host, "gosuslugi.ru") == true)
-            && Pair(mine, host, "своё") == false);
+            (Pair(sniProbes, host, "vk.com") == true || Pair(sniProbes, host, "gosuslugi.ru") == true)
+            && Pair(sniProbes, host, "своё") == false);
         // By address: no probe to any of the listed hosts reached it under any name. If no probes
         // exist for a host, All still holds for that host.
         var byAddr = hosts.All(host =>
-            !mine.Any(r => r.Target.Label.StartsWith(host + ",", StringComparison.Ordinal) && r.Reached));
+            !sniProbes.Any(r => r.Target.Label.StartsWith(host + ",", StringComparison.Ordinal) && r.Reached));
         return byName && byAddr ? FilterKind.BySniAndIp
             : byName ? FilterKind.BySni
             : byAddr ? FilterKind.ByIp
