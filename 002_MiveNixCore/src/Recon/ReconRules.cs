@@ -343,7 +343,7 @@ public static class ReconRules
         // On an even count this takes the upper middle element. For 4 samples it is index 2, not
         // the mean of the two middle values. Zero or negative Millis values are dropped earlier,
         // so failed timings do not pull the median down.
-        return ok.Count == 0 ? (int?)null : ok[ok.Count / 2];
+        return ok.Count == 0 ? null : ok[ok.Count / 2];
     }
 
     /// <summary>Зарубежное: «рубят» или «душат»? Душат, когда рукопожатие с зарубежным
