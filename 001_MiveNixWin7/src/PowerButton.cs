@@ -186,8 +186,8 @@ namespace MiveNix.Win7 {
             // later, also finishes.
             if (_wave >= 0) { _wave += dt; if (_wave > WaveSeconds + WaveGap) _wave = -1; }
             _shake = Advance(_shake, dt, ShakeSeconds);
-            _pop = Advance(_pop, dt, .42);
-            _exhale = Advance(_exhale, dt, .36);
+            _pop = Advance(_pop, dt, PopSeconds);
+            _exhale = Advance(_exhale, dt, ExhaleSeconds);
             // The icon moves 1 / IconSeconds per second, so a full swap takes .35 s.
             _icon = _icon < _iconTarget ? Math.Min(_iconTarget, _icon + dt / IconSeconds)
                   : Math.Max(_iconTarget, _icon - dt / IconSeconds);
