@@ -97,8 +97,8 @@ namespace MiveNix.Win7 {
                 _colorT = 0;
             }
 
-            bool fist = state is OrbState.Connecting or OrbState.Reconnecting or OrbState.Exiting;
-            _iconTarget = fist ? 1 : 0;
+            bool showShield = state is OrbState.Connecting or OrbState.Reconnecting or OrbState.Exiting;
+            _iconTarget = showShield ? 1 : 0;
             // Without UI effects the icon swaps at once, but colours still blend over
             // ColorSeconds.
             if (_first || !Motion) _icon = _iconTarget;
@@ -312,14 +312,14 @@ namespace MiveNix.Win7 {
                 // the shield arrives, then the check is written into it
                 double open = .7 + .3 * MiveNix.Win7.Motion.Ease((float)on);
                 RectangleF shield = Scale(tile, open);
-                Color colour2 = Color.FromArgb((int)(255 * on), Color.White);
+                Color shieldColour = Color.FromArgb((int)(255 * on), Color.White);
                 // The outline completes at 70% of DrawSeconds (.49 s); the check runs from 55% to
                 // 100% (.385 to .7 s), so they overlap.
                 float grow = _draw >= 0 ? MiveNix.Win7.Motion.Ease((float)Math.Min(1, _draw / (DrawSeconds * .7))) : 1;
                 float mark = _draw >= 0 ? (float)Math.Max(0, Math.Min(1, (_draw / DrawSeconds - .55) / .45)) : 1;
-                Theme.DrawShield(g, shield, colour2, grow);
+                Theme.DrawShield(g, shield, shieldColour, grow);
                 if (mark > .01f) Icons.Draw(g, Glyph.Check, Scale(shield, .62),
-                    Color.FromArgb((int)(colour2.A * mark), Color.White));
+                    Color.FromArgb((int)(shieldColour.A * mark), Color.White));
             }
 
             // The label sits in a band from 56% to 82% of the ball height.
