@@ -106,7 +106,7 @@ namespace MiveNix.Win7 {
                 Region = new Region(path);
             Visible = true;
             if (rise) {
-                Motion.Run(280, t => Top = top + (int)Math.Round(Ui.S(14) * (1 - t)));
+                Motion.Run(Motion.Large, t => Top = top + (int)Math.Round(Ui.S(14) * (1 - t)));
             }
             BringToFront();
             Invalidate();
