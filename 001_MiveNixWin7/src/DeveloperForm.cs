@@ -118,7 +118,7 @@ namespace MiveNix.Win7
             _proxy.TextChanged += delegate { UpdateSummary(); };
             UpdateSummary();
             Theme.Paint(this);
-            Motion.FadeIn(this, 200);
+            Motion.FadeIn(this, Motion.Normal);
         }
 
         public bool Sensitive { get { return _sensitive.Checked; } }

@@ -181,7 +181,7 @@ namespace MiveNix.Win7
             // Built once before the fade so the first frame already has content.
             Render(slide: false);
             Theme.Paint(this);
-            Motion.FadeIn(this, 200);
+            Motion.FadeIn(this, Motion.Normal);
         }
 
         /// <summary>
