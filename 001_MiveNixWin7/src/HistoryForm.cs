@@ -25,11 +25,11 @@ namespace MiveNix.Win7
 
         readonly VersionHistory _history = VersionHistory.Current;
         readonly HashSet<HistoryPlatform> _platforms = new HashSet<HistoryPlatform> { Own };
-        readonly HashSet<HistoryKind> _kinds = new HashSet<HistoryKind>(VersionHistory.AllKinds);
         /// <summary>
         /// The set starts full; the intro paragraph and IsDefault treat a count of 3 as "every kind
         /// shown".
         /// </summary>
+        readonly HashSet<HistoryKind> _kinds = new HashSet<HistoryKind>(VersionHistory.AllKinds);
         readonly HashSet<string> _expanded = new HashSet<string>();
         bool _showCommits = true;
         /// <summary>
