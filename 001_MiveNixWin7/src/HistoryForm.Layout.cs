@@ -295,13 +295,12 @@ namespace MiveNix.Win7
 
         internal static Color PlatformColor(HistoryPlatform p)
         {
-            Color c = p switch
+            return p switch
             {
                 HistoryPlatform.Linux => Theme.Current.Good,
                 HistoryPlatform.Win7 => Theme.Current.IsDark ? ColorTranslator.FromHtml("#A371F7") : ColorTranslator.FromHtml("#8250DF"),
                 _ => Theme.Current.Accent,
             };
-            return c;
         }
 
         static Color KindColor(HistoryKind k)
