@@ -667,7 +667,7 @@ namespace MiveNix.Win7
                 int w = width - x - S(18);
                 int y = S(14);
 
-                var chips = _releases.Select(r => ((string)($"{VersionHistory.PlatformName(r.Platform)} {r.Version}"), PlatformColor(r.Platform))).ToList();
+                var chips = _releases.Select(r => ($"{VersionHistory.PlatformName(r.Platform)} {r.Version}", PlatformColor(r.Platform))).ToList();
                 if (chips.Count == 0)
                 {
                     chips.Add(("Ещё не в выпуске", P.Muted));
