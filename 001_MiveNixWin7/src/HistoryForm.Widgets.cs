@@ -489,8 +489,8 @@ namespace MiveNix.Win7
                 }
 
                 // On a wide card the tags must stop before the counters plus an 8 px gap.
-                int gap = stacked ? right : right - counts - S(8);
-                int tagsW = gap - tagsX;
+                int tagsEnd = stacked ? right : right - counts - S(8);
+                int tagsW = tagsEnd - tagsX;
                 // Width is kept at least 80 so tags still lay out when space runs short.
                 int tagsH = Chips(g, tagsChips, tagsX, top + (vh - S(22)) / 2, Math.Max(S(80), tagsW), draw);
 
