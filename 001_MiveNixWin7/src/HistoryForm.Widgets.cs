@@ -316,7 +316,7 @@ namespace MiveNix.Win7
         sealed class ReleaseCard : RailCard
         {
             readonly HistoryForm _owner;
-            readonly HistoryRelease _r;
+            readonly HistoryRelease _release;
             readonly bool _latest;
             readonly bool _current;
             bool _open;
@@ -330,7 +330,7 @@ namespace MiveNix.Win7
             public ReleaseCard(HistoryForm owner, HistoryRelease release, bool latest, bool current, bool open, bool first, bool last)
             {
                 _owner = owner;
-                _r = release;
+                _release = release;
                 _latest = latest;
                 _current = current;
                 _open = open;
@@ -414,7 +414,7 @@ namespace MiveNix.Win7
 
             IEnumerable<(string text, Color color)> Tags()
             {
-                yield return (VersionHistory.PlatformName(_r.Platform), PlatformColor(_r.Platform));
+                yield return (VersionHistory.PlatformName(_release.Platform), PlatformColor(_release.Platform));
                 if (_current)
                 {
                     yield return ("эта версия", P.Accent);
@@ -423,14 +423,14 @@ namespace MiveNix.Win7
 
             IEnumerable<(int count, Color color)> Counts()
             {
-                foreach (HistorySection section in _owner.Sections(_r))
+                foreach (HistorySection section in _owner.Sections(_release))
                 {
                     // Counts only top-level items (level 0), not nested sub-points.
                     yield return (section.Items.Count(i => i.Level == 0), KindColor(section.Kind));
                 }
-                if (_owner._showCommits && _r.Commits.Count > 0)
+                if (_owner._showCommits && _release.Commits.Count > 0)
                 {
-                    yield return (_r.Commits.Count, P.Muted);
+                    yield return (_release.Commits.Count, P.Muted);
                 }
             }
 
@@ -474,10 +474,10 @@ namespace MiveNix.Win7
                     counts += S(12) + TextWidth(g, n.ToString(), countFont) + S(10);
                 }
 
-                int versionW = TextWidth(g, _r.Version, headFont);
+                int versionW = TextWidth(g, _release.Version, headFont);
                 if (draw)
                 {
-                    Ui.Text(g, _r.Version, headFont, new Rectangle(x, top, versionW + 2, vh), P.Text, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+                    Ui.Text(g, _release.Version, headFont, new Rectangle(x, top, versionW + 2, vh), P.Text, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
                 }
 
                 int tagsX = x + versionW + S(10);
@@ -485,7 +485,7 @@ namespace MiveNix.Win7
                 // Only the first card in the list shows the date.
                 if (_latest)
                 {
-                    tagsChips.Add((VersionHistory.FormatDate(_r.Date), P.Muted));
+                    tagsChips.Add((VersionHistory.FormatDate(_release.Date), P.Muted));
                 }
 
                 // On a wide card the tags must stop before the counters plus an 8 px gap.
@@ -534,13 +534,13 @@ namespace MiveNix.Win7
 
                 // The intro is shown only when all three kinds are on, which matches the rule in
                 // Releases().
-                if (_r.Intro.Length > 0 && _owner._kinds.Count == 3)
+                if (_release.Intro.Length > 0 && _owner._kinds.Count == 3)
                 {
-                    y += Wrapped(g, _r.Intro, Ui.Font(9.5f), x, y, w, P.Muted, draw) + S(12);
+                    y += Wrapped(g, _release.Intro, Ui.Font(9.5f), x, y, w, P.Muted, draw) + S(12);
                 }
 
                 bool first = true;
-                foreach (HistorySection section in _owner.Sections(_r))
+                foreach (HistorySection section in _owner.Sections(_release))
                 {
                     if (!first)
                     {
@@ -555,14 +555,14 @@ namespace MiveNix.Win7
                     }
                 }
 
-                if (_owner._showCommits && _r.Commits.Count > 0)
+                if (_owner._showCommits && _release.Commits.Count > 0)
                 {
                     if (!first)
                     {
                         y += S(8);
                     }
-                    y += Header(g, $"Коммиты · {_r.Commits.Count}", P.Muted, x, y, draw) + S(6);
-                    foreach (HistoryCommit commit in _r.Commits)
+                    y += Header(g, $"Коммиты · {_release.Commits.Count}", P.Muted, x, y, draw) + S(6);
+                    foreach (HistoryCommit commit in _release.Commits)
                     {
                         y += Bullet(g, commit.Text, 0, x, y, w, P.Muted, draw);
                     }
