@@ -172,7 +172,7 @@ internal sealed class CompanionPanel : Pressable
         Ui.Text(g, header, HeaderFont, new Rectangle(Painted.S(12), Painted.S(6), Width - Painted.S(24), HeaderHeight), Painted.P.Muted, TextFormatFlags.SingleLine);
 
         var rows = Rows(Width);
-        var caption = TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
+        var singleLine = TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
         var wrapped = TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak;
         for (int i = 0; i < rows.Count; i++)
         {
@@ -216,12 +216,12 @@ internal sealed class CompanionPanel : Pressable
             int titleY = rc.Y + Painted.S(8);
             // The route label is vertically centred on the title's line height. The extra 2 px of
             // width keeps the last glyph from being clipped into the ellipsis.
-            Ui.Text(g, route, CaptionFont, new Rectangle(right - routeWidth - 2, titleY + (titleHeight - Ui.Measure("Ag", CaptionFont).Height) / 2, routeWidth + 2, titleHeight), routeColour, caption);
+            Ui.Text(g, route, CaptionFont, new Rectangle(right - routeWidth - 2, titleY + (titleHeight - Ui.Measure("Ag", CaptionFont).Height) / 2, routeWidth + 2, titleHeight), routeColour, singleLine);
 
             // The title takes whatever width is left of the route label, but never less than 40
             // px, even if that means overlapping it on very narrow panels.
             int titleWidth = System.Math.Max(Painted.S(40), right - routeWidth - Painted.S(12) - (rc.X + Painted.S(8)));
-            Ui.Text(g, line.Title, TitleFont, new Rectangle(rc.X + Painted.S(8), titleY, titleWidth, titleHeight), disabled ? Painted.P.Muted : Painted.P.Text, caption);
+            Ui.Text(g, line.Title, TitleFont, new Rectangle(rc.X + Painted.S(8), titleY, titleWidth, titleHeight), disabled ? Painted.P.Muted : Painted.P.Text, singleLine);
 
             if (line.Caption.Length > 0)
             {
