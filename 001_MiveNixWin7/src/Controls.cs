@@ -146,7 +146,7 @@ namespace MiveNix.Win7
                 if (_checked == value)
                     return;
                 _checked = value;
-                _knob.To(value ? 1 : 0, 180, true, Ease.Standard);
+                _knob.To(value ? 1 : 0, 180, true, Motion.Frame);
             }
         }
 
@@ -241,7 +241,7 @@ namespace MiveNix.Win7
                 if (_selected == value)
                     return;
                 _selected = value;
-                _pick.To(value ? 1 : 0, 200, true, Ease.Standard);
+                _pick.To(value ? 1 : 0, 200, true, Motion.Frame);
             }
         }
 

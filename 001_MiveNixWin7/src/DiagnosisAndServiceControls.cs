@@ -40,8 +40,8 @@ internal sealed class CheckRow : Painted
     /// <summary>The arriving glyph grows from a smaller size to its own — one short ease-out.</summary>
     private void Pop()
     {
-        (_pop ??= new Tween(this, 1)).To(0.4f, 0, false, EF.CubicOut);
-        _pop.To(1f, 240, true, EF.CubicOut);
+        (_pop ??= new Tween(this, 1)).To(0.4f, 0, false, Motion.Frame);
+        _pop.To(1f, 240, true, Motion.Frame);
     }
 
     protected override void Dispose(bool disposing)
@@ -388,7 +388,7 @@ internal sealed class GroupHeader : Pressable
         get => _open;
         // The first set creates the tween already at its target, so a header that starts open
         // shows no turn.
-        set { _open = value; (_turn ??= new Tween(this, value ? 1 : 0)).To(value ? 1 : 0, 200, true, EF.CubicOut); Sync(); }
+        set { _open = value; (_turn ??= new Tween(this, value ? 1 : 0)).To(value ? 1 : 0, 200, true, Motion.Frame); Sync(); }
     }
 
     public bool Toggleable

@@ -46,18 +46,6 @@ internal interface IThemed
     void ApplyTheme();
 }
 
-/// <summary>Frame steps for Tween.To. Motion.Run eases every animation cubic-out, so the curve's name
-/// only picks the frame interval.</summary>
-internal static class Ease
-{
-    public const int Standard = Motion.Frame;
-}
-
-internal static class EF
-{
-    public const int CubicOut = Motion.Frame;
-}
-
 internal static class NativeMethods
 {
     public const int WS_EX_COMPOSITED = 0x02000000;
