@@ -55,11 +55,11 @@ namespace MiveNix.Win7
         {
             int iconSize = Painted.S(42f);
             float iconY = (Height - iconSize) / 2f;
-            using (var r = MiveNix.Win7.Ui.Round(new RectangleF(0, iconY, iconSize, iconSize), iconSize * 0.28f))
-            using (var brush = new SolidBrush(MiveNix.Win7.Ui.Alpha(Painted.P.Accent, Painted.P.IsDark ? 0.16 : 0.12)))
+            using (var r = Ui.Round(new RectangleF(0, iconY, iconSize, iconSize), iconSize * 0.28f))
+            using (var brush = new SolidBrush(Ui.Alpha(Painted.P.Accent, Painted.P.IsDark ? 0.16 : 0.12)))
                 g.FillPath(brush, r);
             float gs = iconSize * 0.5f;
-            MiveNix.Win7.Icons.Draw(g, Glyph, new RectangleF((iconSize - gs) / 2f, iconY + (iconSize - gs) / 2f, gs, gs), Painted.P.Accent);
+            Icons.Draw(g, Glyph, new RectangleF((iconSize - gs) / 2f, iconY + (iconSize - gs) / 2f, gs, gs), Painted.P.Accent);
 
             // The right edge is consumed from right to left: the chevron first, then the chip just
             // to its left. The text column ends before both.
@@ -70,7 +70,7 @@ namespace MiveNix.Win7
                 // Reserves the 16-wide chevron and a 4 gap. The chevron is drawn back at endRight
                 // + 4, flush with the right edge.
                 endRight -= cs + Painted.S(4f);
-                MiveNix.Win7.Icons.Draw(g, MiveNix.Win7.Glyph.Chevron, new RectangleF(endRight + Painted.S(4f), (Height - cs) / 2f, cs, cs), Painted.P.Muted);
+                Icons.Draw(g, Glyph.Chevron, new RectangleF(endRight + Painted.S(4f), (Height - cs) / 2f, cs, cs), Painted.P.Muted);
             }
             if (ChipText.Length > 0)
             {
@@ -93,18 +93,18 @@ namespace MiveNix.Win7
             var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
 
             if (capH > 0)
-                MiveNix.Win7.Ui.Text(g, Caption, capF, new Rectangle(textLeft, y, textWidth, capH), Painted.P.Muted, flags);
+                Ui.Text(g, Caption, capF, new Rectangle(textLeft, y, textWidth, capH), Painted.P.Muted, flags);
             y += capH;
             // The title box is as wide as the title itself (+2) so badges follow the text
             // directly. It never exceeds the text column.
-            var titleMax = Math.Min(textWidth, MiveNix.Win7.Ui.Measure(g, Title, titleF).Width + 2);
+            var titleMax = Math.Min(textWidth, Ui.Measure(g, Title, titleF).Width + 2);
             var chips = new List<(string Text, Color Color)>();
             if (Badge.Length > 0) chips.Add((Badge, BadgeColor));
             if (Badge2.Length > 0) chips.Add((Badge2, Badge2Color));
             int chipsWidth = chips.Sum(c => Chip.Measure(c.Text).Width + Painted.S(6f));
             // Leaves room for every badge plus its 6 gap within the text column.
             titleMax = Math.Min(titleMax, textWidth - chipsWidth);
-            MiveNix.Win7.Ui.Text(g, Title, titleF, new Rectangle(textLeft, y, Math.Max(10, titleMax), titleH), Painted.P.Text, flags);
+            Ui.Text(g, Title, titleF, new Rectangle(textLeft, y, Math.Max(10, titleMax), titleH), Painted.P.Text, flags);
             // Badges start 8 past the title box and advance by their width plus 6.
             int cx = textLeft + titleMax + Painted.S(8f);
             foreach (var c in chips)
@@ -112,7 +112,7 @@ namespace MiveNix.Win7
                 Chip.Draw(g, c.Text, c.Color, cx, y + (titleH - Chip.Measure(c.Text).Height) / 2f);
                 cx += Chip.Measure(c.Text).Width + Painted.S(6f);
             }
-            MiveNix.Win7.Ui.Text(g, Subtitle, subF, new Rectangle(textLeft, y + titleH, textWidth, subH), Painted.P.Muted, flags);
+            Ui.Text(g, Subtitle, subF, new Rectangle(textLeft, y + titleH, textWidth, subH), Painted.P.Muted, flags);
             FocusRing(g, new RectangleF(0, 0, Width - 1, Height - 1), Painted.S(8f));
         }
     }
@@ -189,14 +189,14 @@ namespace MiveNix.Win7
             int subH = Subtitle.Length > 0 ? Painted.S(2f) + Ui.Measure(Subtitle, Ui.Font(8.75f), textWidth, multiline: true).Height : 0;
             int y = (Height - titleH - subH) / 2;
             var flags = TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl;
-            MiveNix.Win7.Ui.Text(g, Title, Ui.Font(9.75f), new Rectangle(0, y, textWidth, titleH), Painted.P.Text, flags);
+            Ui.Text(g, Title, Ui.Font(9.75f), new Rectangle(0, y, textWidth, titleH), Painted.P.Text, flags);
             if (Subtitle.Length > 0)
-                MiveNix.Win7.Ui.Text(g, Subtitle, Ui.Font(8.75f), new Rectangle(0, y + titleH + Painted.S(2f), textWidth, subH), Painted.P.Muted, flags);
+                Ui.Text(g, Subtitle, Ui.Font(8.75f), new Rectangle(0, y + titleH + Painted.S(2f), textWidth, subH), Painted.P.Muted, flags);
 
             int tw = Painted.S(42f), th = Painted.S(24f);
             var rail = new RectangleF(Width - tw - 1, (Height - th) / 2f, tw, th);
             float k = _knob.Value;
-            using (var r = MiveNix.Win7.Ui.Round(rail, th / 2f))
+            using (var r = Ui.Round(rail, th / 2f))
             using (var brush = new SolidBrush(Theme.Mix(Painted.P.IsDark ? Painted.P.Surface3 : Painted.P.Border, Painted.P.AccentFill, k)))
                 g.FillPath(brush, r);
             // The knob is inset 3 on every side of the rail. At scale 1 that is 24 - 6 = 18.
@@ -259,7 +259,7 @@ namespace MiveNix.Win7
             // the control.
             var rect = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
             float pick = _pick.Value;
-            using (var r = MiveNix.Win7.Ui.Round(rect, Painted.S(10f)))
+            using (var r = Ui.Round(rect, Painted.S(10f)))
             {
                 // Hover shading only shows while the card is not fully selected, so it does not
                 // mix with the accent fill.
@@ -267,7 +267,7 @@ namespace MiveNix.Win7
                     using (var hover = new SolidBrush(Painted.P.Hover))
                         g.FillPath(hover, r);
                 if (pick > 0)
-                    using (var fill = new SolidBrush(MiveNix.Win7.Ui.Alpha(Painted.P.Accent, (Painted.P.IsDark ? 0.12 : 0.07) * pick)))
+                    using (var fill = new SolidBrush(Ui.Alpha(Painted.P.Accent, (Painted.P.IsDark ? 0.12 : 0.07) * pick)))
                         g.FillPath(fill, r);
                 using (var pen = new Pen(Theme.Mix(Painted.P.BorderSoft, Painted.P.Accent, pick)))
                     g.DrawPath(pen, r);
@@ -311,13 +311,13 @@ namespace MiveNix.Win7
             int badgeW = Badge.Length > 0 ? Chip.Measure(Badge).Width + Painted.S(8f) : 0;
             // The title box shrinks to the measured text (+2) so the badge sits right after the
             // text. It is capped by the width left once the badge and its gap are reserved.
-            int titleMax = Math.Min(textWidth - badgeW, MiveNix.Win7.Ui.Measure(g, Title, titleF).Width + 2);
-            MiveNix.Win7.Ui.Text(g, Title, titleF, new Rectangle(textLeft, y, Math.Max(10, titleMax), titleH), Painted.P.Text, flags);
+            int titleMax = Math.Min(textWidth - badgeW, Ui.Measure(g, Title, titleF).Width + 2);
+            Ui.Text(g, Title, titleF, new Rectangle(textLeft, y, Math.Max(10, titleMax), titleH), Painted.P.Text, flags);
             if (Badge.Length > 0)
                 Chip.Draw(g, Badge, BadgeColor, textLeft + titleMax + Painted.S(8f), y + (titleH - Chip.Measure(Badge).Height) / 2f);
-            MiveNix.Win7.Ui.Text(g, Subtitle, subF, new Rectangle(textLeft, y + titleH, textWidth, subH), Painted.P.Muted, flags);
+            Ui.Text(g, Subtitle, subF, new Rectangle(textLeft, y + titleH, textWidth, subH), Painted.P.Muted, flags);
             if (Extra.Length > 0)
-                MiveNix.Win7.Ui.Text(g, Extra, subF, new Rectangle(textLeft, y + titleH + subH, textWidth, subH), Painted.P.Muted, flags);
+                Ui.Text(g, Extra, subF, new Rectangle(textLeft, y + titleH + subH, textWidth, subH), Painted.P.Muted, flags);
             FocusRing(g, rect, Painted.S(10f));
         }
     }
@@ -336,7 +336,7 @@ namespace MiveNix.Win7
         protected override void PaintContent(Graphics g)
         {
             var rect = new RectangleF(0, 0, Width - 1, Height - 1);
-            using (var track = MiveNix.Win7.Ui.Round(rect, rect.Height / 2))
+            using (var track = Ui.Round(rect, rect.Height / 2))
             using (var brush = new SolidBrush(Painted.P.Surface3))
                 g.FillPath(brush, track);
             // A zero or negative value draws only the track.
@@ -347,7 +347,7 @@ namespace MiveNix.Win7
             // example, Width 201 and Height 6 give a 200×5 rect: Value 0.5 fills 100, and Value
             // 0.01 would give 2, which is raised to 5.
             float width = Math.Max(rect.Height, (float)(rect.Width * Math.Min(1, Value)));
-            using (var fill = MiveNix.Win7.Ui.Round(new RectangleF(0, 0, width, rect.Height), rect.Height / 2))
+            using (var fill = Ui.Round(new RectangleF(0, 0, width, rect.Height), rect.Height / 2))
             using (var brush = new SolidBrush(Color))
                 g.FillPath(brush, fill);
         }
@@ -369,7 +369,7 @@ namespace MiveNix.Win7
     }
 
     // ---------------------------------------------------------------------------------------
-    internal sealed class MadeBy : MiveNix.Win7.Pressable
+    internal sealed class MadeBy : Pressable
     {
         private const string Url = "https://www.syvovan-lab.example/?utm_source=mivenix_win7";
 
@@ -381,21 +381,21 @@ namespace MiveNix.Win7
             AccessibleName = "Сделано в SyvoVan Lab";
         }
 
-        private static Font Mono => MiveNix.Win7.Ui.Font(8.5f, FontStyle.Bold, "Consolas");
+        private static Font Mono => Ui.Font(8.5f, FontStyle.Bold, "Consolas");
 
         public override Size GetPreferredSize(Size proposed)
         {
-            var label = MiveNix.Win7.Ui.Font(8.5f, FontStyle.Regular);
+            var label = Ui.Font(8.5f, FontStyle.Regular);
             // The same text is measured as a label part and a monospaced part, plus 12 padding, so
             // the credit fits without ellipsis.
-            return new Size(MiveNix.Win7.Ui.Measure("Сделано в ", label, 1000).Width + MiveNix.Win7.Ui.Measure(">SyvoVanLab", Mono, 1000).Width + Painted.S(12f), Painted.S(24f));
+            return new Size(Ui.Measure("Сделано в ", label, 1000).Width + Ui.Measure(">SyvoVanLab", Mono, 1000).Width + Painted.S(12f), Painted.S(24f));
         }
 
         protected override void OnClick(EventArgs e)
         {
             // Base click handling runs before the browser is opened.
             base.OnClick(e);
-            MiveNix.Win7.Ui.OpenUrl(Url);
+            Ui.OpenUrl(Url);
         }
 
         protected override void PaintContent(Graphics g)
@@ -403,21 +403,21 @@ namespace MiveNix.Win7
             var flags = TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
             var parts = new[]
             {
-                ("Сделано в ", MiveNix.Win7.Ui.Font(8.5f), Hover ? Painted.P.Text : Painted.P.Muted),
+                ("Сделано в ", Ui.Font(8.5f), Hover ? Painted.P.Text : Painted.P.Muted),
                 (">", Mono, Painted.P.Good),
                 ("SyvoVan", Mono, Painted.P.Text),
                 ("Lab", Mono, Painted.P.Accent),
             };
             // Measuring with the same Graphics used for drawing keeps the centring consistent with
             // what is painted.
-            int total = parts.Sum(p => MiveNix.Win7.Ui.Measure(g, p.Item1, p.Item2).Width);
+            int total = parts.Sum(p => Ui.Measure(g, p.Item1, p.Item2).Width);
             int x = (Width - total) / 2;
             foreach (var (text, font, color) in parts)
             {
-                int w = MiveNix.Win7.Ui.Measure(g, text, font).Width;
+                int w = Ui.Measure(g, text, font).Width;
                 // The box is 2 wider so the last glyph is not clipped. x still advances by the
                 // measured width so the pieces join without gaps.
-                MiveNix.Win7.Ui.Text(g, text, font, new Rectangle(x, 0, w + 2, Height), color, flags);
+                Ui.Text(g, text, font, new Rectangle(x, 0, w + 2, Height), color, flags);
                 x += w;
             }
         }
