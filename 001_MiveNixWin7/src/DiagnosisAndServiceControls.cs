@@ -195,18 +195,18 @@ internal sealed class VerdictCard : Painted
         var left = (int)badge.Right + S(14);
         var width = TextWidth(Width);
         var flags = TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak;
-        var hH = Ui.Measure(_headline, Ui.Semibold(12.5f), width, true).Height;
-        var tH = _text.Length > 0 ? Ui.Measure(_text, Ui.Font(9.5f), width, true).Height : 0;
-        var block = hH + (_text.Length > 0 ? S(4) + tH : 0) + (_progress >= 0 ? S(14) : 0);
+        var headlineH = Ui.Measure(_headline, Ui.Semibold(12.5f), width, true).Height;
+        var textH = _text.Length > 0 ? Ui.Measure(_text, Ui.Font(9.5f), width, true).Height : 0;
+        var block = headlineH + (_text.Length > 0 ? S(4) + textH : 0) + (_progress >= 0 ? S(14) : 0);
         // A text block shorter than the 44px badge is centred on it; a taller one starts at the
         // badge's top.
         var top = S(16) + (Math.Max(S(44), block) - block) / 2;
-        Ui.Text(g, _headline, Ui.Semibold(12.5f), new Rectangle(left, top, width, hH), Painted.P.Text, flags);
-        top += hH;
+        Ui.Text(g, _headline, Ui.Semibold(12.5f), new Rectangle(left, top, width, headlineH), Painted.P.Text, flags);
+        top += headlineH;
         if (_text.Length > 0)
         {
-            Ui.Text(g, _text, Ui.Font(9.5f), new Rectangle(left, top + S(4), width, tH), _severity is null ? Painted.P.Muted : Painted.P.Text, flags);
-            top += S(4) + tH;
+            Ui.Text(g, _text, Ui.Font(9.5f), new Rectangle(left, top + S(4), width, textH), _severity is null ? Painted.P.Muted : Painted.P.Text, flags);
+            top += S(4) + textH;
         }
         if (_progress >= 0)
         {
