@@ -241,7 +241,7 @@ namespace MiveNix.Win7
                 if (_selected == value)
                     return;
                 _selected = value;
-                _pick.To(value ? 1 : 0, 200, true, Motion.Frame);
+                _pick.To(value ? 1 : 0, Motion.Normal, true, Motion.Frame);
             }
         }
 

@@ -388,7 +388,7 @@ internal sealed class GroupHeader : Pressable
         get => _open;
         // The first set creates the tween already at its target, so a header that starts open
         // shows no turn.
-        set { _open = value; (_turn ??= new Tween(this, value ? 1 : 0)).To(value ? 1 : 0, 200, true, Motion.Frame); Sync(); }
+        set { _open = value; (_turn ??= new Tween(this, value ? 1 : 0)).To(value ? 1 : 0, Motion.Normal, true, Motion.Frame); Sync(); }
     }
 
     public bool Toggleable
