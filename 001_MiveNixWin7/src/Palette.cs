@@ -21,7 +21,7 @@ internal sealed class Palette
     /// <summary>
     /// Parses "#RRGGBB" strings into opaque colours.
     /// </summary>
-    static Color H(string hex) => System.Drawing.ColorTranslator.FromHtml(hex);
+    static Color H(string hex) => ColorTranslator.FromHtml(hex);
 
     /// <summary>
     /// An unset Palette has Bg equal to Color.Empty, so this tells a filled scheme from a freshly
