@@ -40,8 +40,8 @@ internal sealed class CheckRow : Painted
     /// <summary>The arriving glyph grows from a smaller size to its own — one short ease-out.</summary>
     private void Pop()
     {
-        (_pop ??= new Tween(this, 1)).To(0.4f, 0, false, EF.CubicOut);
-        _pop.To(1f, 240, true, EF.CubicOut);
+        (_pop ??= new Tween(this, 1)).To(0.4f, 0, false, Motion.Frame);
+        _pop.To(1f, 240, true, Motion.Frame);
     }
 
     protected override void Dispose(bool disposing)
@@ -195,18 +195,18 @@ internal sealed class VerdictCard : Painted
         var left = (int)badge.Right + S(14);
         var width = TextWidth(Width);
         var flags = TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak;
-        var hH = Ui.Measure(_headline, Ui.Semibold(12.5f), width, true).Height;
-        var tH = _text.Length > 0 ? Ui.Measure(_text, Ui.Font(9.5f), width, true).Height : 0;
-        var block = hH + (_text.Length > 0 ? S(4) + tH : 0) + (_progress >= 0 ? S(14) : 0);
+        var headlineH = Ui.Measure(_headline, Ui.Semibold(12.5f), width, true).Height;
+        var textH = _text.Length > 0 ? Ui.Measure(_text, Ui.Font(9.5f), width, true).Height : 0;
+        var block = headlineH + (_text.Length > 0 ? S(4) + textH : 0) + (_progress >= 0 ? S(14) : 0);
         // A text block shorter than the 44px badge is centred on it; a taller one starts at the
         // badge's top.
         var top = S(16) + (Math.Max(S(44), block) - block) / 2;
-        Ui.Text(g, _headline, Ui.Semibold(12.5f), new Rectangle(left, top, width, hH), Painted.P.Text, flags);
-        top += hH;
+        Ui.Text(g, _headline, Ui.Semibold(12.5f), new Rectangle(left, top, width, headlineH), Painted.P.Text, flags);
+        top += headlineH;
         if (_text.Length > 0)
         {
-            Ui.Text(g, _text, Ui.Font(9.5f), new Rectangle(left, top + S(4), width, tH), _severity is null ? Painted.P.Muted : Painted.P.Text, flags);
-            top += S(4) + tH;
+            Ui.Text(g, _text, Ui.Font(9.5f), new Rectangle(left, top + S(4), width, textH), _severity is null ? Painted.P.Muted : Painted.P.Text, flags);
+            top += S(4) + textH;
         }
         if (_progress >= 0)
         {
@@ -388,7 +388,7 @@ internal sealed class GroupHeader : Pressable
         get => _open;
         // The first set creates the tween already at its target, so a header that starts open
         // shows no turn.
-        set { _open = value; (_turn ??= new Tween(this, value ? 1 : 0)).To(value ? 1 : 0, 200, true, EF.CubicOut); Sync(); }
+        set { _open = value; (_turn ??= new Tween(this, value ? 1 : 0)).To(value ? 1 : 0, Motion.Normal, true, Motion.Frame); Sync(); }
     }
 
     public bool Toggleable
