@@ -201,8 +201,8 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
 
         // At most three subscriptions are kept; the add section is hidden once three are saved.
-        Ui.SetShown(_addSection, s.Profiles.Count < 3);
-        _subsSubtitle.Text = "Сохранено " + s.Profiles.Count + " из " + 3;
+        Ui.SetShown(_addSection, s.Profiles.Count < SubscriptionProfiles.Max);
+        _subsSubtitle.Text = "Сохранено " + s.Profiles.Count + " из " + SubscriptionProfiles.Max;
     }
 
     private void ShowQr(string id)
