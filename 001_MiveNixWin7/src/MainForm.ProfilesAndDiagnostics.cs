@@ -171,9 +171,9 @@ public sealed partial class MainForm : Form, IMessageFilter
             // Only a finite positive total counts as a quota; TotalBytes of zero would make the
             // ratio below divide by zero.
             bool quota = info is { IsUnlimited: false, TotalBytes: > 0 };
-            // Despite its name this is the remaining share, clamped to 0..1; for example 3 GB left
-            // of 10 GB gives 0.3. A value of -1 is passed when there is no quota.
-            double used = quota
+            // The remaining share, clamped to 0..1; for example 3 GB left of 10 GB gives 0.3. A
+            // value of -1 is passed when there is no quota.
+            double remaining = quota
                 ? Math.Max(0d, Math.Min(1d, (double)info!.RemainingBytes / info.TotalBytes))
                 : 0d;
 
@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form, IMessageFilter
                             : "Действует до " + Date(info.ExpireEpochSeconds) + " · осталось дней: " + info.DaysLeft(now),
                 expired,
                 info is null ? "" : info.IsUnlimited ? "Трафик без ограничений" : "Трафик: осталось " + Bytes(info.RemainingBytes) + " из " + Bytes(info.TotalBytes),
-                quota ? used : -1,
+                quota ? remaining : -1,
                 selected,
                 s.IsDead(r) ? "Не отвечает: " + (health.LastError.Length > 0 ? health.LastError : "ни один вход не ответил") : "",
                 !(selected && isOn),
