@@ -53,13 +53,13 @@ namespace MiveNix.Win7
             if (!_guideParts.TryGetValue(id, out var part)) return;
             bool open = !_guideOpen.Contains(id);
             if (open) _guideOpen.Add(id); else _guideOpen.Remove(id);
-            part.Item1.Open = open;
-            Ui.SetShown(part.Item2, open);
+            part.Head.Open = open;
+            Ui.SetShown(part.Body, open);
             _guidePage.PerformLayout();
             _host.Arrange();
             // The cascade is posted so it runs after the layout pass above has positioned the
             // opened body.
-            if (open) BeginInvoke(new Action(() => _host.Cascade(new Control[] { part.Item2 }, false)));
+            if (open) BeginInvoke(new Action(() => _host.Cascade(new Control[] { part.Body }, false)));
         }
 
         void OpenGuide()
