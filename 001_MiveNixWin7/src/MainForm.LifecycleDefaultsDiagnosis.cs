@@ -579,7 +579,7 @@ namespace MiveNix.Win7
             {
                 NoteLine note = new NoteLine(Glyph.Chevron, Tone.Accent, todo.Text);
                 PillButton action = ActionButton(todo.Action);
-                _todoCard.Controls.Add(action == null ? (Control)note : Row(note, action));
+                _todoCard.Controls.Add(action == null ? note : Row(note, action));
             }
             Ui.SetShown(_todoSection, d.Todo.Count > 0);
             _diagSend.Kind = d.Severity == DiagnosisSeverity.Ok ? ButtonKind.Default : ButtonKind.Accent;
