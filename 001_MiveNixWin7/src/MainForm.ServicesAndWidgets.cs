@@ -327,8 +327,8 @@ namespace MiveNix.Win7
                 if (unchanged) { Invalidate(); return; }
                 // The tween first snaps to 0.35 at once, then eases back to 1 over 200 ms, so a
                 // new speed starts dim and settles into place.
-                _fresh.To(0.35f, 0, false, 17);
-                _fresh.To(1f, 200, true, 40);
+                _fresh.To(0.35f, 0, false, Motion.Frame);
+                _fresh.To(1f, Motion.Normal, true, 40);
             }
 
             public override Size GetPreferredSize(Size proposed)
@@ -519,7 +519,7 @@ namespace MiveNix.Win7
             get => _open;
             // The tween is created at the target value the first time it is needed, so an initial
             // Open setting shows up at once instead of animating from zero.
-            set { _open = value; (_turn ??= new Tween(this, value ? 1f : 0f)).To(value ? 1f : 0f, 200, true, 17); Sync(); }
+            set { _open = value; (_turn ??= new Tween(this, value ? 1f : 0f)).To(value ? 1f : 0f, Motion.Normal, true, Motion.Frame); Sync(); }
         }
 
         private void Sync()
