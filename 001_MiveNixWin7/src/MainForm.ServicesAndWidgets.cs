@@ -79,8 +79,6 @@ namespace MiveNix.Win7
 
         private Task ResetServicesAsync() => ResetDefaultsAsync(DefaultsReset.Scope.Services);
 
-        // ---------------------------------------------------------------- status header
-
         /// <summary>
         /// Russian plural: picks the one, few or many form for <paramref name="n"/>.
         /// </summary>
@@ -169,8 +167,6 @@ namespace MiveNix.Win7
         });
 
         private static readonly System.Globalization.CultureInfo Ru = new("ru-RU");
-
-        // ---------------------------------------------------------------- engine bar
 
         /// <summary>The sing-box build this WIN7 installation ships — read once, since it cannot change.</summary>
         private static readonly Lazy<string> CoreVersion = new(() =>
@@ -431,7 +427,7 @@ namespace MiveNix.Win7
         }
     }
 
-    // ---------- engine bar ----------
+    // ---------- about ----------
 
     internal sealed class AboutLine : Painted
     {
@@ -494,7 +490,7 @@ namespace MiveNix.Win7
         }
     }
 
-    // ---------- diagnosis ----------
+    // ---------- guide ----------
 
     /// <summary>A guide's disclosure row: icon tile, title, optional badge and chevron.</summary>
     internal sealed class GuideHeader : Pressable
