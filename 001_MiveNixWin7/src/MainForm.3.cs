@@ -317,7 +317,7 @@ namespace MiveNix.Win7
             var send = new PillButton("Отправить диагностику", Glyph.Send, ButtonKind.Default);
             send.Click += delegate { SendDiagnostics(); };
             var collect = new PillButton("Собрать диагностику", Glyph.Archive, ButtonKind.Default);
-            collect.Click += delegate { Diagnostics(); };
+            collect.Click += delegate { CollectDiagnostics(); };
             var open = new PillButton("Папка данных", Glyph.Folder, ButtonKind.Default);
             open.Click += delegate
             {

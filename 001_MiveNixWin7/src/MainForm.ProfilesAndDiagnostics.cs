@@ -515,7 +515,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
     }
 
-    private void Diagnostics()
+    private void CollectDiagnostics()
     {
         AppLog.I("ui", "собрать диагностику");
 
