@@ -345,8 +345,8 @@ public sealed partial class MainForm : Form, IMessageFilter
 
             using HttpClient http = new(handler) { Timeout = TimeSpan.FromSeconds(8) };
 
-            // The time measured covers the request up to the response headers; reading the body is
-            // not included.
+            // The time measured covers the whole response, body included: GetAsync returns only once
+            // the content is buffered. Reading the body as text afterwards is not included.
             DateTime started = DateTime.UtcNow;
             using HttpResponseMessage response = await http.GetAsync(url);
             int ms = (int)(DateTime.UtcNow - started).TotalMilliseconds;
