@@ -22,8 +22,8 @@ namespace MiveNix.Win7
     {
         private void ShowCompanionMenu(Control anchor, ServiceItem companion, Rectangle row)
         {
-            // The route that is currently in force gets the check mark, and choosing it again does
-            // nothing.
+            // The stored choice (following the game when none is stored) gets the check mark, and
+            // choosing it again does nothing.
             var chosen = ServiceCatalog.Chosen(companion.Id, _store.Current.ServiceChoices);
             var menu = new ContextMenuStrip();
             void add(string text, ServiceRoute route)
