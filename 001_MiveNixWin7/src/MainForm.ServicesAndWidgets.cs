@@ -182,7 +182,7 @@ namespace MiveNix.Win7
 
         // ---------------------------------------------------------------- helpers
 
-        /// <summary>Labels the WIN7 build does not offer.</summary>
+        /// <summary>Ids of the default-reset rows the WIN7 build does not offer.</summary>
         private static readonly HashSet<string> NotForWin7 = new()
         {
             "engine", "tun", "proxy",
