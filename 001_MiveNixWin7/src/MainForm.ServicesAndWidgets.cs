@@ -22,8 +22,8 @@ namespace MiveNix.Win7
     {
         private void ShowCompanionMenu(Control anchor, ServiceItem companion, Rectangle row)
         {
-            // The route that is currently in force gets the check mark, and choosing it again does
-            // nothing.
+            // The stored choice (following the game when none is stored) gets the check mark, and
+            // choosing it again does nothing.
             var chosen = ServiceCatalog.Chosen(companion.Id, _store.Current.ServiceChoices);
             var menu = new ContextMenuStrip();
             void add(string text, ServiceRoute route)
@@ -78,8 +78,6 @@ namespace MiveNix.Win7
         }
 
         private Task ResetServicesAsync() => ResetDefaultsAsync(DefaultsReset.Scope.Services);
-
-        // ---------------------------------------------------------------- status header
 
         /// <summary>
         /// Russian plural: picks the one, few or many form for <paramref name="n"/>.
@@ -170,8 +168,6 @@ namespace MiveNix.Win7
 
         private static readonly System.Globalization.CultureInfo Ru = new("ru-RU");
 
-        // ---------------------------------------------------------------- engine bar
-
         /// <summary>The sing-box build this WIN7 installation ships — read once, since it cannot change.</summary>
         private static readonly Lazy<string> CoreVersion = new(() =>
             File.Exists(Program.CoreExe)
@@ -186,7 +182,7 @@ namespace MiveNix.Win7
 
         // ---------------------------------------------------------------- helpers
 
-        /// <summary>Labels the WIN7 build does not offer.</summary>
+        /// <summary>Ids of the default-reset rows the WIN7 build does not offer.</summary>
         private static readonly HashSet<string> NotForWin7 = new()
         {
             "engine", "tun", "proxy",
@@ -327,8 +323,8 @@ namespace MiveNix.Win7
                 if (unchanged) { Invalidate(); return; }
                 // The tween first snaps to 0.35 at once, then eases back to 1 over 200 ms, so a
                 // new speed starts dim and settles into place.
-                _fresh.To(0.35f, 0, false, 17);
-                _fresh.To(1f, 200, true, 40);
+                _fresh.To(0.35f, 0, false, Motion.Frame);
+                _fresh.To(1f, Motion.Normal, true, 40);
             }
 
             public override Size GetPreferredSize(Size proposed)
@@ -431,7 +427,7 @@ namespace MiveNix.Win7
         }
     }
 
-    // ---------- engine bar ----------
+    // ---------- about ----------
 
     internal sealed class AboutLine : Painted
     {
@@ -494,7 +490,7 @@ namespace MiveNix.Win7
         }
     }
 
-    // ---------- diagnosis ----------
+    // ---------- guide ----------
 
     /// <summary>A guide's disclosure row: icon tile, title, optional badge and chevron.</summary>
     internal sealed class GuideHeader : Pressable
@@ -519,7 +515,7 @@ namespace MiveNix.Win7
             get => _open;
             // The tween is created at the target value the first time it is needed, so an initial
             // Open setting shows up at once instead of animating from zero.
-            set { _open = value; (_turn ??= new Tween(this, value ? 1f : 0f)).To(value ? 1f : 0f, 200, true, 17); Sync(); }
+            set { _open = value; (_turn ??= new Tween(this, value ? 1f : 0f)).To(value ? 1f : 0f, Motion.Normal, true, Motion.Frame); Sync(); }
         }
 
         private void Sync()

@@ -171,9 +171,9 @@ public sealed partial class MainForm : Form, IMessageFilter
             // Only a finite positive total counts as a quota; TotalBytes of zero would make the
             // ratio below divide by zero.
             bool quota = info is { IsUnlimited: false, TotalBytes: > 0 };
-            // Despite its name this is the remaining share, clamped to 0..1; for example 3 GB left
-            // of 10 GB gives 0.3. A value of -1 is passed when there is no quota.
-            double used = quota
+            // The remaining share, clamped to 0..1; for example 3 GB left of 10 GB gives 0.3. A
+            // value of -1 is passed when there is no quota.
+            double remaining = quota
                 ? Math.Max(0d, Math.Min(1d, (double)info!.RemainingBytes / info.TotalBytes))
                 : 0d;
 
@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form, IMessageFilter
                             : "Действует до " + Date(info.ExpireEpochSeconds) + " · осталось дней: " + info.DaysLeft(now),
                 expired,
                 info is null ? "" : info.IsUnlimited ? "Трафик без ограничений" : "Трафик: осталось " + Bytes(info.RemainingBytes) + " из " + Bytes(info.TotalBytes),
-                quota ? used : -1,
+                quota ? remaining : -1,
                 selected,
                 s.IsDead(r) ? "Не отвечает: " + (health.LastError.Length > 0 ? health.LastError : "ни один вход не ответил") : "",
                 !(selected && isOn),
@@ -201,8 +201,8 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
 
         // At most three subscriptions are kept; the add section is hidden once three are saved.
-        Ui.SetShown(_addSection, s.Profiles.Count < 3);
-        _subsSubtitle.Text = "Сохранено " + s.Profiles.Count + " из " + 3;
+        Ui.SetShown(_addSection, s.Profiles.Count < SubscriptionProfiles.Max);
+        _subsSubtitle.Text = "Сохранено " + s.Profiles.Count + " из " + SubscriptionProfiles.Max;
     }
 
     private void ShowQr(string id)
@@ -345,8 +345,8 @@ public sealed partial class MainForm : Form, IMessageFilter
 
             using HttpClient http = new(handler) { Timeout = TimeSpan.FromSeconds(8) };
 
-            // The time measured covers the request up to the response headers; reading the body is
-            // not included.
+            // The time measured covers the whole response, body included: GetAsync returns only once
+            // the content is buffered. Reading the body as text afterwards is not included.
             DateTime started = DateTime.UtcNow;
             using HttpResponseMessage response = await http.GetAsync(url);
             int ms = (int)(DateTime.UtcNow - started).TotalMilliseconds;
@@ -515,7 +515,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         }
     }
 
-    private void Diagnostics()
+    private void CollectDiagnostics()
     {
         AppLog.I("ui", "собрать диагностику");
 
