@@ -22,8 +22,6 @@ public static class LeakGuardPlan
     private const byte BlockPri = 0;
     /// <summary>UDP protocol number.</summary>
     private const byte Udp = 17;
-    /// <summary>Outbound direction.</summary>
-    private const byte Outbound = 1;
 
     /// <summary>IPv4 ICMP target cap.</summary>
     public const int MaxIcmpTargets = 16;
