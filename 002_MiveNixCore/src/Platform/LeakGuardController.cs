@@ -34,7 +34,7 @@ public sealed class LeakGuardController : IDisposable
     private System.Threading.Timer? resume;
     private System.Threading.Timer? watch;
     private ulong luid;
-    private bool predeclared;
+    private bool tunnelByAddress;
     private IReadOnlyList<System.Net.IPAddress>? icmp;
     private GuardState state = GuardState.Off;
 
@@ -80,7 +80,7 @@ public sealed class LeakGuardController : IDisposable
             // Adopt places no rules of its own. It relies on the filters already present in the
             // system and only starts the watch, which applies rules once an adapter shows up.
             luid = 0;
-            predeclared = false;
+            tunnelByAddress = false;
             log("защита от утечек: найдены фильтры прошлого запуска, оставлены до подключения");
             Transition(GuardState.Sealed);
             EnsureWatched();
@@ -97,11 +97,11 @@ public sealed class LeakGuardController : IDisposable
         {
             CancelResume();
             luid = 0;
-            predeclared = false;
+            tunnelByAddress = false;
             // On failure, Apply has already moved the state to Off, so no watch is started.
-            bool used = Apply(GuardState.Sealed);
-            if (used) { EnsureWatched(); }
-            return used;
+            bool closed = Apply(GuardState.Sealed);
+            if (closed) { EnsureWatched(); }
+            return closed;
         }
     }
 
@@ -125,7 +125,7 @@ public sealed class LeakGuardController : IDisposable
             luid = found;
             // Without the adapter the tunnel is let through by its address; the watch rebinds
             // the filters once the adapter appears.
-            predeclared = found == 0;
+            tunnelByAddress = found == 0;
             if (found == 0)
             {
                 // 8000 / 1000 gives the 8 seconds shown in the log.
@@ -146,7 +146,7 @@ public sealed class LeakGuardController : IDisposable
             CancelResume();
             StopWatching();
             luid = 0;
-            predeclared = false;
+            tunnelByAddress = false;
             // Clearing the pass here turns any IcmpScope still open into a no-op when it is
             // disposed.
             icmp = null;
@@ -215,7 +215,7 @@ public sealed class LeakGuardController : IDisposable
 
             log("защита от утечек: пауза закончилась, фильтры возвращены");
             luid = LeakGuard.TunnelLuid("MiveNix");
-            predeclared = false;
+            tunnelByAddress = false;
             // With no adapter present, the state falls back to Sealed rather than Armed. The watch
             // moves it to Armed once the adapter appears.
             if (Apply(luid != 0 ? GuardState.Armed : GuardState.Sealed))
@@ -270,7 +270,7 @@ public sealed class LeakGuardController : IDisposable
     /// Pushes the rule set to the filter. Always called under the lock; `false` means the rules
     /// were refused: the watch stops and the state drops to Off.
     /// </summary>
-    private bool Apply(GuardState as_)
+    private bool Apply(GuardState target)
     {
         try
         {
@@ -278,11 +278,11 @@ public sealed class LeakGuardController : IDisposable
                 executables(), 
                 allowLan(), 
                 luid, 
-                predeclared, 
+                tunnelByAddress, 
                 null, 
                 icmp));
 
-            Transition(as_);
+            Transition(target);
             return true;
         }
         catch (Exception e)
@@ -340,14 +340,14 @@ public sealed class LeakGuardController : IDisposable
                 if (now == luid) { return; }
 
                 // No adapter, and the tunnel is already let through by its address: nothing to rebind.
-                if (now == 0 && predeclared) { return; }
+                if (now == 0 && tunnelByAddress) { return; }
 
                 log(now == 0
                     ? "защита от утечек: адаптер туннеля пропал, интернет закрыт"
                     : "защита от утечек: адаптер туннеля появился или пересоздан, фильтры перестроены");
 
                 luid = now;
-                predeclared = false;
+                tunnelByAddress = false;
                 // If Apply fails, it stops this watch and drops the state to Off, so the tick ends
                 // the watch itself.
                 Apply(now != 0 ? GuardState.Armed : GuardState.Sealed);
