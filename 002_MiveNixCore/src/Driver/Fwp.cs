@@ -243,16 +243,16 @@ internal static class Fwp
     /// Messages are user-facing and in Russian; unknown codes fall back to eight hex digits, for
     /// example 0x80320001.
     /// </summary>
-    public static string Describe(uint v) => v switch
+    public static string Describe(uint code) => code switch
     {
         0 => "успешно",
         0x8007_0005 => "нет прав администратора (ERROR_ACCESS_DENIED)",
         0x8007_0057 => "E_INVALIDARG",
-        0x8032_0003 => "FWP_E_FILTER_NOT_FOUND",
-        0x8032_0005 => "FWP_E_PROVIDER_NOT_FOUND",
-        0x8032_0007 => "FWP_E_SUBLAYER_NOT_FOUND",
-        0x8032_0009 => "FWP_E_ALREADY_EXISTS",
-        0x8032_000A => "FWP_E_IN_USE",
-        _ => "0x" + v.ToString("X8"),
+        ErrorFilterNotFound => "FWP_E_FILTER_NOT_FOUND",
+        ErrorProviderNotFound => "FWP_E_PROVIDER_NOT_FOUND",
+        ErrorSubLayerNotFound => "FWP_E_SUBLAYER_NOT_FOUND",
+        ErrorAlreadyExists => "FWP_E_ALREADY_EXISTS",
+        ErrorInUse => "FWP_E_IN_USE",
+        _ => "0x" + code.ToString("X8"),
     };
 }
