@@ -41,7 +41,7 @@ public sealed class NetworkMemory
     /// Strictly less than the TTL, so a failure exactly ttlMillis old counts as alive again. A
     /// clock moved backwards makes now - t negative, which counts as dead.
     /// </summary>
-    public bool IsRecentlyDead(string tag, long now, long ttlMillis = 600_000)
+    public bool IsRecentlyDead(string tag, long now, long ttlMillis = EntryPlanner.DeadTtlMillis)
         => Failures.TryGetValue(tag, out var t) && now - t < ttlMillis;
 }
 
