@@ -316,8 +316,8 @@ public static class ShareLinkParser
 
     {
 
-        // Any plugin parameter rejects the link, even an empty one is ignored by Param since empty
-        // values count as absent.
+        // Any non-empty plugin parameter rejects the link; an empty one is ignored, since Param
+        // counts empty values as absent.
         if (u.Param("plugin") is not null) return null;
 
 
@@ -500,9 +500,9 @@ public static class ShareLinkParser
 
         // When sni is missing, TLS falls back to the ws or httpupgrade Host header; other
         // transports give "".
-        var endpointHost = transport is Transport.WebSocket ws ? ws.Host
+        var hostHeader = transport is Transport.WebSocket ws ? ws.Host
 
-            : transport is Transport.HttpUpgrade httpU ? httpU.Host
+            : transport is Transport.HttpUpgrade upgrade ? upgrade.Host
 
             : "";
 
@@ -520,7 +520,7 @@ public static class ShareLinkParser
 
                 tls = new TlsSettings(
 
-                    ServerName: sni ?? endpointHost,
+                    ServerName: sni ?? hostHeader,
 
                     Insecure: u.Bool("allowInsecure", "insecure"),
 
