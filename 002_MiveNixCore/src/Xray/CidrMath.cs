@@ -32,9 +32,9 @@ public static class CidrMath
 
     private static (ulong Start, ulong End) Parse(string cidr)
     {
-        var parts = cidr.IndexOf('/');
-        var ip = IPAddress.Parse(parts < 0 ? cidr : cidr.Substring(0, parts));
-        int prefix = parts < 0 ? 32 : int.Parse(cidr.Substring(parts + 1));
+        var slash = cidr.IndexOf('/');
+        var ip = IPAddress.Parse(slash < 0 ? cidr : cidr.Substring(0, slash));
+        int prefix = slash < 0 ? 32 : int.Parse(cidr.Substring(slash + 1));
         var ipBytes = ip.GetAddressBytes();
         if (ipBytes.Length != 4) throw new ArgumentException("только IPv4: " + cidr);
         ulong value = (ulong)ipBytes[0] << 24 | (ulong)ipBytes[1] << 16 | (ulong)ipBytes[2] << 8 | ipBytes[3];
