@@ -80,19 +80,19 @@ public static class ServerStatus
         {
             using var network = new NetworkStream(socket, ownsSocket: false);
             using var ssl = new SslStream(network, leaveInnerStreamOpen: false);
-            var directTask = DoFetchAsync(ssl, host);
-            if (await Task.WhenAny(directTask, timeoutTask) != directTask)
+            var fetch = DoFetchAsync(ssl, host);
+            if (await Task.WhenAny(fetch, timeoutTask) != fetch)
             {
                 // Closing the socket makes the pending handshake or read fail, so the abandoned
                 // fetch does not keep running on an open connection.
                 socket.Close();
                 // Observe the abandoned fetch so its failure is not left unobserved.
-                _ = directTask.ContinueWith(static t => t.Exception, TaskScheduler.Default);
+                _ = fetch.ContinueWith(static t => t.Exception, TaskScheduler.Default);
                 return null;
             }
             // If the fetch fails, awaiting it rethrows. The catch below turns that into null, so
             // the next host is tried.
-            return await directTask;
+            return await fetch;
         }
         catch { return null; }
     }
