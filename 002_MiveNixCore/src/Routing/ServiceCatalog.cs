@@ -94,7 +94,7 @@ public static partial class ServiceCatalog
         foreach (var item in Services)
         {
             var folders = item.Folders is { Count: > 0 }
-                ? roots.SelectMany(r => GameFolders.VpnGameFolders(r, item.Folders)).Select(GameFolders.ToXrayFolder)
+                ? roots.SelectMany(r => GameFolders.SubfoldersStartingWith(r, item.Folders)).Select(GameFolders.ToXrayFolder)
                 : Enumerable.Empty<string>();
             var keys = (item.Processes ?? Array.Empty<string>()).Concat(folders).ToList();
             if (keys.Count == 0) continue;

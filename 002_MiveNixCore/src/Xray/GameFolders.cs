@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace MiveNix.Core.Xray
 {
     /// <summary>
-    /// Автопоиск папок с играми Steam и VPN (Battle.net, Riot, Epic и др.)
+    /// Автопоиск папок с играми Steam и других лаунчеров (Battle.net, Riot, Epic и др.)
     /// для маршрутизации в обход VPN.
     /// </summary>
     public static class GameFolders
@@ -80,7 +80,7 @@ namespace MiveNix.Core.Xray
         /// Подпапки <paramref name="gamesDir"/>, начинающиеся с одного из префиксов.
         /// Реальный регистр файловой системы.
         /// </summary>
-        public static IEnumerable<string> VpnGameFolders(string gamesDir, IReadOnlyList<string> prefixes)
+        public static IEnumerable<string> SubfoldersStartingWith(string gamesDir, IReadOnlyList<string> prefixes)
         {
             try
             {
