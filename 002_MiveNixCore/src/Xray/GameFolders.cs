@@ -72,7 +72,7 @@ namespace MiveNix.Core.Xray
             }
 
             // Distinct is ordinal, after casing has been fixed, so the same folder reached by two
-            // routes, such as the Steam library and the fixed Steam path below, is listed once.
+            // routes, such as the Steam library and the fixed Steam path above, is listed once.
             return roots.Select(RealCasing).Distinct(StringComparer.Ordinal).ToArray();
         }
 
