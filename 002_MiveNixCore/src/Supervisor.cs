@@ -29,7 +29,6 @@ public sealed partial class Supervisor : IAsyncDisposable
     const int ProbeEgressMs = 8000;
     const int ProbeMissMs = 1000;
     const int FailuresToSwitch = 3;
-    const int QualityStepBad = 4;
     const int SettleMs = 6000;
     const int SwitchProbeMs = 8000;
     const long SwitchCooldownMs = 30000;
@@ -41,18 +40,10 @@ public sealed partial class Supervisor : IAsyncDisposable
     public const string ServerDownReason = "сервер временно недоступен, ждём";
     const int PathRecoverMs = 10000;
     const long BadServerWindowMs = 300000;
-    const long BadServerLongMs = 900000;
-    const long RecoveryPeriodMs = 300000;
-    long _verifyQueue;
-    long _verifyTailT;
-    long _globalClock;
     const string PublicIpUrl = "https://api.ipify.org?format=text";
     const int PublicIpEveryMs = 60000;
     const int PublicIpTimeoutMs = 4000;
-    const int PublicIpSlowMs = 9000;
     const int PublicIpStepMs = 100;
-    const long PublicIpStaleMs = 600000;
-    long _wasBad;
     readonly SettingsStore _store;
     readonly SubscriptionRepository _repository;
     readonly Sources _sources;
@@ -66,16 +57,12 @@ public sealed partial class Supervisor : IAsyncDisposable
     [SuppressMessage("Reliability", "CA2213")] IReadOnlyList<Entry> _entries = [];
     string? _currentEntry;
     string _network = "none";
-    string _lastTrigger = "";
-    long _entrySince;
     Task? _lastProbe;
     long _nextProbeAt;
     long _nextRetestAt;
-    string _subBase = "";
     [SuppressMessage("Reliability", "CA2213")] readonly TesterWatch _testerWatch;
     long _tunRxAtLastCheck;
     long _tunTxAtLastCheck;
-    long _tunLastChangeMs;
     bool _allBad;
     int _mixedPort;
     int _backoffSec;
@@ -83,8 +70,6 @@ public sealed partial class Supervisor : IAsyncDisposable
     int _failures;
     [SuppressMessage("Reliability", "CA2213")] SystemProxy.Snapshot? _proxySnapshot;
     IReadOnlyList<Entry> _lastEntries = [];
-    string _lastTask = "";
-    volatile bool _runnerCancelled;
     long _sleepPauseMs;
     readonly DpiBypass _dpi;
     readonly LeakGuardController _guard;
@@ -104,10 +89,6 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     int _pathFailStreak;
     const int PathFailStreakMax = 2;
-
-    volatile bool _tunStartInProgress;
-    volatile bool _manageNetworkActivated;
-    IReadOnlyDictionary<string, int> _entryFailures = new Dictionary<string, int>();
 
     public Supervisor(SettingsStore store, SubscriptionRepository repository, Sources sources, SupervisorPaths paths, DiagCenter? diag = null)
     {
