@@ -51,16 +51,16 @@ public sealed partial class Supervisor : IAsyncDisposable
     [SuppressMessage("Reliability", "CA2213")] readonly RotatingLog? _coreLog;
     readonly SemaphoreSlim _sem = new(1, 1);
     readonly Dictionary<CoreKind, ICoreEngine> _engines = [];
-    [SuppressMessage("Reliability", "CA2213")] ICoreEngine? _engine;
+    ICoreEngine? _engine;
     CancellationTokenSource? _cts;
     Task? _runner;
-    [SuppressMessage("Reliability", "CA2213")] IReadOnlyList<Entry> _entries = [];
+    IReadOnlyList<Entry> _entries = [];
     string? _currentEntry;
     string _network = "none";
     Task? _lastProbe;
     long _nextProbeAt;
     long _nextRetestAt;
-    [SuppressMessage("Reliability", "CA2213")] readonly TesterWatch _testerWatch;
+    readonly TesterWatch _testerWatch;
     long _tunRxAtLastCheck;
     long _tunTxAtLastCheck;
     bool _allBad;
@@ -68,7 +68,7 @@ public sealed partial class Supervisor : IAsyncDisposable
     int _backoffSec;
     string _lastRepo = "";
     int _failures;
-    [SuppressMessage("Reliability", "CA2213")] SystemProxy.Snapshot? _proxySnapshot;
+    SystemProxy.Snapshot? _proxySnapshot;
     IReadOnlyList<Entry> _lastEntries = [];
     long _sleepPauseMs;
     readonly DpiBypass _dpi;
