@@ -224,7 +224,7 @@ public sealed partial class Supervisor : IAsyncDisposable
     void LogSwitch(string? from, string to, string reason, ICoreEngine engine, Stopwatch started)
     {
         // Record a point 30000 ms (30 seconds) after this switch.
-        _switchHoldUntil = NowUnix() + 30000;
+        _switchHoldUntil = NowUnix() + SwitchCooldownMs;
         Note($"переключение: {AppLog.Entry(from)} → {AppLog.Entry(to)}; причина: {reason}; путь: {(engine.LastSelectInfo.Length > 0 ? engine.LastSelectInfo : "—")}; всего {started.ElapsedMilliseconds} мс");
     }
 
