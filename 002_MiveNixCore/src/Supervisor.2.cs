@@ -83,7 +83,7 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     CoreConfig BuildConfig(IReadOnlyList<Entry> entries, string? preferred)
     {
-        var memory = _store.Current.Memory.GetValueOrDefault(_network!);
+        var memory = _store.Current.Memory.GetValueOrDefault(_network);
         var ordered = EntryPlanner.Order(entries, memory, NowUnix());
         var settings = _store.Current;
         var pinned = !string.IsNullOrEmpty(settings.PinnedEntryTag) &&

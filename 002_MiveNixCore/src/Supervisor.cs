@@ -190,15 +190,13 @@ public sealed partial class Supervisor : IAsyncDisposable
         _store.Update(m => m.IntendedOn = false);
     }
 
-    public MiveNix.Core.Diagnostics.DiagCenter? Diag { get; }
+    public DiagCenter? Diag { get; }
 
     public ICoreEngine Engine(CoreKind kind)
     {
         if (_engines.TryGetValue(kind, out var e)) return e;
-        ICoreEngine created;
-        if (kind == CoreKind.Xray) created = new MiveNix.Core.Xray.XrayEngine(_paths.XrayExe, _paths.DataDir, _coreLog);
-        else created = new SingBoxEngine(_paths.SingBoxExe, _paths.DataDir, _coreLog);
-        e = created;
+        if (kind == CoreKind.Xray) e = new MiveNix.Core.Xray.XrayEngine(_paths.XrayExe, _paths.DataDir, _coreLog);
+        else e = new SingBoxEngine(_paths.SingBoxExe, _paths.DataDir, _coreLog);
         e.Process.LogLine += line => _aiTraffic.Feed(line);
         e.Process.LogLine += line => { CoreLog?.Invoke(line); CaptureDiag(line); };
         e.TrafficChanged += (down, up) => OnTraffic(e, down, up);
@@ -300,12 +298,12 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     public static IReadOnlyList<DiagnosisCheck> DiagnosisPlan => DiagnosisEngine.Plan;
 
-    public async Task<MiveNix.Core.Diagnostics.Diagnosis> DiagnoseAsync(IProgress<MiveNix.Core.Diagnostics.DiagnosisCheck>? progress, CancellationToken ct)
+    public async Task<Diagnosis> DiagnoseAsync(IProgress<DiagnosisCheck>? progress, CancellationToken ct)
     {
         var wasRunning = IsRunning;
         var restore = Task.CompletedTask;
         await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
-        MiveNix.Core.Diagnostics.Diagnosis d;
+        Diagnosis d;
         try
         {
             var (xrayOwnerBefore, coreOwnerBefore) = await ClientOwners(ct);
@@ -326,7 +324,7 @@ public sealed partial class Supervisor : IAsyncDisposable
                 CoreOwnerBefore = coreOwnerBefore,
                 LaunchOwner = async () =>
                 {
-                    var launch = await _dpi.RefreshAsync().ConfigureAwait(false);
+                    await _dpi.RefreshAsync().ConfigureAwait(false);
                     InjectDpiKill(_store.Current.Memory.GetValueOrDefault(_network)?.PreferredTag);
                     await StartAsync().ConfigureAwait(false);
                     await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
