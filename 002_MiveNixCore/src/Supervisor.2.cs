@@ -32,7 +32,7 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     public async Task<IReadOnlyDictionary<string, int>> MeasureServersAsync()
     {
-        _entries = await FetchEntriesAsync(DefaultCts());
+        _entries = await FetchEntriesAsync(SessionToken());
         var started = Stopwatch.StartNew();
         var pings = await _engine!.MeasureAsync(
             shareProxy: ShareProxyAddress(), testerMode: false, pacify: Pacify(), measuring: true);

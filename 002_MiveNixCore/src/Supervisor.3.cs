@@ -47,10 +47,10 @@ public sealed partial class Supervisor
     int ProxyPort => _engine?.Process.IsRunning == true ? _mixedPort : 0;
 
     /// <summary>Хвост журнала программы — к отчётам тестера о найденной аномалии.</summary>
-    IEnumerable<string> WatchedHosts() => AppLog.Tail(80);
+    IEnumerable<string> LogTail() => AppLog.Tail(80);
 
     /// <summary>Токен сеанса, пока VPN включён; без сеанса — не отменяемый.</summary>
-    CancellationToken DefaultCts() => _cts is { IsCancellationRequested: false } cts ? cts.Token : CancellationToken.None;
+    CancellationToken SessionToken() => _cts is { IsCancellationRequested: false } cts ? cts.Token : CancellationToken.None;
 
     /// <summary>Адрес раздачи по сети для журнала замера, null — не раздаётся.</summary>
     string? ShareProxyAddress() => LanShareAddress is { Length: > 0 } address ? address : null;
@@ -201,7 +201,7 @@ public sealed partial class Supervisor
         try
         {
             Note("пересборка конфигурации ядра");
-            await LaunchAsync(DefaultCts()).ConfigureAwait(false);
+            await LaunchAsync(SessionToken()).ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -538,7 +538,7 @@ public sealed partial class Supervisor
         if (url.Length == 0) return;
         try
         {
-            var profile = await _repository.RefreshAsync(url, DefaultCts(), false).ConfigureAwait(false);
+            var profile = await _repository.RefreshAsync(url, SessionToken(), false).ConfigureAwait(false);
             Note($"подписка обновлена ({reason}): входов {profile.Entries.Count}");
         }
         catch (Exception e) when (e is SubscriptionFetchException or ArgumentException or InvalidOperationException or OperationCanceledException)

@@ -101,7 +101,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         catch { _coreLog = null; }
         AppLog.Init(Path.Combine(paths.DataDir, "logs"));
         if (diag != null) AppLog.Secrets = () => diag.SecretsNow();
-        _testerWatch = new(diag, Note, WatchedHosts, () => _engines.Values.Sum(e => e.StartCount), null);
+        _testerWatch = new(diag, Note, LogTail, () => _engines.Values.Sum(e => e.StartCount), null);
         _guard = new LeakGuardController(GuardApps, () => _store.Current.LeakGuardAllowLan, m => AppLog.I("guard", m), null);
         _dpi = new DpiBypass(paths.DataDir, null, "DPI_KEY_PLACEHOLDER");
         if (diag != null) diag.Dpi = DpiDeveloperText;
