@@ -104,7 +104,7 @@ public sealed partial class Supervisor : IAsyncDisposable
                 : ServiceCatalog.Apply(settings.CustomDirect, settings.CustomProxy, settings.ServiceChoices);
         var (tcpRoutes, udpRoutes, matched) = ServiceCatalog.ProcessRoutes(settings.ServiceChoices);
         var dpi = _dpiKill ? [] : Dpi.Routes(settings, _engine!.Kind, _network);
-        var engine = new EngineSettings(
+        var engineSettings = new EngineSettings(
             settings.RoutingMode, settings.TunMode, _mixedPort, _apiPort,
             _apiSecret, _paths.DataDir, _paths.RuleSetDir,
             [..ordered.Select(e => e.Tag)], chosen,
@@ -114,7 +114,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         AppLog.EntryLabels = entries
             .GroupBy(e => e.ShortDescription())
             .ToDictionary(g => g.Key, g => g.First().Tag);
-        var config = _engine.Build(entries, engine);
+        var config = _engine.Build(entries, engineSettings);
         var signature = DpiBypass.Signature(dpi);
         // Log only when the DPI route set changed, or when it is non-empty; an unchanged empty set
         // stays quiet on every rebuild.
@@ -162,17 +162,17 @@ public sealed partial class Supervisor : IAsyncDisposable
                + "закреплён " + YesNo(!string.IsNullOrEmpty(settings.PinnedEntryTag))
                + ", чувствительные нейросети " + YesNo(Sensitive)
                + ", раздача по сети " + YesNo(settings.LanShare) + ", "
-               + $"трафик ↓{_tunRxAtLastCheck / 1024} КБ ↑{_tunTxAtLastCheck / 1024} КБ{coreInfo}{(_noNet ? ", у сети нет интернета" : "")}{(_serverDown ? ", сервер сообщил о сбое пути за входом" : "")}";
+               + $"трафик ↓{_sessionDownBytes / 1024} КБ ↑{_sessionUpBytes / 1024} КБ{coreInfo}{(_noNet ? ", у сети нет интернета" : "")}{(_serverDown ? ", сервер сообщил о сбое пути за входом" : "")}";
     }
 
     void StartSubscriptionPass(string reason)
     {
         // At most one subscription refresh runs at a time; a request while one is in flight is
         // dropped, not queued.
-        var running = _lastProbe;
+        var running = _subscriptionRefresh;
         if (running is not null && !running.IsCompleted)
             return;
-        _lastProbe = Task.Run(() => RefreshSubscriptionAsync(reason));
+        _subscriptionRefresh = Task.Run(() => RefreshSubscriptionAsync(reason));
     }
 
     IReadOnlyDictionary<string, int> CurrentPings()
@@ -301,7 +301,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         catch
         {
         }
-        var state = $"состояние: вход {AppLog.Entry(_currentEntry)}, задержка {(delay > 0 ? delay + " мс" : "нет замера")}, за сеанс ↓{_tunRxAtLastCheck / 1024} КБ ↑{_tunTxAtLastCheck / 1024} КБ, ";
+        var state = $"состояние: вход {AppLog.Entry(_currentEntry)}, задержка {(delay > 0 ? delay + " мс" : "нет замера")}, за сеанс ↓{_sessionDownBytes / 1024} КБ ↑{_sessionUpBytes / 1024} КБ, ";
         Note(state + $"память приложения {appMb} МБ (куча .NET {GC.GetTotalMemory(false) / 1048576} МБ, потоков {ThreadCount()}), ядра {coreMb} МБ, процесс ядра {(_engine?.Process.Pid).GetValueOrDefault()}, запусков ядра {_engines.Values.Sum(c => c.StartCount)}");
     }
 

@@ -176,13 +176,13 @@ public sealed partial class Supervisor
             _mixedPort = FreePort();
             _apiPort = FreePort();
             _apiSecret = Guid.NewGuid().ToString("N");
-            _tunRxAtLastCheck = _tunTxAtLastCheck = 0;
-            _nextProbeAt = 0;
+            _sessionDownBytes = _sessionUpBytes = 0;
+            _nextPublicIpCheckAt = 0;
         }
         var entries = await SubscriptionEntriesAsync(ct).ConfigureAwait(false);
         var config = _config = BuildConfig(entries, _currentEntry);
         _dpiKill = false;
-        _lastRepo = RepositoryStamp();
+        _lastRepositoryStamp = RepositoryStamp();
         if (GuardWanted) GuardEngage();
         await _engine.StartAsync(config, ct).ConfigureAwait(false);
         _failures = 0;
@@ -252,9 +252,9 @@ public sealed partial class Supervisor
             _testerWatch.OnMemory(TotalPrivateMemory());
             if (!engine.Process.IsRunning)
                 return "ядро остановилось: " + (engine.Process.RecentLogs().LastOrDefault() ?? "без сообщения");
-            if (_lastRepo != RepositoryStamp())
+            if (_lastRepositoryStamp != RepositoryStamp())
             {
-                _lastRepo = RepositoryStamp();
+                _lastRepositoryStamp = RepositoryStamp();
                 if (!(_store.Current.Profile?.Entries ?? []).Select(e => e.Tag).SequenceEqual(_lastEntries.Select(e => e.Tag)))
                 {
                     Note("в подписке другие входы — пересобираем конфигурацию");
@@ -268,7 +268,7 @@ public sealed partial class Supervisor
                 probeMs = ProbeMs;
                 next = WatchTickMs;
                 OnAlive();
-                if (NowUnix() >= _nextProbeAt) await CheckPublicIpAsync(ct).ConfigureAwait(false);
+                if (NowUnix() >= _nextPublicIpCheckAt) await CheckPublicIpAsync(ct).ConfigureAwait(false);
                 continue;
             }
             if (++_failures < FailuresToSwitch)
@@ -573,7 +573,7 @@ public sealed partial class Supervisor
     /// </summary>
     async Task CheckPublicIpAsync(CancellationToken ct)
     {
-        _nextProbeAt = NowUnix() + PublicIpEveryMs;
+        _nextPublicIpCheckAt = NowUnix() + PublicIpEveryMs;
         var first = await GetAsync(PublicIpUrl, _mixedPort, PublicIpTimeoutMs, ct).ConfigureAwait(false);
         if (!first.Ok)
         {
@@ -608,8 +608,8 @@ public sealed partial class Supervisor
     void OnTraffic(ICoreEngine from, long down, long up)
     {
         if (!ReferenceEquals(from, _engine)) return;
-        _tunRxAtLastCheck += down;
-        _tunTxAtLastCheck += up;
+        _sessionDownBytes += down;
+        _sessionUpBytes += up;
         Traffic = new TrafficSample(down, up);
         TrafficChanged?.Invoke(Traffic);
     }
