@@ -192,7 +192,7 @@ internal static class SingBoxConfig
         return rule;
     }
 
-    static JsonArray Array(IEnumerable<string> items) => new([.. items.Select(i => (JsonNode?)JsonValue.Create(i))]);
+    static JsonArray Array(IEnumerable<string> items) => new([.. items.Select(i => JsonValue.Create(i))]);
 
     /// <summary>Выход sing-box для входа; null — ядро такой вход не везёт.</summary>
     static JsonObject? Outbound(Entry entry)
