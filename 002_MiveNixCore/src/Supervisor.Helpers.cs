@@ -71,7 +71,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         }
     }
 
-    static Planner.NetworkMemory MemoryFor(AppSettings s)
+    static NetworkMemory MemoryFor(AppSettings s)
     {
         // Create and store memory for this network on first use, so later callers mutate the same
         // object held in settings.

@@ -111,7 +111,7 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     static string NetworkNow()
     {
-        try { return Platform.NetworkKeys.Current(); }
+        try { return NetworkKeys.Current(); }
         catch { return "none"; }
     }
 
