@@ -29,7 +29,6 @@ public sealed partial class Supervisor : IAsyncDisposable
     const int ProbeEgressMs = 8000;
     const int ProbeMissMs = 1000;
     const int FailuresToSwitch = 3;
-    const int QualityStepBad = 4;
     const int SettleMs = 6000;
     const int SwitchProbeMs = 8000;
     const long SwitchCooldownMs = 30000;
@@ -41,18 +40,10 @@ public sealed partial class Supervisor : IAsyncDisposable
     public const string ServerDownReason = "сервер временно недоступен, ждём";
     const int PathRecoverMs = 10000;
     const long BadServerWindowMs = 300000;
-    const long BadServerLongMs = 900000;
-    const long RecoveryPeriodMs = 300000;
-    long _verifyQueue;
-    long _verifyTailT;
-    long _globalClock;
     const string PublicIpUrl = "https://api.ipify.org?format=text";
     const int PublicIpEveryMs = 60000;
     const int PublicIpTimeoutMs = 4000;
-    const int PublicIpSlowMs = 9000;
     const int PublicIpStepMs = 100;
-    const long PublicIpStaleMs = 600000;
-    long _wasBad;
     readonly SettingsStore _store;
     readonly SubscriptionRepository _repository;
     readonly Sources _sources;
@@ -60,31 +51,25 @@ public sealed partial class Supervisor : IAsyncDisposable
     [SuppressMessage("Reliability", "CA2213")] readonly RotatingLog? _coreLog;
     readonly SemaphoreSlim _sem = new(1, 1);
     readonly Dictionary<CoreKind, ICoreEngine> _engines = [];
-    [SuppressMessage("Reliability", "CA2213")] ICoreEngine? _engine;
+    ICoreEngine? _engine;
     CancellationTokenSource? _cts;
     Task? _runner;
-    [SuppressMessage("Reliability", "CA2213")] IReadOnlyList<Entry> _entries = [];
+    IReadOnlyList<Entry> _entries = [];
     string? _currentEntry;
     string _network = "none";
-    string _lastTrigger = "";
-    long _entrySince;
-    Task? _lastProbe;
-    long _nextProbeAt;
+    Task? _subscriptionRefresh;
+    long _nextPublicIpCheckAt;
     long _nextRetestAt;
-    string _subBase = "";
-    [SuppressMessage("Reliability", "CA2213")] readonly TesterWatch _testerWatch;
-    long _tunRxAtLastCheck;
-    long _tunTxAtLastCheck;
-    long _tunLastChangeMs;
+    readonly TesterWatch _testerWatch;
+    long _sessionDownBytes;
+    long _sessionUpBytes;
     bool _allBad;
     int _mixedPort;
     int _backoffSec;
-    string _lastRepo = "";
+    string _lastRepositoryStamp = "";
     int _failures;
-    [SuppressMessage("Reliability", "CA2213")] SystemProxy.Snapshot? _proxySnapshot;
+    SystemProxy.Snapshot? _proxySnapshot;
     IReadOnlyList<Entry> _lastEntries = [];
-    string _lastTask = "";
-    volatile bool _runnerCancelled;
     long _sleepPauseMs;
     readonly DpiBypass _dpi;
     readonly LeakGuardController _guard;
@@ -105,10 +90,6 @@ public sealed partial class Supervisor : IAsyncDisposable
     int _pathFailStreak;
     const int PathFailStreakMax = 2;
 
-    volatile bool _tunStartInProgress;
-    volatile bool _manageNetworkActivated;
-    IReadOnlyDictionary<string, int> _entryFailures = new Dictionary<string, int>();
-
     public Supervisor(SettingsStore store, SubscriptionRepository repository, Sources sources, SupervisorPaths paths, DiagCenter? diag = null)
     {
         _store = store;
@@ -120,7 +101,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         catch { _coreLog = null; }
         AppLog.Init(Path.Combine(paths.DataDir, "logs"));
         if (diag != null) AppLog.Secrets = () => diag.SecretsNow();
-        _testerWatch = new(diag, Note, WatchedHosts, () => _engines.Values.Sum(e => e.StartCount), null);
+        _testerWatch = new(diag, Note, LogTail, () => _engines.Values.Sum(e => e.StartCount), null);
         _guard = new LeakGuardController(GuardApps, () => _store.Current.LeakGuardAllowLan, m => AppLog.I("guard", m), null);
         _dpi = new DpiBypass(paths.DataDir, null, "DPI_KEY_PLACEHOLDER");
         if (diag != null) diag.Dpi = DpiDeveloperText;
@@ -130,7 +111,7 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     static string NetworkNow()
     {
-        try { return Platform.NetworkKeys.Current(); }
+        try { return NetworkKeys.Current(); }
         catch { return "none"; }
     }
 
@@ -209,15 +190,13 @@ public sealed partial class Supervisor : IAsyncDisposable
         _store.Update(m => m.IntendedOn = false);
     }
 
-    public MiveNix.Core.Diagnostics.DiagCenter? Diag { get; }
+    public DiagCenter? Diag { get; }
 
     public ICoreEngine Engine(CoreKind kind)
     {
         if (_engines.TryGetValue(kind, out var e)) return e;
-        ICoreEngine created;
-        if (kind == CoreKind.Xray) created = new MiveNix.Core.Xray.XrayEngine(_paths.XrayExe, _paths.DataDir, _coreLog);
-        else created = new SingBoxEngine(_paths.SingBoxExe, _paths.DataDir, _coreLog);
-        e = created;
+        if (kind == CoreKind.Xray) e = new MiveNix.Core.Xray.XrayEngine(_paths.XrayExe, _paths.DataDir, _coreLog);
+        else e = new SingBoxEngine(_paths.SingBoxExe, _paths.DataDir, _coreLog);
         e.Process.LogLine += line => _aiTraffic.Feed(line);
         e.Process.LogLine += line => { CoreLog?.Invoke(line); CaptureDiag(line); };
         e.TrafficChanged += (down, up) => OnTraffic(e, down, up);
@@ -319,12 +298,12 @@ public sealed partial class Supervisor : IAsyncDisposable
 
     public static IReadOnlyList<DiagnosisCheck> DiagnosisPlan => DiagnosisEngine.Plan;
 
-    public async Task<MiveNix.Core.Diagnostics.Diagnosis> DiagnoseAsync(IProgress<MiveNix.Core.Diagnostics.DiagnosisCheck>? progress, CancellationToken ct)
+    public async Task<Diagnosis> DiagnoseAsync(IProgress<DiagnosisCheck>? progress, CancellationToken ct)
     {
         var wasRunning = IsRunning;
         var restore = Task.CompletedTask;
         await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);
-        MiveNix.Core.Diagnostics.Diagnosis d;
+        Diagnosis d;
         try
         {
             var (xrayOwnerBefore, coreOwnerBefore) = await ClientOwners(ct);
@@ -345,7 +324,7 @@ public sealed partial class Supervisor : IAsyncDisposable
                 CoreOwnerBefore = coreOwnerBefore,
                 LaunchOwner = async () =>
                 {
-                    var launch = await _dpi.RefreshAsync().ConfigureAwait(false);
+                    await _dpi.RefreshAsync().ConfigureAwait(false);
                     InjectDpiKill(_store.Current.Memory.GetValueOrDefault(_network)?.PreferredTag);
                     await StartAsync().ConfigureAwait(false);
                     await SetDiagInterceptAsync(YouTubeDirect).ConfigureAwait(false);

@@ -47,10 +47,10 @@ public sealed partial class Supervisor
     int ProxyPort => _engine?.Process.IsRunning == true ? _mixedPort : 0;
 
     /// <summary>Хвост журнала программы — к отчётам тестера о найденной аномалии.</summary>
-    IEnumerable<string> WatchedHosts() => AppLog.Tail(80);
+    IEnumerable<string> LogTail() => AppLog.Tail(80);
 
     /// <summary>Токен сеанса, пока VPN включён; без сеанса — не отменяемый.</summary>
-    CancellationToken DefaultCts() => _cts is { IsCancellationRequested: false } cts ? cts.Token : CancellationToken.None;
+    CancellationToken SessionToken() => _cts is { IsCancellationRequested: false } cts ? cts.Token : CancellationToken.None;
 
     /// <summary>Адрес раздачи по сети для журнала замера, null — не раздаётся.</summary>
     string? ShareProxyAddress() => LanShareAddress is { Length: > 0 } address ? address : null;
@@ -176,13 +176,13 @@ public sealed partial class Supervisor
             _mixedPort = FreePort();
             _apiPort = FreePort();
             _apiSecret = Guid.NewGuid().ToString("N");
-            _tunRxAtLastCheck = _tunTxAtLastCheck = 0;
-            _nextProbeAt = 0;
+            _sessionDownBytes = _sessionUpBytes = 0;
+            _nextPublicIpCheckAt = 0;
         }
         var entries = await SubscriptionEntriesAsync(ct).ConfigureAwait(false);
         var config = _config = BuildConfig(entries, _currentEntry);
         _dpiKill = false;
-        _lastRepo = RepositoryStamp();
+        _lastRepositoryStamp = RepositoryStamp();
         if (GuardWanted) GuardEngage();
         await _engine.StartAsync(config, ct).ConfigureAwait(false);
         _failures = 0;
@@ -201,7 +201,7 @@ public sealed partial class Supervisor
         try
         {
             Note("пересборка конфигурации ядра");
-            await LaunchAsync(DefaultCts()).ConfigureAwait(false);
+            await LaunchAsync(SessionToken()).ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -252,9 +252,9 @@ public sealed partial class Supervisor
             _testerWatch.OnMemory(TotalPrivateMemory());
             if (!engine.Process.IsRunning)
                 return "ядро остановилось: " + (engine.Process.RecentLogs().LastOrDefault() ?? "без сообщения");
-            if (_lastRepo != RepositoryStamp())
+            if (_lastRepositoryStamp != RepositoryStamp())
             {
-                _lastRepo = RepositoryStamp();
+                _lastRepositoryStamp = RepositoryStamp();
                 if (!(_store.Current.Profile?.Entries ?? []).Select(e => e.Tag).SequenceEqual(_lastEntries.Select(e => e.Tag)))
                 {
                     Note("в подписке другие входы — пересобираем конфигурацию");
@@ -268,7 +268,7 @@ public sealed partial class Supervisor
                 probeMs = ProbeMs;
                 next = WatchTickMs;
                 OnAlive();
-                if (NowUnix() >= _nextProbeAt) await CheckPublicIpAsync(ct).ConfigureAwait(false);
+                if (NowUnix() >= _nextPublicIpCheckAt) await CheckPublicIpAsync(ct).ConfigureAwait(false);
                 continue;
             }
             if (++_failures < FailuresToSwitch)
@@ -538,7 +538,7 @@ public sealed partial class Supervisor
         if (url.Length == 0) return;
         try
         {
-            var profile = await _repository.RefreshAsync(url, DefaultCts(), false).ConfigureAwait(false);
+            var profile = await _repository.RefreshAsync(url, SessionToken(), false).ConfigureAwait(false);
             Note($"подписка обновлена ({reason}): входов {profile.Entries.Count}");
         }
         catch (Exception e) when (e is SubscriptionFetchException or ArgumentException or InvalidOperationException or OperationCanceledException)
@@ -573,7 +573,7 @@ public sealed partial class Supervisor
     /// </summary>
     async Task CheckPublicIpAsync(CancellationToken ct)
     {
-        _nextProbeAt = NowUnix() + PublicIpEveryMs;
+        _nextPublicIpCheckAt = NowUnix() + PublicIpEveryMs;
         var first = await GetAsync(PublicIpUrl, _mixedPort, PublicIpTimeoutMs, ct).ConfigureAwait(false);
         if (!first.Ok)
         {
@@ -608,8 +608,8 @@ public sealed partial class Supervisor
     void OnTraffic(ICoreEngine from, long down, long up)
     {
         if (!ReferenceEquals(from, _engine)) return;
-        _tunRxAtLastCheck += down;
-        _tunTxAtLastCheck += up;
+        _sessionDownBytes += down;
+        _sessionUpBytes += up;
         Traffic = new TrafficSample(down, up);
         TrafficChanged?.Invoke(Traffic);
     }
