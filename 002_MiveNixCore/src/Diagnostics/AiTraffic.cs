@@ -144,8 +144,7 @@ public sealed class AiTraffic(Action<string, bool> write, Func<DateTime>? now = 
         {
             var cutoff = _now() - window;
             var hits = _recent.Where(x => x.When >= cutoff).ToList();
-            // The second tuple element holds the exit name (Via), not a service name. If the
-            // window has no breaks, the result is an empty string.
+            // If the window has no breaks, the result is an empty string.
             var through = hits.GroupBy(x => x.Via).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
             return (hits.Count, through);
         }

@@ -121,24 +121,24 @@ public sealed class TesterWatch
 
 	public string SessionSummary()
 	{
-		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendLine($"за сеанс ({(clock() - startedAt) / 60000L} мин): запусков ядра {coreStarts() - startCoreStarts}, переключений входа {switches}");
+		StringBuilder sb = new StringBuilder();
+		sb.AppendLine($"за сеанс ({(clock() - startedAt) / 60000L} мин): запусков ядра {coreStarts() - startCoreStarts}, переключений входа {switches}");
 		if (offlineCount > 0)
 		{
 			// An outage still in progress is added up to now, so the total is correct mid-outage.
 			long ongoing = ((offlineSince != 0L) ? (clock() - offlineSince) : 0);
-			stringBuilder.AppendLine($"  сеть без интернета: {offlineCount} раз, всего {(offlineMillis + ongoing) / 1000} с{((offlineSince != 0L) ? ", сейчас тоже" : "")}");
+			sb.AppendLine($"  сеть без интернета: {offlineCount} раз, всего {(offlineMillis + ongoing) / 1000} с{((offlineSince != 0L) ? ", сейчас тоже" : "")}");
 		}
 		if (serverDownCount > 0)
 		{
 			long ongoing = ((serverDownSince != 0L) ? (clock() - serverDownSince) : 0);
-			stringBuilder.AppendLine($"  сервер сообщал о сбое пути за входом: {serverDownCount} раз, всего {(serverDownMillis + ongoing) / 1000} с{((serverDownSince != 0L) ? ", сейчас тоже" : "")}");
+			sb.AppendLine($"  сервер сообщал о сбое пути за входом: {serverDownCount} раз, всего {(serverDownMillis + ongoing) / 1000} с{((serverDownSince != 0L) ? ", сейчас тоже" : "")}");
 		}
 		foreach (string line in recentSwitches)
 		{
-			stringBuilder.AppendLine("  " + line);
+			sb.AppendLine("  " + line);
 		}
-		return stringBuilder.ToString();
+		return sb.ToString();
 	}
 
 	public void OnOffline(string network)
@@ -260,8 +260,8 @@ public sealed class TesterWatch
 			TrackDelay(currentTag, current);
 		}
 		// A missing delay and a non-positive delay both count as no answer.
-		List<Entry> dead = entries.Where((Entry x) => !delays.TryGetValue(x.Tag, out int ms) || ms <= 0).ToList();
-		HashSet<string> deadTags = new HashSet<string>(dead.Select((Entry x) => x.Tag));
+		List<Entry> dead = entries.Where(x => !delays.TryGetValue(x.Tag, out int ms) || ms <= 0).ToList();
+		HashSet<string> deadTags = new HashSet<string>(dead.Select(x => x.Tag));
 		bool changed = lastReportedDead == null ? deadTags.Count > 0 : !lastReportedDead.SetEquals(deadTags);
 		// The hourly repeat starts from the last successful report; lastProbeReportAt starting at
 		// zero makes the first check due at once.
@@ -270,21 +270,21 @@ public sealed class TesterWatch
 		{
 			return;
 		}
-		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendLine("повод: " + reason + (changed ? "" : ", без изменений за час"));
-		stringBuilder.AppendLine("текущий вход: " + (currentTag ?? "нет"));
-		stringBuilder.AppendLine(dead.Count == 0 ? $"все {entries.Count} входов ответили" : $"не ответили {dead.Count} из {entries.Count}:");
+		StringBuilder sb = new StringBuilder();
+		sb.AppendLine("повод: " + reason + (changed ? "" : ", без изменений за час"));
+		sb.AppendLine("текущий вход: " + (currentTag ?? "нет"));
+		sb.AppendLine(dead.Count == 0 ? $"все {entries.Count} входов ответили" : $"не ответили {dead.Count} из {entries.Count}:");
 		foreach (Entry entry in entries)
 		{
 			string state = delays.TryGetValue(entry.Tag, out int delay) && delay > 0
 				? $"{delay} мс"
 				: "нет ответа (" + (reasons.TryGetValue(entry.Tag, out string why) ? why : "причина неизвестна") + ")";
-			stringBuilder.AppendLine($"  {entry.Tag} · {EntryText.Describe(entry)} · {entry.Server}:{entry.Port} · {state}");
+			sb.AppendLine($"  {entry.Tag} · {EntryText.Describe(entry)} · {entry.Server}:{entry.Port} · {state}");
 		}
-		stringBuilder.Append(SessionSummary());
+		sb.Append(SessionSummary());
 		// The marks move only if the report was accepted, so a rejected report is tried again on
 		// the next measurement.
-		if (diag.Report(DiagKind.Probe, stringBuilder.ToString(), false))
+		if (diag.Report(DiagKind.Probe, sb.ToString(), false))
 		{
 			lastReportedDead = deadTags;
 			lastProbeReportAt = clock();
@@ -383,15 +383,15 @@ public sealed class TesterWatch
 	private void Anomaly(string text)
 	{
 		note("тестер: " + text);
-		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendLine("аномалия: " + text);
-		stringBuilder.Append(SessionSummary());
-		stringBuilder.AppendLine("--- журнал, последние строки ---");
+		StringBuilder sb = new StringBuilder();
+		sb.AppendLine("аномалия: " + text);
+		sb.Append(SessionSummary());
+		sb.AppendLine("--- журнал, последние строки ---");
 		foreach (string line in journalTail())
 		{
-			stringBuilder.AppendLine(line);
+			sb.AppendLine(line);
 		}
 		// Unlike OnMeasured, the result of Report is ignored here.
-		diag?.Report(DiagKind.Log, stringBuilder.ToString());
+		diag?.Report(DiagKind.Log, sb.ToString());
 	}
 }
