@@ -7,7 +7,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 data=${STANDIN_DATA:-/tmp/mivenix-standin}
-out=001_MiveNixWin7/bin/Debug/net48
+out=MiveNix.Win7/bin/Debug/net48
 
 dotnet build MiveNix.sln -v q -nologo
 mkdir -p "$data" && cp -rn stubs/server/example/. "$data/"

@@ -19,7 +19,7 @@ public class EngineTests
 
     static EngineSettings Settings(RoutingMode mode, IReadOnlyList<Entry> entries) => new(
         mode, TunMode: mode == RoutingMode.RuDirectRest, 2080, 9090, "secret", Temp(),
-        Path.Combine(Repo(), "001_MiveNixWin7", "rulesets"), [.. entries.Select(e => e.Tag)], entries[0].Tag, "info",
+        Path.Combine(Repo(), "MiveNix.Win7", "rulesets"), [.. entries.Select(e => e.Tag)], entries[0].Tag, "info",
         ["example.org", "10.1.0.0/16"], ["ya.ru"], "", 0,
         new Dictionary<string, ServiceRoute> { ["game.exe"] = ServiceRoute.Direct, ["C:/Games/Game (x)/"] = ServiceRoute.Vpn }, new Dictionary<string, ServiceRoute>(), ["game"], []);
 

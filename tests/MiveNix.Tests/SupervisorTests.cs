@@ -93,7 +93,7 @@ public sealed class SupervisorTests(SubscriptionStandIn subs, InternetStandIn in
         if (subscription.Length > 0) await repository.RefreshAsync(url, CancellationToken.None, true);
         else store.Update(s => s.SubscriptionUrl = url);
         var supervisor = _supervisor = new Supervisor(store, repository, new Sources(),
-            new SupervisorPaths(Path.Combine(root, "stubs", "singbox", "sing-box"), "", data, Path.Combine(root, "001_MiveNixWin7", "rulesets")));
+            new SupervisorPaths(Path.Combine(root, "stubs", "singbox", "sing-box"), "", data, Path.Combine(root, "MiveNix.Win7", "rulesets")));
         supervisor.StatusChanged += s => { lock (_seen) _seen.Add(s); };
         return (supervisor, store);
     }
