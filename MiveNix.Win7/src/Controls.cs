@@ -74,9 +74,9 @@ namespace MiveNix.Win7
             }
             if (ChipText.Length > 0)
             {
-                var ps = Chip.Measure(ChipText);
-                endRight -= ps.Width + Painted.S(8f);
-                Chip.Draw(g, ChipText, ChipColor, endRight, (Height - ps.Height) / 2f);
+                var chipSize = Chip.Measure(ChipText);
+                endRight -= chipSize.Width + Painted.S(8f);
+                Chip.Draw(g, ChipText, ChipColor, endRight, (Height - chipSize.Height) / 2f);
             }
 
             int textLeft = iconSize + Painted.S(14f);
