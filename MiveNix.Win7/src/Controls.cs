@@ -305,8 +305,8 @@ namespace MiveNix.Win7
             var subF = Ui.Font(8.75f);
             int titleH = Ui.Measure("Ag", titleF, 1000).Height;
             int subH = Ui.Measure("Ag", subF, 1000).Height;
-            int rows = titleH + subH + (Extra.Length > 0 ? subH : 0);
-            int y = (Height - rows) / 2;
+            int block = titleH + subH + (Extra.Length > 0 ? subH : 0);
+            int y = (Height - block) / 2;
             var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
             int badgeW = Badge.Length > 0 ? Chip.Measure(Badge).Width + Painted.S(8f) : 0;
             // The title box shrinks to the measured text (+2) so the badge sits right after the
