@@ -461,7 +461,7 @@ namespace MiveNix.Win7
                 }
 
                 int top = S(14);
-                int counts = 0;
+                int countsW = 0;
 
                 // Keeps 26 px for the chevron on the right.
                 right -= S(26);
@@ -471,7 +471,7 @@ namespace MiveNix.Win7
                 {
                     // Each counter takes 12 (dot and gap) + text width + 10 spacing; PaintCounts
                     // advances by the same sum.
-                    counts += S(12) + TextWidth(g, n.ToString(), countFont) + S(10);
+                    countsW += S(12) + TextWidth(g, n.ToString(), countFont) + S(10);
                 }
 
                 int versionW = TextWidth(g, _release.Version, headFont);
@@ -489,7 +489,7 @@ namespace MiveNix.Win7
                 }
 
                 // On a wide card the tags must stop before the counters plus an 8 px gap.
-                int tagsEnd = stacked ? right : right - counts - S(8);
+                int tagsEnd = stacked ? right : right - countsW - S(8);
                 int tagsW = tagsEnd - tagsX;
                 // Width is kept at least 80 so tags still lay out when space runs short.
                 int tagsH = Chips(g, tagsChips, tagsX, top + (vh - S(22)) / 2, Math.Max(S(80), tagsW), draw);
@@ -505,7 +505,7 @@ namespace MiveNix.Win7
                 }
                 else if (draw && countChips.Count > 0)
                 {
-                    PaintCounts(g, right - counts, top, countChips, vh);
+                    PaintCounts(g, right - countsW, top, countChips, vh);
                 }
 
                 // Set during measuring and painting; PaintRail reads it, so Head must run before
