@@ -61,8 +61,8 @@ namespace MiveNix.Win7
             page.Controls.Add(Theme.Mark(Hint("Claude, ChatGPT, Gemini и Grok выкидывают из аккаунта, когда адрес или соединение меняется посреди работы. Включено: вход держится, пока не откажет 4 раза подряд, без переходов на более быстрый; о смене входа будет сообщение."), Role.Muted), 0, 2);
             page.Controls.Add(_lan, 0, 3);
             // The proxy address is shown only when sharing was already on at open and an address
-            // is known; lanAddress must not be null here even when lan is false, because Length is
-            // read after the && only when lan is true.
+            // is known; lanAddress may be null when lan is false, because Length is read after the
+            // && only when lan is true.
             page.Controls.Add(Theme.Mark(Hint(lan && lanAddress.Length > 0
                 ? "На устройстве укажите прокси " + lanAddress + " (HTTP или SOCKS)."
                 : "Телевизор, приставка или консоль ходят в интернет через этот ПК: на устройстве указывается прокси (HTTP или SOCKS)."), Role.Muted), 0, 4);
