@@ -75,10 +75,10 @@ namespace MiveNix.Win7 {
 
     // Плавное к цели: цель меняется — дорисуем, стоит — ни кадра.
     internal sealed class Tween {
-        readonly System.Windows.Forms.Control _owner;
+        readonly Control _owner;
         Timer _timer;
 
-        public Tween(System.Windows.Forms.Control owner, float value = 0) {
+        public Tween(Control owner, float value = 0) {
             _owner = owner; Value = Target = value;
         }
 
