@@ -28,10 +28,10 @@ namespace MiveNix.Win7 {
             var t = new Timer { Interval = Math.Max(Frame, frame) };
             var start = DateTime.UtcNow.AddMilliseconds(delay);
             t.Tick += delegate {
-                double e = (DateTime.UtcNow - start).TotalMilliseconds;
+                double elapsed = (DateTime.UtcNow - start).TotalMilliseconds;
                 // Until the delay has passed, ticks do nothing.
-                if (e < 0) return;
-                float p = (float)Math.Min(1, e / ms);
+                if (elapsed < 0) return;
+                float p = (float)Math.Min(1, elapsed / ms);
                 // A disposed target ends the animation: forcing p to 1 stops the timer and still
                 // runs done.
                 try { step(Ease(p)); } catch (ObjectDisposedException) { p = 1; }
