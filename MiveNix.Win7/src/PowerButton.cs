@@ -23,7 +23,7 @@ namespace MiveNix.Win7 {
         /// </summary>
         readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 41 };
         OrbRaster _raster;
-        System.Drawing.Bitmap _bitmap;
+        Bitmap _bitmap;
         bool _stale = true;
         OrbState _state;
         bool _first = true;
@@ -217,7 +217,7 @@ namespace MiveNix.Win7 {
                 _bitmap?.Dispose();
                 // Premultiplied ARGB, because the raster pixels are copied in as they are, with no
                 // conversion.
-                _bitmap = new System.Drawing.Bitmap(_raster.Size, _raster.Size,
+                _bitmap = new Bitmap(_raster.Size, _raster.Size,
                     System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
                 _stale = true;
             }
