@@ -305,7 +305,7 @@ public sealed class TesterWatch
 		if (history.Count >= 3)
 		{
 			// Upper median of up to seven recent delays, for example {80,90,100,120} gives 100.
-			int median = history.OrderBy((int x) => x).ElementAt(history.Count / 2);
+			int median = history.OrderBy(x => x).ElementAt(history.Count / 2);
 			// A jump must be both more than three times the median and more than 300 ms above it:
 			// with a median of 100, 301 ms passes the first test but not the second, and 401 ms
 			// passes both.
