@@ -49,14 +49,14 @@ public sealed partial class Supervisor : IAsyncDisposable
     }
 
     public async Task<IReadOnlyList<GroupStatus>> MeasureAsync(
-        CancellationToken ct, string kind = "по запросу")
+        CancellationToken ct, string trigger = "по запросу")
     {
         _entries = await FetchEntriesAsync(ct);
         var started = Stopwatch.StartNew();
         var latest = await _engine!.MeasureAsync(
             ShareProxyAddress(), _store.Current.TesterMode, Pacify(), measuring: true);
         RememberMeasurement(latest);
-        LogProbe(latest, _engine, started, kind);
+        LogProbe(latest, _engine, started, trigger);
         return Groups;
     }
 
