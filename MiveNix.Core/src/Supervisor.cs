@@ -319,7 +319,7 @@ public sealed partial class Supervisor : IAsyncDisposable
                 EffectiveKind = CoreKind.SingBox,
                 ProbeSingBoxOnly = true,
                 SubState = SubState.Token(_repository.Current),
-                SubBase = _repository.Current.SubUrl,
+                SubUrl = _repository.Current.SubUrl,
                 XrayOwnerBefore = xrayOwnerBefore,
                 CoreOwnerBefore = coreOwnerBefore,
                 LaunchOwner = async () =>

@@ -26,7 +26,7 @@ public class DiagnosisTests(SubscriptionStandIn server) : IClassFixture<Subscrip
     }
 
     /// <summary>Starts the sing-box stand-in on the entries (name, server port), the first selected, like a running VPN.</summary>
-    async Task<(SingBoxEngine Core, DiagnosisDeps Deps)> VpnOn(string subState, string subBase, int[] ports, params (string Name, int Port)[] entries)
+    async Task<(SingBoxEngine Core, DiagnosisDeps Deps)> VpnOn(string subState, string subUrl, int[] ports, params (string Name, int Port)[] entries)
     {
         var settings = new AppSettings
         {
@@ -45,7 +45,7 @@ public class DiagnosisTests(SubscriptionStandIn server) : IClassFixture<Subscrip
         return (core, new DiagnosisDeps
         {
             DataDir = data, Port = mixed, IsRunning = true, Settings = settings, EffectiveKind = CoreKind.SingBox,
-            SubState = subState, SubBase = subBase, ProbeUrl = Probe,
+            SubState = subState, SubUrl = subUrl, ProbeUrl = Probe,
         });
     }
 

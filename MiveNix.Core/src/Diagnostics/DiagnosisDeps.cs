@@ -36,7 +36,7 @@ public sealed class DiagnosisDeps
     public string SubState { get; init; } = Subscription.SubState.None;
 
     /// <summary>Ссылка рабочей подписки; пусто — подписки нет.</summary>
-    public string SubBase { get; init; } = "";
+    public string SubUrl { get; init; } = "";
 
     /// <summary>Pid процессов Xray и sing-box программы до проверки, 0 — не запущен.</summary>
     public int XrayOwnerBefore { get; init; }

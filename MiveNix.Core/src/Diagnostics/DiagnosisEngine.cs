@@ -84,9 +84,9 @@ public static class DiagnosisEngine
             var fetchedAt = deps.Settings.FetchedAtEpochMillis;
             if (fetchedAt > 0)
                 f.SubscriptionAgeHours = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - fetchedAt) / 3_600_000.0;
-            if (deps.SubState == SubState.None || deps.SubBase.Length == 0)
+            if (deps.SubState == SubState.None || deps.SubUrl.Length == 0)
                 return (CheckState.Warning, "подписка не добавлена");
-            var error = await FetchAsync(deps.SubBase, ct).ConfigureAwait(false);
+            var error = await FetchAsync(deps.SubUrl, ct).ConfigureAwait(false);
             f.SubscriptionFetchFailed = error.Length > 0;
             if (error.Length > 0) return (CheckState.Failed, "сервер подписки не отдал её: " + error);
             return deps.SubState switch
