@@ -310,7 +310,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         if (_store.Current.TunMode || !_store.Current.ManageSystemProxy)
             return;
         // Snapshot the user's proxy only once; a second apply while already set would capture our
-        // own loopback address and lose the real original.
+        // own loopback address and lose the user's real setting.
         _proxySnapshot ??= SystemProxy.Read();
         SystemProxy.Set("127.0.0.1", _mixedPort);
     }
