@@ -25,7 +25,7 @@ public static class EntryText
 		};
 		// Empty parts are dropped, so an entry with no transport and no TLS shows the protocol
 		// alone.
-		string layers = string.Join("+", parts.Where(a => a.Length > 0));
+		string layers = string.Join("+", parts.Where(part => part.Length > 0));
 		if (layers.Length <= 0)
 		{
 			return protocol;
