@@ -49,14 +49,14 @@ public sealed partial class Supervisor : IAsyncDisposable
     }
 
     public async Task<IReadOnlyList<GroupStatus>> MeasureAsync(
-        CancellationToken ct, string kind = "по запросу")
+        CancellationToken ct, string trigger = "по запросу")
     {
         _entries = await FetchEntriesAsync(ct);
         var started = Stopwatch.StartNew();
         var latest = await _engine!.MeasureAsync(
             ShareProxyAddress(), _store.Current.TesterMode, Pacify(), measuring: true);
         RememberMeasurement(latest);
-        LogProbe(latest, _engine, started, kind);
+        LogProbe(latest, _engine, started, trigger);
         return Groups;
     }
 
@@ -310,7 +310,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         if (_store.Current.TunMode || !_store.Current.ManageSystemProxy)
             return;
         // Snapshot the user's proxy only once; a second apply while already set would capture our
-        // own loopback address and lose the real original.
+        // own loopback address and lose the user's real setting.
         _proxySnapshot ??= SystemProxy.Read();
         SystemProxy.Set("127.0.0.1", _mixedPort);
     }
