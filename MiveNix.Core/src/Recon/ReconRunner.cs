@@ -123,32 +123,32 @@ public static class ReconRunner
         for (var gi = 0; gi < groups.Count; gi++)
         {
             var g = gi;
-            var mine = Enumerable.Range(0, targets.Count).Where(i => targets[i].Group == groups[g]).ToList();
-            if (mine.Count == 0)
+            var inGroup = Enumerable.Range(0, targets.Count).Where(i => targets[i].Group == groups[g]).ToList();
+            if (inGroup.Count == 0)
             {
                 lock (gate) rows[g] = rows[g] with { State = CheckState.Ok, Detail = "нечего проверять" };
                 continue;
             }
             var groupDone = 0;
-            lock (gate) rows[g] = rows[g] with { State = CheckState.Running, Detail = $"0 из {mine.Count}" };
+            lock (gate) rows[g] = rows[g] with { State = CheckState.Running, Detail = $"0 из {inGroup.Count}" };
             Tell();
-            Parallel.ForEach(mine, new ParallelOptions { MaxDegreeOfParallelism = Workers, CancellationToken = ct }, i =>
+            Parallel.ForEach(inGroup, new ParallelOptions { MaxDegreeOfParallelism = Workers, CancellationToken = ct }, i =>
             {
                 results[i] = Probe(net, targets[i]);
                 lock (gate)
                 {
                     done++;
                     groupDone++;
-                    rows[g] = rows[g] with { Detail = $"{groupDone} из {mine.Count}" };
+                    rows[g] = rows[g] with { Detail = $"{groupDone} из {inGroup.Count}" };
                 }
                 Tell();
             });
-            var ok = mine.Count(i => results[i].Ok);
+            var ok = inGroup.Count(i => results[i].Ok);
             lock (gate)
                 rows[g] = rows[g] with
                 {
-                    State = ok == mine.Count ? CheckState.Ok : ok == 0 ? CheckState.Failed : CheckState.Warning,
-                    Detail = $"{ok} из {mine.Count}",
+                    State = ok == inGroup.Count ? CheckState.Ok : ok == 0 ? CheckState.Failed : CheckState.Warning,
+                    Detail = $"{ok} из {inGroup.Count}",
                 };
         }
         Tell();
