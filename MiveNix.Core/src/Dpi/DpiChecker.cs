@@ -75,7 +75,7 @@ public sealed class DpiChecker(DirectNet net)
         if (check.Bytes <= 0) return;
 
         // Тело: блокировка по объёму рвёт или душит соединение после первых килобайт.
-        var body = Stopwatch.StartNew();
+        var bodyClock = Stopwatch.StartNew();
         while (result.Bytes < check.Bytes)
         {
             if (clock.ElapsedMilliseconds > timeoutMillis) break;
@@ -90,7 +90,7 @@ public sealed class DpiChecker(DirectNet net)
             result.Detail = $"скачано {result.Bytes} из {check.Bytes} байт";
             return;
         }
-        var mbps = result.Bytes * 8 / 1e6 / Math.Max(body.Elapsed.TotalSeconds, 0.001);
+        var mbps = result.Bytes * 8 / 1e6 / Math.Max(bodyClock.Elapsed.TotalSeconds, 0.001);
         if (minMbps > 0 && mbps < minMbps)
             result.Detail = $"скорость {mbps:0.0} Мбит/с, нужно {minMbps:0.0}";
     }
