@@ -127,8 +127,8 @@ public static class ForeignVpn
                                                                   || n.Description.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (n.NetworkInterfaceType != NetworkInterfaceType.Ppp && !Marked(TunnelMarkers) || Marked(SystemTunnels)) continue;
                 var name = n.Description.Length > 0 && !n.Description.Equals(n.Name, StringComparison.Ordinal) ? $"{n.Name} ({n.Description})" : n.Name;
-                var gateway = n.GetIPProperties().GatewayAddresses.Count > 0;
-                found.Add(new ForeignItem { Kind = ForeignKind.Adapter, Name = name, TakesAllTraffic = gateway || !ForeignPurge.IsLanOverlay(name) });
+                var hasGateway = n.GetIPProperties().GatewayAddresses.Count > 0;
+                found.Add(new ForeignItem { Kind = ForeignKind.Adapter, Name = name, TakesAllTraffic = hasGateway || !ForeignPurge.IsLanOverlay(name) });
             }
         }
         catch (NetworkInformationException)
