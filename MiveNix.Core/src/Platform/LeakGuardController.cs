@@ -35,7 +35,7 @@ public sealed class LeakGuardController : IDisposable
     private System.Threading.Timer? watch;
     private ulong luid;
     private bool tunnelByAddress;
-    private IReadOnlyList<System.Net.IPAddress>? icmp;
+    private IReadOnlyList<IPAddress>? icmp;
     private GuardState state = GuardState.Off;
 
     public LeakGuardController(Func<IReadOnlyList<string>> exes, Func<bool> allowLan, Action<string> log,
@@ -229,7 +229,7 @@ public sealed class LeakGuardController : IDisposable
     /// Lets ICMP through to the given addresses while they are being probed. Disposing the
     /// returned scope closes the pass again; `null` means nothing was opened.
     /// </summary>
-    public IDisposable? OpenIcmp(IReadOnlyList<System.Net.IPAddress> to)
+    public IDisposable? OpenIcmp(IReadOnlyList<IPAddress> to)
     {
         lock (gate)
         {
