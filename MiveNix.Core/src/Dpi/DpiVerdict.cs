@@ -40,7 +40,7 @@ public sealed class DpiVerdict
     public string Engine { get; set; } = "";
 
     /// <summary>
-    /// Time of the check, as a number; its unit is set by the writer.
+    /// Time of the check, in Unix milliseconds (UTC).
     /// </summary>
     public long CheckedAt { get; set; }
 
@@ -82,7 +82,8 @@ public sealed class DpiServiceVerdict
 
 
     /// <summary>
-    /// Set alongside the other results; Direct below does not read it.
+    /// TCP passes without fragmentation too; a strategy is recorded all the same.
+    /// Direct below does not read it.
     /// </summary>
     public bool Plain { get; set; }
 
