@@ -191,9 +191,9 @@ public static class ReconRules
     }
 
     /// <summary>
-    /// Ok alone is not enough. A transfer that stalls after a few kilobytes still reports Ok, so it
-    /// must also move at least SensibleBytes. Example: 19 KB counts as a stop, 20 KB counts as
-    /// moving.
+    /// Ok alone is not enough. A transfer that the far end closes, or the time ceiling ends, after
+    /// a few kilobytes still reports Ok, so it must also move at least SensibleBytes. Example:
+    /// 19 KB counts as a stop, 20 KB counts as moving.
     /// </summary>
     static bool Answered(ProbeResult? r) => r != null && r.Ok && r.Bytes >= SensibleBytes;
 
