@@ -44,8 +44,8 @@ public sealed class LeakGuardController : IDisposable
         executables = exes;
         this.allowLan = allowLan;
         this.log = log;
-        // When no guard is injected, the controller builds its own, passing false as the second
-        // argument.
+        // When no guard is injected, the controller builds its own, not dynamic: its filters stay
+        // in the system until released, so a crash keeps the internet closed.
         systemGuard = guard ?? new LeakGuard(log, false);
     }
 
