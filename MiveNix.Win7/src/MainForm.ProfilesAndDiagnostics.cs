@@ -523,7 +523,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         string text = DiagnosticsText();
         // The text is copied before the archive is built, so the user keeps the report even if
         // building the archive throws.
-        System.Windows.Forms.Clipboard.SetText(text);
+        Clipboard.SetText(text);
 
         try
         {
@@ -535,7 +535,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             ShowToast("Диагностика: " + Path.GetFileName(archive) + ", текст в буфере обмена");
             // "/select," opens Explorer with the new archive highlighted; the quotes handle spaces
             // in the path.
-            Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + archive + "\"")
+            Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + archive + "\"")
             { UseShellExecute = true });
         }
         catch (Exception e)
