@@ -133,10 +133,10 @@ public sealed partial class MainForm : Form, IMessageFilter
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-        List<string> ours = s.Profiles.Select(r => r.Id).ToList();
+        List<string> ids = s.Profiles.Select(r => r.Id).ToList();
 
         // Лишние карточки убираем, новые заводим, ставим в порядок записей.
-        foreach (string id in _profileCards.Keys.Except(ours).ToList())
+        foreach (string id in _profileCards.Keys.Except(ids).ToList())
         {
             _profiles.Controls.Remove(_profileCards[id]);
             _profileCards[id].Dispose();
