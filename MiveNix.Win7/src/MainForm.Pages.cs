@@ -358,9 +358,9 @@ namespace MiveNix.Win7
             switch (page)
             {
                 // List pages cascade their rows rather than the whole page.
-                case "servers": return _entryRows.Cast<Control>();
-                case "diag": return _checkRows.Values.Cast<Control>();
-                case "recon": return _reconRows.Values.Cast<Control>();
+                case "servers": return _entryRows;
+                case "diag": return _checkRows.Values;
+                case "recon": return _reconRows.Values;
                 case "home": case "subs": case "guide": case "services": case "settings":
                     // Content pages cascade their direct children. Null content yields an empty
                     // sequence rather than null.
