@@ -90,11 +90,11 @@ namespace MiveNix.Win7
                 : s.Win7Tun && admin
                     ? "Сейчас защита от утечек включена и действует."
                     : "Сейчас защита от утечек включена, но действует только в режиме TUN.";
-            var share = _supervisor.LanShareAddress;
+            var address = _supervisor.LanShareAddress;
             _guideShareState.Text = !s.LanShare
                 ? "Сейчас раздача выключена."
-                : share.Length > 0
-                    ? "Сейчас раздача включена: на другом устройстве укажите прокси " + share + "."
+                : address.Length > 0
+                    ? "Сейчас раздача включена: на другом устройстве укажите прокси " + address + "."
                     : "Сейчас раздача включена, но адрес компьютера в локальной сети не найден.";
         }
 
