@@ -303,11 +303,11 @@ namespace MiveNix.Win7
             };
             updates.Controls.Add(_autoUpdate);
             updates.Controls.Add(new Divider { Margin = new Padding(0, 0, 0, S(12)) });
-            var row = new Box { Gap = S(2), Anchor = AnchorStyles.Left | AnchorStyles.Right };
-            row.Controls.Add(new TextLine("Версия программы", 9.75f, Tone.Text, false, false));
-            row.Controls.Add(_updateStatus);
+            var version = new Box { Gap = S(2), Anchor = AnchorStyles.Left | AnchorStyles.Right };
+            version.Controls.Add(new TextLine("Версия программы", 9.75f, Tone.Text, false, false));
+            version.Controls.Add(_updateStatus);
             _checkUpdate.Click += async delegate { await CheckUpdateAsync(); };
-            updates.Controls.Add(Row(row, _checkUpdate));
+            updates.Controls.Add(Row(version, _checkUpdate));
             page.Controls.Add(updates);
 
             page.Controls.Add(new SectionLabel("Диагностика и инструменты"));
