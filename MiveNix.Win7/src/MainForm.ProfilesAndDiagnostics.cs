@@ -133,10 +133,10 @@ public sealed partial class MainForm : Form, IMessageFilter
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-        List<string> ours = s.Profiles.Select(r => r.Id).ToList();
+        List<string> ids = s.Profiles.Select(r => r.Id).ToList();
 
         // Лишние карточки убираем, новые заводим, ставим в порядок записей.
-        foreach (string id in _profileCards.Keys.Except(ours).ToList())
+        foreach (string id in _profileCards.Keys.Except(ids).ToList())
         {
             _profiles.Controls.Remove(_profileCards[id]);
             _profileCards[id].Dispose();
@@ -523,7 +523,7 @@ public sealed partial class MainForm : Form, IMessageFilter
         string text = DiagnosticsText();
         // The text is copied before the archive is built, so the user keeps the report even if
         // building the archive throws.
-        System.Windows.Forms.Clipboard.SetText(text);
+        Clipboard.SetText(text);
 
         try
         {
@@ -535,7 +535,7 @@ public sealed partial class MainForm : Form, IMessageFilter
             ShowToast("Диагностика: " + Path.GetFileName(archive) + ", текст в буфере обмена");
             // "/select," opens Explorer with the new archive highlighted; the quotes handle spaces
             // in the path.
-            Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + archive + "\"")
+            Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + archive + "\"")
             { UseShellExecute = true });
         }
         catch (Exception e)
