@@ -48,7 +48,7 @@ public interface ICoreEngine
     /// Задержка каждого принятого входа последней конфигурации (0 — нет ответа, причина в
     /// ProbeErrors). Когда ядро не работает, замер идёт на отдельно запущенном ядре без входящих.
     /// </summary>
-    Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool measuring);
+    Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool userRequested);
 
     void Stop();
 }

@@ -149,7 +149,7 @@ public sealed class SingBoxEngine : ICoreEngine
         return ((string?)group["now"] ?? "", items);
     }
 
-    public async Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool measuring)
+    public async Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool userRequested)
     {
         await _runLock.WaitAsync().ConfigureAwait(false);
         // Работающее ядро меряет свои входы; без него — входы последней собранной конфигурации.
@@ -166,7 +166,7 @@ public sealed class SingBoxEngine : ICoreEngine
                 await RunAsync(MeasureFile, measure, CancellationToken.None).ConfigureAwait(false);
             }
             // По запросу человека ждём дольше, чем при фоновой проверке.
-            var timeout = measuring ? 5000 : 2000;
+            var timeout = userRequested ? 5000 : 2000;
             if (testerMode)
                 Process.Line($"замер {config.EntryTags.Count} входов: {(own ? "отдельное ядро" : "рабочее ядро")}, прокси {shareProxy ?? "не раздаётся"}, по одному: {(pacify ? "да" : "нет")}");
             var delays = new ConcurrentDictionary<string, int>();

@@ -360,7 +360,7 @@ public sealed partial class Supervisor
         var engine = _engine!;
         var from = _currentEntry;
         var started = Stopwatch.StartNew();
-        var pings = await engine.MeasureAsync(ShareProxyAddress(), _store.Current.TesterMode, false, measuring: false).ConfigureAwait(false);
+        var pings = await engine.MeasureAsync(ShareProxyAddress(), _store.Current.TesterMode, false, userRequested: false).ConfigureAwait(false);
         LogProbe(pings, engine, started, "смена входа");
         RememberMeasurement(pings);
         if (from is not null)

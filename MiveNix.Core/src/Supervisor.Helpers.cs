@@ -35,7 +35,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         _entries = await FetchEntriesAsync(SessionToken());
         var started = Stopwatch.StartNew();
         var pings = await _engine!.MeasureAsync(
-            shareProxy: ShareProxyAddress(), testerMode: false, pacify: Pacify(), measuring: true);
+            shareProxy: ShareProxyAddress(), testerMode: false, pacify: Pacify(), userRequested: true);
         LogProbe(pings, _engine, started, "замер");
         return ServerPings = pings;
     }
@@ -54,7 +54,7 @@ public sealed partial class Supervisor : IAsyncDisposable
         _entries = await FetchEntriesAsync(ct);
         var started = Stopwatch.StartNew();
         var latest = await _engine!.MeasureAsync(
-            ShareProxyAddress(), _store.Current.TesterMode, Pacify(), measuring: true);
+            ShareProxyAddress(), _store.Current.TesterMode, Pacify(), userRequested: true);
         RememberMeasurement(latest);
         LogProbe(latest, _engine, started, trigger);
         return Groups;

@@ -30,6 +30,6 @@ public sealed class XrayEngine : ICoreEngine
     public Task StartAsync(CoreConfig config, CancellationToken ct) => throw new NotSupportedException(NotShipped);
     public Task<bool> SelectAsync(string groupTag, string entryTag, CancellationToken ct) => throw new NotSupportedException(NotShipped);
     public Task<(string Selected, IReadOnlyList<GroupItem> Items)?> GroupAsync(string groupTag, CancellationToken ct) => throw new NotSupportedException(NotShipped);
-    public Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool measuring) => throw new NotSupportedException(NotShipped);
+    public Task<IReadOnlyDictionary<string, int>> MeasureAsync(string? shareProxy, bool testerMode, bool pacify, bool userRequested) => throw new NotSupportedException(NotShipped);
     public void Stop() => Process.Stop();
 }
