@@ -51,8 +51,8 @@ internal sealed class ScrollHost : Panel, IBackground
         }
     }
 
-    int Top0 => Ui.S(16);
-    int MaxOffset => Math.Max(0, _height + Top0 * 2 - ClientSize.Height);
+    int Inset => Ui.S(16);
+    int MaxOffset => Math.Max(0, _height + Inset * 2 - ClientSize.Height);
 
     /// <summary>Sizes and places the content for the current width and scroll position.</summary>
     public void Arrange()
@@ -62,7 +62,7 @@ internal sealed class ScrollHost : Panel, IBackground
         int width = Math.Max(0, MaxContentWidth > 0 ? Math.Min(MaxContentWidth, room) : room);
         _height = _content.GetPreferredSize(new Size(Math.Max(1, width), 0)).Height;
         _offset = Math.Max(0, Math.Min(_offset, MaxOffset));
-        _content.SetBounds((ClientSize.Width - width) / 2, Top0 - _offset + Box.LiftOf(_content), width, _height);
+        _content.SetBounds((ClientSize.Width - width) / 2, Inset - _offset + Box.LiftOf(_content), width, _height);
         Invalidate();
     }
 
@@ -84,11 +84,11 @@ internal sealed class ScrollHost : Panel, IBackground
         if (_content == null) return;
         int top = 0;
         for (var c = target; c != null && !ReferenceEquals(c, _content); c = c.Parent) top += c.Top;
-        top += Top0;
+        top += Inset;
         int view = ClientSize.Height;
         int to = _offset;
-        if (top + target.Height > _offset + view) to = top + target.Height - view + Top0;
-        if (top < to) to = top - Top0;
+        if (top + target.Height > _offset + view) to = top + target.Height - view + Inset;
+        if (top < to) to = top - Inset;
         to = Math.Max(0, Math.Min(to, MaxOffset));
         if (to == _offset) return;
         int from = _offset;
@@ -127,7 +127,7 @@ internal sealed class ScrollHost : Panel, IBackground
 
     RectangleF Thumb()
     {
-        int view = ClientSize.Height, total = _height + Top0 * 2;
+        int view = ClientSize.Height, total = _height + Inset * 2;
         if (total <= view || view <= 0) return RectangleF.Empty;
         float h = Math.Max(Ui.S(32), view * (float)view / total);
         float y = (view - h) * _offset / Math.Max(1, MaxOffset);

@@ -103,7 +103,7 @@ internal sealed class PillButton : Pressable
     public ButtonKind Kind { get => _kind; set { _kind = value; Invalidate(); } }
 
     static Font Face => Ui.Semibold(9.5f);
-    int Icon => _glyph == Glyph.None ? 0 : S(16) + S(8);
+    int IconWidth => _glyph == Glyph.None ? 0 : S(16) + S(8);
 
     protected override void OnTextChanged(EventArgs e)
     {
@@ -112,7 +112,7 @@ internal sealed class PillButton : Pressable
     }
 
     public override Size GetPreferredSize(Size proposed)
-        => new(Ui.Measure(Text, Face, 10000, false).Width + Icon + S(28), S(34));
+        => new(Ui.Measure(Text, Face, 10000, false).Width + IconWidth + S(28), S(34));
 
     protected override void PaintContent(Graphics g)
     {
@@ -140,11 +140,11 @@ internal sealed class PillButton : Pressable
             if (!edge.IsEmpty) using (var pen = new Pen(edge)) g.DrawPath(pen, path);
         }
         int textW = Ui.Measure(g, Text, Face).Width;
-        int x = (Width - textW - Icon) / 2;
+        int x = (Width - textW - IconWidth) / 2;
         if (_glyph != Glyph.None)
         {
             Icons.Draw(g, _glyph, new RectangleF(x, (Height - S(16)) / 2f, S(16), S(16)), ink);
-            x += Icon;
+            x += IconWidth;
         }
         Ui.Text(g, Text, Face, new Rectangle(x, 0, Width - x, Height), ink, TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         FocusRing(g, box, box.Height / 2);

@@ -29,7 +29,7 @@ public static class DiagnosisRules
             ? "Найдено: " + string.Join(", ", f.Foreign) + ". "
             : "";
 
-        // With VPN off only two verdicts are possible, both Warn; no check of network, entries or
+        // With VPN off only two verdicts are possible, both Warning; no check of network, entries or
         // tunnel is made.
         if (!f.VpnOn)
         {
@@ -86,7 +86,7 @@ public static class DiagnosisRules
         }
 
         // A failed tunnel check counts as a fault only when the engine has not switched by itself;
-        // after a switch the check result belongs to the old entry, and the case ends as a Warn
+        // after a switch the check result belongs to the old entry, and the case ends as a Warning
         // further down.
         if (!f.TunnelOk && f.SwitchedTo.Length == 0)
         {
@@ -125,7 +125,7 @@ public static class DiagnosisRules
         // (xhttp), живых входов 3 из 5."
         var exit = f.ExitIp.Length > 0 ? $", адрес в интернете {f.ExitIp}" : "";
         var summary = $"Вход «{f.CurrentEntry}»{(f.CurrentTransport.Length > 0 ? " (" + f.CurrentTransport + ")" : "")}, живых входов {f.EntriesAlive} из {f.EntriesTotal}{exit}.";
-        // The summary is shared, but a switch demotes the result from Ok to Warn and adds no
+        // The summary is shared, but a switch demotes the result from Ok to Warning and adds no
         // advice.
         if (f.SwitchedTo.Length > 0)
             return (DiagnosisSeverity.Warning, "Вход не работал — перевёл на другой", summary, done, todo);
