@@ -378,7 +378,6 @@ internal sealed class GroupHeader : Pressable
         _title = title;
         // The raw title is kept for the accessible name, since the shown caption is in capitals.
         Text = title.ToUpperInvariant();
-        // Uses Ui.S as no control scale is used here yet.
         Margin = new Padding(0, Ui.S(6), 0, 0);
         Anchor = AnchorStyles.Left | AnchorStyles.Right;
     }
